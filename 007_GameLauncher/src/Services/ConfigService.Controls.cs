@@ -1,0 +1,8 @@
+using GameLauncher.Models;
+
+namespace GameLauncher.Services
+{
+    public partial class ConfigService
+    {
+    }
+}

@@ -219,7 +219,7 @@ public sealed class LauncherApiClient : IDisposable
 	/// <summary>Corps binaire optionnel ; préparation de requête optionnelle (en-têtes).
 	/// <paramref name="timeout"/> remplace le défaut 30 s.
 	/// <paramref name="maxResponseBytes"/> : plafond du corps lu, appliqué AVANT le parsing.</summary>
-	internal async Task<T?> SendAsync<T>(HttpMethod method, string route, byte[]? body, Action<HttpRequestMessage>? prepare,
+	internal async Task<T> SendAsync<T>(HttpMethod method, string route, byte[]? body, Action<HttpRequestMessage>? prepare,
 		CancellationToken ct, string contentType = "application/json", TimeSpan? timeout = null,
 		long maxResponseBytes = MaxResponseBytes)
 		{

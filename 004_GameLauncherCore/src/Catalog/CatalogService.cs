@@ -107,7 +107,7 @@ public sealed class CatalogService
             return null;
         // Nothing is written to the cache unless verification passes, so the cache only ever holds
         // a document that passed the check.
-        if (_trust is not null && !_trust.VerifyHostCatalog(document))
+        if (_trust is not null && !await _trust.VerifyCatalogAsync(document, ct).ConfigureAwait(false))
             return null;
         var merged = CatalogRules.Normalize(document, _catalogUrl.Host, new List<string>());
         try

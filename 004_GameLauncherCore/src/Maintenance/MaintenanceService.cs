@@ -118,7 +118,7 @@ public sealed class MaintenanceService
                 // cancellation requested by the caller propagates.
                 try
                 {
-                    bytes = await _download(Url, CatalogProvider.MaxDocumentBytes, cts.Token)
+                    bytes = await _download(Url, MaintenanceRules.MaxBytes, cts.Token)
                         .ConfigureAwait(false);
                 }
                 catch (Exception exception) when (!ct.IsCancellationRequested)

@@ -36,9 +36,9 @@ public sealed record FeedbackField(
     /// </summary>
     [JsonIgnore] public IReadOnlyList<FeedbackOption> Choices => Options ?? Array.Empty<FeedbackOption>();
     /// <summary>
-    /// Only Text and Paragraph count as free text; every other kind holds a coded value.
+    /// Only Text and Multiline count as free text; every other kind holds a coded value.
     /// </summary>
-    [JsonIgnore] public bool IsText => Kind is FeedbackFieldKind.Text or FeedbackFieldKind.Paragraph;
+    [JsonIgnore] public bool IsText => Kind is FeedbackFieldKind.Text or FeedbackFieldKind.Multiline;
 
     /// <summary>Valeur affichable : un option-id montre son libellé, pas son code
     /// interne.</summary>

@@ -1,0 +1,7 @@
+namespace GameLauncher.Core.Trust;
+
+/// <summary>Contenu refusé parce que sa signature n'est pas vérifiée (contentSigning « require »).</summary>
+public sealed class ContentSecurityException : Exception
+{
+    public ContentSecurityException(string message, Exception? inner = null) : base(message, inner) { }
+}

@@ -68,7 +68,7 @@ public sealed class FeedbackFormViewModel : ObservableObject, IDisposable
         {
             // The null-forgiving operator relies on callers: the constructor only starts a load
             // when a forms source was given, and the resend path checks _formsSource first.
-            ApplyForms(await _formsSource!.LoadAsync(refresh, CancellationToken.None));
+            ApplyForms(await _formsSource!.LoadAsync(refresh, CancellationToken.None) ?? FeedbackFormRules.Defaults());
         }
         catch (Exception ex)
         {

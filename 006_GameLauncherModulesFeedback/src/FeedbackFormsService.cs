@@ -7,16 +7,6 @@ using GameLauncher.Core.Utils;
 
 namespace GameLauncher.Modules.Feedback;
 
-/// <summary>La source des formulaires des demandes.</summary>
-public interface IFeedbackFormsSource
-{
-    /// <summary>
-    /// Les formulaires des demandes, ou <c>null</c> s'il n'y en a aucun
-    /// d'utilisable.
-    /// </summary>
-    Task<FeedbackFormsDocument?> LoadAsync(bool refresh, CancellationToken ct);
-}
-
 /// <summary>
 /// Le telechargement, la verification et le cache des formulaires des demandes :
 /// la page telechargee est lue, validee et verifiee avant de servir, et le
@@ -82,7 +72,8 @@ public sealed class FeedbackFormsService : IFeedbackFormsSource
                 // cached file.
                 bytes = await _download(_url, 262144, timeout.Token).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is HttpRequestException or IOException or TimeoutException)
+            catch (Exception ex) when (ex is HttpRequestException or IOException or TimeoutException
+                                       || (ex is OperationCanceledException && !ct.IsCancellationRequested))
             {
                 Log.Warn("Récupération des formulaires des demandes impossible : " + ex.Message);
             }

@@ -4,6 +4,7 @@ using GameLauncher.Contracts.Dtos;
 using GameLauncher.Contracts.Security;
 using GameLauncher.Mvvm;
 using GameLauncher.Modules;
+using GameLauncher.Modules.Admin.Services;
 
 namespace GameLauncher.Modules.Admin.Accounts;
 
@@ -171,7 +172,7 @@ public abstract class AccountsPanelBase : AdminPanelViewModel
                 $"{key.AdminName} pourra se connecter depuis cet appareil.\n\nN'approuvez que si l'empreinte vous a été communiquée par la personne elle-même (téléphone, message), et non recopiée depuis un message reçu d'un inconnu.",
                 "Approuver",
                 "Annuler",
-                danger: false))
+                destructive: false))
         {
             return;
         }
@@ -190,7 +191,7 @@ public abstract class AccountsPanelBase : AdminPanelViewModel
                 $"{key.AdminName} ne pourra plus se connecter depuis cet appareil ; les sessions qui l'utilisent sont fermées immédiatement. Une clé révoquée ne peut pas être réactivée.",
                 "Révoquer",
                 "Annuler",
-                danger: true))
+                destructive: true))
         {
             return;
         }
@@ -207,7 +208,7 @@ public abstract class AccountsPanelBase : AdminPanelViewModel
                 $"{invitation.Title} : le code ne pourra plus être utilisé.",
                 "Supprimer",
                 "Annuler",
-                danger: true))
+                destructive: true))
         {
             return;
         }
@@ -236,7 +237,7 @@ public sealed class AdminKeyItem : ObservableObject
     private readonly string? _fingerprintWarning;
     private string _fingerprintInput = "";
 
-    internal AdminKeyItem(AccountsPanelBase page, Guid adminId, string adminName, AdminKeySummary key, bool isCurrentSession, bool canApprove, string approveHint, bool canRevoke, string pendingText)
+    internal AdminKeyItem(AccountsPanelBase page, Guid adminId, string adminName, AdminKeySummary key, bool isCurrentSession, bool canApprove, string? approveHint, bool canRevoke, string pendingText)
     {
         // The locally computed fingerprint is used only for the key of the current session.
         var localFingerprint = isCurrentSession ? page.Context.Session.LocalFingerprint : null;
@@ -325,6 +326,20 @@ public sealed class AdminKeyItem : ObservableObject
 /// <summary>Une invitation en attente — lien d'équipe ou code « nouvel appareil ».</summary>
 public sealed class InvitationItem
 {
+    /// <param name="withAudit">Ajoute au détail qui a créé l'invitation, et quand.</param>
+    internal InvitationItem(AccountsPanelBase page, InvitationSummary invitation, bool canDelete = true, bool withAudit = false)
+    {
+        Id = invitation.Id;
+        IsDevice = invitation.ForAdminId is not null;
+        Title = IsDevice
+            ? $"Nouvel appareil de {invitation.DisplayName}"
+            : $"Invitation de {invitation.DisplayName} ({AdminTexts.Role(invitation.Role, invitation.RoleName)})";
+        DetailText = $"Valable jusqu'au {AccountTexts.Date(invitation.ExpiresAt)}"
+            + (withAudit ? $" · créée le {AccountTexts.Date(invitation.CreatedAt)}" + (invitation.CreatedBy is null ? "" : $" par {invitation.CreatedBy}") : "");
+        CanDelete = canDelete;
+        DeleteCommand = new AsyncRelayCommand(() => page.DeleteInvitationAsync(this), () => CanDelete);
+    }
+
     public Guid Id { get; }
     /// <summary>Code « nouvel appareil » plutôt que lien d'équipe.</summary>
     public bool IsDevice { get; }

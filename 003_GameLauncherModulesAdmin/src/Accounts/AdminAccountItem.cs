@@ -49,9 +49,9 @@ public sealed class AdminAccountItem : ObservableObject
             .OrderBy(k => k.Status switch { "pending" => 0, "active" => 1, _ => 2 })
             .ThenByDescending(k => k.AddedAt)
             .Select(k => new AdminKeyItem(page, admin.Id, admin.DisplayName, k,
-                isCurrentDevice: IsYou && k.KeyId == myKeyId,
+                isCurrentSession: IsYou && k.KeyId == myKeyId,
                 canApprove, approveHint: hint, canRevoke: !IsRevoked,
-                deviceShowHint: IsYou
+                pendingText: IsYou
                     ? "Empreinte affichée sur le nouveau PC : saisissez-la ci-dessous pour l'approuver."
                     : $"Empreinte affichée sur le nouvel appareil : faites-la-vous dicter par {admin.DisplayName}."))];
 

@@ -16,9 +16,9 @@ public sealed class AuditAdminModule : ILauncherModule
             Id: "audit.read",
             Title: "Journal d'audit",
             Description: "Connexions, publications, modifications et refus enregistrés par le serveur, les plus récents d'abord.",
-            Icon: "History",
-            Permission: "audit.read",
+            IconKey: "History",
+            RequiredPermission: "audit.read",
             Order: 60,
-            Create: context => new AuditPanelViewModel(context)));
+            CreateViewModel: context => new AuditPanelViewModel(context)));
     }
 }

@@ -337,6 +337,10 @@ public sealed partial class AuditPanelViewModel : AdminPanelViewModel
     private Choice _period;
     private DateTime? _from;
     private DateTime? _to;
+
+    /// <summary>Une période (début, fin ou les deux) est choisie.</summary>
+    public bool HasPeriod => _from is not null || _to is not null;
+
     private bool _settingPeriod;
     private bool _periodReloadPending;
     private string? _dateError;

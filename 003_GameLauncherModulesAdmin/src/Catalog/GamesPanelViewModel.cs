@@ -275,8 +275,7 @@ public sealed class GamesPanelViewModel : AdminPanelViewModel
                 return;
             }
 
-            CatalogImages.ImageInfo info = default;
-            var problem = CatalogImages.Check(kind, bytes, ref info);
+            var problem = CatalogImages.Check(kind, bytes, out _);
             if (problem != null)
             {
                 Context.Dialogs.ShowMessage("Image refusée", problem, ModuleMessageKind.Warning);

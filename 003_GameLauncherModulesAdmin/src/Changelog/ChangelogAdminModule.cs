@@ -19,7 +19,7 @@ public sealed class ChangelogAdminModule : ILauncherModule
             "changelog.notes",
             "Notes de version",
             "Corrigez les notes des versions déjà publiées : texte, sections, étiquettes, sous-points. Une nouvelle version et ses notes se publient toujours avec ManifestBuilder (notes.txt).",
-            GlyphId: "FileDocument",
+            IconKey: "FileDocument",
             RequiredPermission: "changelog.edit",
             Order: 20,
             CreateViewModel: context => new ChangelogPanelViewModel(context)));

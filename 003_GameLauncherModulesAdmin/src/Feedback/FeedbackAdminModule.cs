@@ -18,7 +18,7 @@ public sealed class FeedbackAdminModule : ILauncherModule
             "Avis, demandes d'évolution, bugs et autres demandes envoyés depuis le bouton « Aide » du launcher, rangés par jeu.",
             "MessageQuestion",
             "feedback.read",
-            order: 15,
+            Order: 15,
             context => new FeedbackPanelViewModel(context)));
         registry.AddAdminPanel(new AdminPanelDescriptor(
             "feedback.forms",
@@ -26,7 +26,7 @@ public sealed class FeedbackAdminModule : ILauncherModule
             "Les quatre types de demande du bouton « Aide » et leurs champs, communs à tous les jeux : modifier, masquer, publier (signé).",
             "TextBoxOutline",
             "feedback.forms",
-            order: 16,
+            Order: 16,
             context => new FeedbackFormsPanelViewModel(context)));
     }
 }

@@ -253,7 +253,7 @@ public sealed class FeedbackDetailView : ObservableObject
             // skipped.
             if (!detail.Fields.TryGetValue(field.Id, out string? value) || string.IsNullOrEmpty(value)) continue;
             lines.Add(new FeedbackFieldLine(field.Label, field.DisplayValue(value),
-                IsLong: field.Kind == FeedbackFieldKind.Text,
+                IsLong: field.Kind == FeedbackFieldKind.Multiline,
                 HasLink: field.IsText && FeedbackLinks.Contains(value)));
         }
         // Values whose keys the form doesn't declare are still shown, under their raw key. When no

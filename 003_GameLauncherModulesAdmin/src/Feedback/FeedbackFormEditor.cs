@@ -1,235 +1,239 @@
 using System.Collections.ObjectModel;
-using System.Globalization;
+using System.ComponentModel;
+using GameLauncher.Modules.Admin.Catalog;
 using GameLauncher.Contracts;
 using GameLauncher.Contracts.Feedback;
-using GameLauncher.Modules.Admin.Catalog;
 using GameLauncher.Mvvm;
 
 namespace GameLauncher.Modules.Admin.Feedback;
 
-/// <summary>
-/// Éditeur d'un champ du formulaire.
-/// </summary>
-public sealed class FeedbackFieldEditor : ObservableObject
+/// Un type de remontée en cours d'édition : apparence, affichage et champs.
+/// Tant que Publier n'a pas réussi, rien de tout ceci n'a encore existé côté
+/// serveur — d'où les actions en mémoire seulement.
+public sealed class FeedbackFormEditor : ObservableObject
 {
     private readonly Action _changed;
+    private readonly HashSet<string> _publishedIds;
     private string _label;
-    private string _hint;
-    private bool _required;
-    private int _maxLength;
-    private Choice _ratingMax;
-    private bool _showInList;
-    private bool _isExpanded;
-    private int _optionCounter;
+    private string _description;
+    private Choice _icon;
+    private string _titleHint;
+    private bool _techByDefault;
+    private bool _hidden;
+    private bool _allowAttachments;
+    private string? _customIcon;
+    private bool _isDirty;
+    private int _fieldCounter;
 
-    public ObservableCollection<FeedbackOptionEditor> Options { get; } = new();
+    public ObservableCollection<FeedbackFieldEditor> Fields { get; } = new();
 
-    public FeedbackFieldEditor(
-        FeedbackField field, bool isNew, Action changed,
-        Action<FeedbackFieldEditor, int> move, Action<FeedbackFieldEditor> remove)
+    public FeedbackFormEditor(FeedbackForm form, Action changed, FeedbackFormEditorActions? actions = null, bool isNew = false)
     {
-        Id = field.Id;
-        Kind = field.Kind;
+        Kind = form.Kind;
         IsNew = isNew;
         _changed = changed;
-        _label = field.Label;
-        _hint = field.Hint ?? "";
-        _required = field.Required;
-        _maxLength = field.MaxLength;
-        RatingSizes = FeedbackFormRules.RatingSizes
-            .Select(n => new Choice(n.ToString(CultureInfo.InvariantCulture), $"{n} étoiles")).ToList();
-        // A stored star count that is not in the offered sizes falls back to the second entry, so
-        // the picker always shows a valid choice.
-        _ratingMax = RatingSizes.FirstOrDefault(c => c.Value == field.RatingMax.ToString(CultureInfo.InvariantCulture))
-                     ?? RatingSizes[1];
-        _showInList = field.ShowInList;
-        // A newly added field opens expanded so it can be filled in straight away. Loaded fields
-        // start collapsed.
-        _isExpanded = isNew;
-
-        foreach (var choice in field.Choices) Options.Add(NewOption(choice.Id, choice.Label));
-        // Seeding the counter with the loaded choice count makes the first new option
-        // "choix_{count+1}", for example "choix_4" after three loaded choices, before the skip
-        // loop runs.
-        _optionCounter = field.Choices.Count;
-        // Any add, remove or move of options refreshes the summary's choice count and marks the
-        // form as changed.
-        Options.CollectionChanged += (_, _) => { OnPropertyChanged(nameof(Summary)); _changed(); };
-
-        MoveUpCommand = new RelayCommand(() => move(this, -1));
-        MoveDownCommand = new RelayCommand(() => move(this, 1));
-        RemoveCommand = new RelayCommand(() => remove(this));
-        ToggleCommand = new RelayCommand(() => IsExpanded = !IsExpanded);
-        // The button turns off at 20 options. AddOption and each removal raise CanExecuteChanged,
-        // because the command does not watch the collection.
-        AddOptionCommand = new RelayCommand(AddOption, () => Options.Count < 20);
+        _label = form.Label;
+        _description = form.Description;
+        Icons = FeedbackFormRules.Icons.Select(i => new Choice(i, FeedbackIcons.DefaultIconLabel(i))).ToList();
+        // An icon key outside the list falls back to the last choice, not to the first one.
+        _icon = Icons.FirstOrDefault(i => i.Value == form.IconKey) ?? Icons[^1]; // autre → « Autre »
+        _titleHint = form.TitleHint;
+        _techByDefault = form.TechByDefault;
+        _hidden = form.Hidden;
+        _allowAttachments = form.AllowAttachments;
+        // An empty string is stored as null, so an empty import counts as "no custom icon".
+        _customIcon = string.IsNullOrEmpty(form.CustomIcon) ? null : form.CustomIcon;
+        MoveUpCommand = new RelayCommand(() => actions?.Move(this, -1));
+        MoveDownCommand = new RelayCommand(() => actions?.Move(this, +1));
+        RemoveCommand = new RelayCommand(() => actions?.Remove(this));
+        ImportIconCommand = new RelayCommand(() => actions?.ImportIcon(this));
+        RemoveIconCommand = new RelayCommand(() => SetCustomIcon(null), () => _customIcon != null);
+        // Ids of the fields loaded at publication are kept apart from Fields, so an id removed in
+        // this session is still never handed to a new field.
+        _publishedIds = form.Fields.Select(f => f.Id).ToHashSet(StringComparer.Ordinal);
+        foreach (var f in form.Fields) Fields.Add(NewField(f, isNew: false));
+        // Hooked only after the initial fill, so loading the existing fields neither calls
+        // _changed nor marks the form as modified.
+        Fields.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(FieldsText));
+            // Recomputed on every add, move or remove, so the add buttons come back as soon as one
+            // of the 15 fields is removed.
+            AddFieldsEnabled = Fields.Count < 15;
+            _changed();
+        };
+        // One choice per enum value; picking one calls AddField with that kind.
+        FieldKinds = Enum.GetValues<FeedbackFieldKind>().Select(k => new FeedbackFieldKindChoice(k, AddField)).ToList();
     }
 
-    public string Id { get; }
-    public FeedbackFieldKind Kind { get; }
+    public string Kind { get; }
+
+    /// Créé dans la fenêtre, pas encore publié — seul cas où on peut le retirer
+    /// vraiment, un type publié se masque seulement.
     public bool IsNew { get; }
 
-    public string KindText => KindLabel(Kind);
-    public string KindIconKey => KindIcon(Kind);
-
-    public bool HasOptions => Kind is FeedbackFieldKind.Select or FeedbackFieldKind.Multiselect;
-    public bool HasMaxLength => Kind is FeedbackFieldKind.Text or FeedbackFieldKind.ShortText;
-    public bool IsRating => Kind == FeedbackFieldKind.Rating;
-    public bool CanShowInList => Kind is FeedbackFieldKind.Select or FeedbackFieldKind.Rating or FeedbackFieldKind.Checkbox;
-
-    public string RequiredText => Kind == FeedbackFieldKind.Checkbox
-        ? "Obligatoire (la case doit être cochée)"
-        : "Obligatoire";
-
-    public string MaxLengthText => Kind == FeedbackFieldKind.ShortText
-        ? $"Longueur maximale (1 à {200})"
-        : $"Longueur maximale ({20} à {2000})";
-
-    public string Label
-    {
-        get => _label;
-        set { if (SetProperty(ref _label, value ?? "")) { OnPropertyChanged(nameof(Title)); _changed(); } }
-    }
-
-    public string Title => !string.IsNullOrWhiteSpace(_label) ? _label : "Champ sans libellé";
-
-    public string Hint
-    {
-        get => _hint;
-        set { if (SetProperty(ref _hint, value ?? "")) _changed(); }
-    }
-
-    public bool Required
-    {
-        get => _required;
-        set { if (SetProperty(ref _required, value)) { OnPropertyChanged(nameof(Summary)); _changed(); } }
-    }
-
-    public int MaxLength
-    {
-        get => _maxLength;
-        set { if (SetProperty(ref _maxLength, value)) _changed(); }
-    }
-
-    public IReadOnlyList<Choice> RatingSizes { get; }
-
-    public Choice RatingMax
-    {
-        get => _ratingMax;
-        // A null selection from the picker is ignored, so _ratingMax stays non-null for Summary
-        // and Build.
-        set { if (value != null && SetProperty(ref _ratingMax, value)) { OnPropertyChanged(nameof(Summary)); _changed(); } }
-    }
-
-    public bool ShowInList
-    {
-        get => _showInList;
-        set { if (SetProperty(ref _showInList, value)) { OnPropertyChanged(nameof(Summary)); _changed(); } }
-    }
-
-    public bool IsExpanded
-    {
-        get => _isExpanded;
-        // Expanding or collapsing is display state only, so it does not call _changed.
-        set => SetProperty(ref _isExpanded, value);
-    }
-
-    public string Summary
-    {
-        get
-        {
-            var parts = new List<string> { KindText };
-            if (_required) parts.Add("obligatoire");
-            if (HasOptions) parts.Add($"{Options.Count} choix");
-            if (IsRating) parts.Add(_ratingMax.Label);
-            // The preview flag is listed only for kinds that support it, which matches what Build
-            // saves.
-            if (_showInList && CanShowInList) parts.Add("aperçu dans la liste");
-            if (IsNew) parts.Add("nouveau");
-            return string.Join(" · ", parts);
-        }
-    }
+    public string OriginalLabel => FeedbackForms.Find(Kind)?.Label
+                                   ?? (IsNew ? "Type ajouté" : $"Type « {Kind} »");
 
     public RelayCommand MoveUpCommand { get; }
     public RelayCommand MoveDownCommand { get; }
     public RelayCommand RemoveCommand { get; }
-    public RelayCommand ToggleCommand { get; }
-    public RelayCommand AddOptionCommand { get; }
+    public RelayCommand ImportIconCommand { get; }
+    public RelayCommand RemoveIconCommand { get; }
 
-    public FeedbackField Build()
+    /// Base64 de l'icône librement importée — null : les icônes du type.
+    public string? CustomIcon => _customIcon;
+    public byte[]? CustomIconBytes => FeedbackIcons.Decode(_customIcon);
+    public bool HasCustomIcon => _customIcon != null;
+    public bool UsesDefaultIcon => _customIcon == null;
+
+    public void SetCustomIcon(string? base64)
     {
-        // If cleaning yields null, the raw label is kept, so Build never returns a null label.
-        var label = ApiText.CleanLine(_label, 80) ?? _label;
-        // A blank hint is saved as null rather than as an empty string.
-        var hint = string.IsNullOrWhiteSpace(_hint)
-            ? null
-            : FeedbackRules.CleanMultiline(_hint, 200, out _) ?? _hint;
-        // Settings that do not apply to the kind are not sent as edited. Non-text kinds get 2000
-        // as the length, non-list kinds get no choices, and non-rating kinds get 5 stars, whatever
-        // the hidden editors still hold.
-        return new FeedbackField(Id, label, Kind, _required, hint,
-            HasMaxLength ? _maxLength : 2000,
-            HasOptions ? Options.Select(o => o.Build()).ToList() : null,
-            IsRating && int.TryParse(_ratingMax.Value, out var size) ? size : 5,
-            _showInList && CanShowInList);
+        // No change, no notification: avoids marking the form as modified for nothing.
+        if (_customIcon == base64) return;
+        _customIcon = base64;
+        OnPropertyChanged(nameof(CustomIcon));
+        OnPropertyChanged(nameof(CustomIconBytes));
+        OnPropertyChanged(nameof(HasCustomIcon));
+        OnPropertyChanged(nameof(UsesDefaultIcon));
+        RemoveIconCommand.RaiseCanExecuteChanged();
+        _changed();
     }
 
-    private void AddOption()
+    public bool AllowAttachments
     {
-        var id = NextOptionId();
-        // The default label follows the position, so "Choix 3" is the third option. It is not tied
-        // to the id number, and the two can differ after removals.
-        Options.Add(NewOption(id, $"Choix {Options.Count + 1}"));
-        AddOptionCommand.RaiseCanExecuteChanged();
+        get => _allowAttachments;
+        set { if (SetProperty(ref _allowAttachments, value)) _changed(); }
     }
 
-    /// <summary>Identifiants uniques dans le champ, même par-dessus un serveur qui en rendrait deux.</summary>
-    private string NextOptionId()
+    /// Vide = libellé d'origine.
+    public string Label
     {
+        get => _label;
+        // Null becomes "", and Title follows the entry because it falls back to the original label
+        // when the entry is blank.
+        set { if (!SetProperty(ref _label, value ?? "")) return; OnPropertyChanged(nameof(Title)); _changed(); }
+    }
+
+    /// Titre affiché = saisie, ou le libellé d'origine quand elle est vide.
+    public string Title => string.IsNullOrWhiteSpace(_label) ? OriginalLabel : _label;
+
+    public string Description
+    {
+        get => _description;
+        set { if (SetProperty(ref _description, value ?? "")) _changed(); }
+    }
+
+    public IReadOnlyList<Choice> Icons { get; }
+    public Choice Icon
+    {
+        get => _icon;
+        // A null selection is ignored, so _icon is never null and IconKey can read it directly.
+        set { if (value == null || !SetProperty(ref _icon, value)) return; OnPropertyChanged(nameof(IconKey)); _changed(); }
+    }
+    /// <summary>
+    /// "Forum" only covers a choice whose value is null.
+    /// </summary>
+    public string IconKey => _icon.Value ?? "Forum";
+
+    public string TitleHint
+    {
+        get => _titleHint;
+        set { if (SetProperty(ref _titleHint, value ?? "")) _changed(); }
+    }
+
+    public bool TechByDefault
+    {
+        get => _techByDefault;
+        set { if (SetProperty(ref _techByDefault, value)) _changed(); }
+    }
+
+    /// Masquer doit rester réversible : c'est masquer, pas retirer.
+    public bool Hidden
+    {
+        get => _hidden;
+        set { if (!SetProperty(ref _hidden, value)) return; OnPropertyChanged(nameof(StateText)); _changed(); }
+    }
+
+    /// Modifié mais pas encore publié.
+    public bool IsDirty
+    {
+        get => _isDirty;
+        set { if (SetProperty(ref _isDirty, value)) OnPropertyChanged(nameof(StateText)); }
+    }
+
+    /// <summary>
+    /// A new form always shows "nouveau", even when modified, since nothing of it is published yet.
+    /// </summary>
+    public string StateText => (_hidden ? "Masqué" : "Proposé aux joueurs")
+                               + (IsNew ? " · nouveau" : _isDirty ? " · modifié" : "");
+
+    public string FieldsText
+    {
+        get { var n = Fields.Count; return n switch { 0 => "Aucun champ (titre seulement)", 1 => "1 champ", _ => $"{n} champs" }; }
+    }
+
+    public IReadOnlyList<FeedbackFieldKindChoice> FieldKinds { get; }
+
+    private bool _addFieldsEnabled = true;
+    /// Griser est plus honnête que « ça ne m'ajoute rien » à la 16e.
+    public bool AddFieldsEnabled
+    {
+        get => _addFieldsEnabled;
+        private set => SetProperty(ref _addFieldsEnabled, value);
+    }
+
+    /// Ce qui sera publié.
+    public FeedbackForm Build() => new(
+        Kind,
+        ApiText.CleanLine(_label, 40) ?? _label,
+        ApiText.CleanLine(_description, 120) ?? _description,
+        IconKey,
+        ApiText.CleanLine(_titleHint, 80) ?? _titleHint,
+        _techByDefault,
+        Fields.Select(f => f.Build()).ToList(),
+        _hidden,
+        _allowAttachments,
+        _customIcon);
+
+    private void AddField(FeedbackFieldKind kind)
+    {
+        // Guard kept even with the buttons greyed out, since AddField is reachable through each
+        // FieldKinds entry.
+        if (Fields.Count >= 15) return;
         string id;
-        // The counter is pre-incremented and skips any id already present, so a loaded field with
-        // ids like "choix_2" never gets a duplicate. The counter only grows; removing an option
-        // never frees its number.
-        do id = "choix_" + ++_optionCounter;
-        while (Options.Any(o => o.Id == id));
-        return id;
+        do { id = $"{(kind == FeedbackFieldKind.Multiline ? "texte" : kind == FeedbackFieldKind.Text ? "ligne" : kind == FeedbackFieldKind.Choice ? "liste" : kind == FeedbackFieldKind.Checkboxes ? "cases" : kind == FeedbackFieldKind.YesNo ? "oui_non" : "note")}_{++_fieldCounter}"; }
+        while (Fields.Any(f => f.Id == id) || _publishedIds.Contains(id));
+        var field = new FeedbackField(
+            id,
+            FeedbackFieldEditor.KindLabel(kind),
+            kind,
+            Required: false,
+            Hint: null,
+            MaxLength: kind == FeedbackFieldKind.Text ? 120 : 2000,
+            Options: kind == FeedbackFieldKind.Choice || kind == FeedbackFieldKind.Checkboxes ? new[] { new FeedbackOption("choix_1", "Choix 1"), new FeedbackOption("choix_2", "Choix 2") } : null,
+            RatingMax: 5,
+            ShowInList: false
+        );
+        Fields.Add(NewField(field, isNew: true));
     }
 
-    private FeedbackOptionEditor NewOption(string id, string label)
-        => new(id, label, _changed, MoveOption,
-            option => { Options.Remove(option); AddOptionCommand.RaiseCanExecuteChanged(); });
+    private FeedbackFieldEditor NewField(FeedbackField field, bool isNew) => new(
+        field,
+        isNew,
+        _changed,
+        (f, delta) => MoveField(f, delta),
+        f => Fields.Remove(f)
+    );
 
-    private void MoveOption(FeedbackOptionEditor option, int delta)
+    private void MoveField(FeedbackFieldEditor field, int delta)
     {
-        var from = Options.IndexOf(option);
+        var from = Fields.IndexOf(field);
         var to = from + delta;
-        // Moving past either end, or moving an option no longer in the list, is ignored rather
-        // than thrown.
-        if (from < 0 || to < 0 || to >= Options.Count) return;
-        Options.Move(from, to);
+        // Moving past either end does nothing: index 0 with delta -1 gives to = -1 and returns.
+        if (from < 0 || to < 0 || to >= Fields.Count) return;
+        Fields.Move(from, to);
     }
-
-    public static string KindLabel(FeedbackFieldKind kind) => kind switch
-    {
-        FeedbackFieldKind.Text => "Zone de texte",
-        FeedbackFieldKind.ShortText => "Texte court",
-        FeedbackFieldKind.Select => "Liste déroulante",
-        FeedbackFieldKind.Multiselect => "Cases à cocher",
-        FeedbackFieldKind.Checkbox => "Case oui/non",
-        FeedbackFieldKind.Rating => "Étoiles",
-        _ => kind.ToString(),
-    };
-
-    public static string KindIcon(FeedbackFieldKind kind) => kind switch
-    {
-        FeedbackFieldKind.Text => "TextBoxOutline",
-        FeedbackFieldKind.ShortText => "Minus",
-        FeedbackFieldKind.Select => "ChevronRight",
-        FeedbackFieldKind.Multiselect => "CheckCircle",
-        FeedbackFieldKind.Checkbox => "Check",
-        FeedbackFieldKind.Rating => "Star",
-        _ => "Info",
-    };
 }
 
 /// <summary>Commandes propres à chaque formulaire (réordonner, retirer, importer l'icône).</summary>
@@ -237,3 +241,4 @@ public sealed record FeedbackFormEditorActions(
     Action<FeedbackFormEditor, int> Move,
     Action<FeedbackFormEditor> Remove,
     Action<FeedbackFormEditor> ImportIcon);
+

@@ -14,12 +14,12 @@ public sealed class FilesAdminModule : ILauncherModule
         // The panel id and the required permission are the same string, "files.manage". Order 35
         // places it among the other admin panels.
         registry.AddAdminPanel(new AdminPanelDescriptor(
-            PanelId: "files.manage",
-            DisplayName: "Fichiers du serveur",
+            Id: "files.manage",
+            Title: "Fichiers du serveur",
             Description: "Contenu du site public. Libérez de la place en supprimant les fichiers qu'aucun manifest n'utilise plus (anciennes archives, anciens exécutables…) : le serveur vérifie les manifests avant chaque suppression.",
-            Icon: "Harddisk",
+            IconKey: "Harddisk",
             RequiredPermission: "files.manage",
             Order: 35,
-            create: context => new FilesPanelViewModel(context)));
+            CreateViewModel: context => new FilesPanelViewModel(context)));
     }
 }

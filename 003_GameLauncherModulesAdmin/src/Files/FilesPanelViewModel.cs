@@ -1,5 +1,4 @@
 using System.Globalization;
-using GameLauncher.Contracts.Admin;
 using GameLauncher.Contracts.Files;
 using GameLauncher.Modules.Admin.Catalog;
 using GameLauncher.Mvvm;
@@ -282,7 +281,7 @@ public sealed class FilesPanelViewModel : AdminPanelViewModel
                 "Supprimer ce fichier",
                 $"« {item.Name} » ({item.SizeText}) va être supprimé définitivement du serveur.\n\n" +
                 "Le serveur vérifie d'abord qu'aucun manifest ne l'utilise : un fichier encore utilisé n'est jamais supprimé.",
-                confirmLabel: "Supprimer", destructive: true))
+                confirmText: "Supprimer", destructive: true))
         {
             return;
         }
@@ -330,7 +329,7 @@ public sealed class FilesPanelViewModel : AdminPanelViewModel
                 $"{preview.OrphanCount} fichier(s) que la version en ligne de {preview.GameId} ({preview.Version}) n'utilise plus vont être " +
                 $"supprimés définitivement ({Bytes(preview.OrphanBytes)}).\n\n" +
                 "Les joueurs qui ont déjà la version en ligne ne sont pas concernés. Une version plus ancienne ne pourra plus être republiée sans renvoyer ces fichiers.",
-                confirmLabel: "Supprimer", destructive: true))
+                confirmText: "Supprimer", destructive: true))
         {
             return;
         }

@@ -17,6 +17,6 @@ public sealed class PublishAdminModule : ILauncherModule
             "seuls les fichiers absents du serveur sont envoyés, l'envoi reprend après une coupure, " +
             "et le manifest est publié en dernier.",
             "CloudUpload", "releases.publish", Order: 30,
-            Factory: context => new PublishPanelViewModel(context)));
+            CreateViewModel: context => new PublishPanelViewModel(context)));
     }
 }

@@ -9,14 +9,6 @@ using GameLauncher.Mvvm;
 
 namespace GameLauncher.Modules.Admin.Signing;
 
-public enum KeyChange
-{
-    None,
-    Added,
-    Removed,
-    ScopesChanged,
-}
-
 public sealed class KeyringKeyItem
 {
     internal KeyringKeyItem(KeyringKey key, KeyChange change)

@@ -32,7 +32,7 @@ public sealed class AdminEnvironment
     /// <summary>
     /// Empty unless the host supplies keys; the workspace passes this list through unchanged.
     /// </summary>
-    public IReadOnlyList<(string FileName, byte[] Bytes)> RootKeys { get; init; } = [];
+    public IReadOnlyList<(string KeyId, byte[] PublicKey)> RootKeys { get; init; } = [];
 
     public Action? MaintenanceChanged { get; init; }
 

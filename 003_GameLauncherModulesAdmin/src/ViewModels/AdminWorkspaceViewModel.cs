@@ -128,7 +128,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject, IAdminContext, I
 
     public string LauncherVersion => _shell.Environment.LauncherVersion;
 
-    public IReadOnlyList<(string FileName, byte[] Bytes)> RootKeys => _shell.Environment.RootKeys;
+    public IReadOnlyList<(string KeyId, byte[] PublicKey)> RootKeys => _shell.Environment.RootKeys;
 
     public PlayerSigningCheck? PlayerSigning => _shell.Environment.PlayerSigning;
 

@@ -34,7 +34,7 @@ public sealed class LoginViewModel : ObservableObject, IDisposable
     internal Task LockoutCheck { get; private set; } = Task.CompletedTask;
 
     /// <summary>Crée le viewModel et charge les clés.</summary>
-    public LoginViewModel(AdminShellViewModel shell, string? statusMessage, string? selectKeyPath)
+    public LoginViewModel(AdminShellViewModel shell, string? statusMessage = null, string? selectKeyPath = null)
     {
         _shell = shell;
         _statusMessage = statusMessage;
@@ -212,7 +212,7 @@ public sealed class LoginViewModel : ObservableObject, IDisposable
         }
         catch (Exception exception)
         {
-            ErrorMessage = ApiErrorText.Describe(exception, enrolling: true);
+            ErrorMessage = ApiErrorText.Describe(exception, duringLogin: true);
             if (exception is ApiException api) Log.Warn($"Administration : connexion refusée ({api.Status} {api.Code}).");
             // The PIN error is kept so the lockout check can run after the busy state is released.
             pinError = exception as TpmPinException;
@@ -239,7 +239,7 @@ public sealed class LoginViewModel : ObservableObject, IDisposable
         {
             // L'espace d'administration n'a pas pu s'ouvrir après une connexion réussie : l'écran de connexion reste affiché avec un message.
             Log.Error("Administration : ouverture de l'espace d'administration", exception);
-            ErrorMessage = ApiErrorText.Describe(exception, enrolling: false);
+            ErrorMessage = ApiErrorText.Describe(exception, duringLogin: false);
         }
     }
 
@@ -421,7 +421,7 @@ public sealed class LoginViewModel : ObservableObject, IDisposable
         catch (Exception exception)
         {
             Log.Warn("Administration : suppression de la clé TPM impossible (" + exception.Message + ").");
-            ErrorMessage = "Suppression impossible : " + ApiErrorText.Describe(exception, enrolling: false);
+            ErrorMessage = "Suppression impossible : " + ApiErrorText.Describe(exception, duringLogin: false);
         }
         finally
         {

@@ -150,7 +150,7 @@ public sealed class ScreenshotSource : IScreenshotSource
                 // the same scale before the image is shrunk.
                 if (output.Length <= 4L * 1024 * 1024)
                 {
-                    return new ScreenshotResult(output.ToArray(), name);
+                    return new ScreenshotResult(output.ToArray(), name, null);
                 }
             }
             // Each failed attempt shrinks the image by a factor of 0.75. After five attempts the

@@ -71,7 +71,7 @@ public sealed class LauncherSettingsViewModel : SettingsViewModelBase
             // before RequestClose because the caller reads it on close.
             PendingLauncherUpdate = _availableLauncherUpdate;
 
-            RequestClose(applied: true);
+            RequestClose(save: true);
         }, () => IsLauncherUpdateAvailable);
     }
 

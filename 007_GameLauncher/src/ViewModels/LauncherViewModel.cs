@@ -405,7 +405,7 @@ namespace GameLauncher.ViewModels
         {
             try
             {
-                await _launcherUpdates!.InstallAsync(update, userInitiated: false);
+                await _launcherUpdates!.InstallAsync(update, automatic: false);
             }
             catch (Exception ex)
             {

@@ -24,7 +24,7 @@ public partial class ModernDialog : Window
     /// <summary>True if confirmed, plus the state of the optional toggle.</summary>
     public static (bool Confirmed, bool OptionChecked) ShowConfirm(
         Window owner, string title, string message, string confirmText, string cancelText,
-        DialogKind kind, string optionText)
+        DialogKind kind, string optionText = null)
     {
         var dialog = Create(owner, title, message, kind, confirmText, cancelText, optionText);
         var confirmed = dialog.ShowDialog() == true;

@@ -18,7 +18,7 @@ public interface IAdminContext
     LauncherApiClient Client { get; }
 
     /// <summary>Clés racines de confiance.</summary>
-    IReadOnlyList<(string, byte[])> RootKeys { get; }
+    IReadOnlyList<(string KeyId, byte[] PublicKey)> RootKeys { get; }
 
     /// <summary>Jeux configurés.</summary>
     IReadOnlyList<LauncherConfig> Games { get; }
@@ -27,7 +27,7 @@ public interface IAdminContext
     string LauncherName { get; }
 
     /// <summary>Jeu pr&#233;s&#233;lectionn&#233; a l'ouverture.</summary>
-    string DefaultGameId { get; }
+    string? DefaultGameId { get; }
 
     /// <summary>Th&#232;mes disponibles pour le launcher.</summary>
     IReadOnlyList<string> Themes { get; }

@@ -10,7 +10,7 @@ status=0
 for proj in $(grep -o 'tests/[^"]*\.csproj' GameLauncher.slnx); do
   if grep -q '<TargetFramework>net48<' "$proj"; then
     name=$(basename "$proj" .csproj)
-    dll=$(dirname "$proj")/bin/Debug/net48/$name.dll
+    dll=$(ls "$(dirname "$proj")"/bin/Debug/net48/$name.{dll,exe} 2>/dev/null | head -n 1)
     runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
     xvfb-run -a mono "$runner" "$dll" 2>&1 | tee -a "$log" || status=1
   else

@@ -28,7 +28,6 @@ namespace GameLauncher
             InitializeComponent();
             this.Text = "Sample Game 4.8";
             webNews.SendToBack();
-            this.Load += MainForm_Load;
             btnPlay.Click += btnPlay_Click;
 
             progressBar.Minimum = 0;

@@ -67,7 +67,7 @@ public sealed class AdminEnrollmentService
             throw;
         }
         return await RegisterAsync(fileSigner, path, publicKeyPath, isTpm: false, invitationCode, keyLabel,
-            () => AdminKeyFile.DeleteFiles(path), ct);
+            () => AdminTpmKeyFile.DeleteFiles(path), ct);
     }
 
     private async Task<AdminKeyCreation> RegisterAsync<TSigner>(TSigner signer, string path, string publicKeyPath,

@@ -31,9 +31,9 @@ public static class AdminKeyFile
             throw new IOException($"« {Path.GetFileName(full)} » ou sa clé publique existe déjà : choisissez un autre nom.");
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
 
-        WriteNew(full, key.ExportEncryptedPkcs8PrivateKeyPem(passphrase, Encryption) + "\n");
-        try { WriteNew(publicKeyPath, AdminKeys.ToPem(key.ExportSubjectPublicKeyInfo())); }
-        catch { TryDelete(full); throw; }
+        AdminTpmKeyFile.WriteNew(full, key.ExportEncryptedPkcs8PrivateKeyPem(passphrase, Encryption) + "\n");
+        try { AdminTpmKeyFile.WriteNew(publicKeyPath, AdminKeys.ToPem(key.ExportSubjectPublicKeyInfo())); }
+        catch { AdminTpmKeyFile.TryDelete(full); throw; }
         return publicKeyPath;
     }
 
@@ -82,35 +82,11 @@ public static class AdminKeyFile
         }
     }
 
-    /// <returns>Chemins des fichiers (.key, .pub) qui n'ont pas pu être supprimés.</returns>
-    internal static IReadOnlyList<string> DeleteFiles(string path)
-    {
-        var failed = new List<string>();
-        foreach (var candidate in new[] { path, Path.ChangeExtension(path, ".pub") })
-        {
-            if (!TryDelete(candidate)) failed.Add(candidate);
-        }
-        return failed;
-    }
-
     private static string? ReadPem(string path)
     {
         var info = new FileInfo(path);
         if (!info.Exists || info.Length > MaxFileBytes) return null;
         var text = File.ReadAllText(path);
         return PemEncoding.TryFind(text, out var fields) && text[fields.Label] is PemLabel ? text : null;
-    }
-
-    private static void WriteNew(string path, string text)
-    {
-        using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-        using var writer = new StreamWriter(stream);
-        writer.Write(text);
-    }
-
-    private static bool TryDelete(string path)
-    {
-        try { File.Delete(path); return true; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 }

@@ -113,14 +113,14 @@ public static partial class AdminTpmKeyFile
     }
 
     // Creation exclusive : aucun fichier existant n'est ecrase.
-    private static void WriteNew(string path, string text)
+    internal static void WriteNew(string path, string text)
     {
         using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         using var writer = new StreamWriter(stream);
         writer.Write(text);
     }
 
-    private static bool TryDelete(string path)
+    internal static bool TryDelete(string path)
     {
         try { File.Delete(path); return true; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }

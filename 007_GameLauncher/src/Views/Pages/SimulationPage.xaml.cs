@@ -1219,7 +1219,7 @@ public partial class SimulationPage : Page, INavigationAware
     {
         // Filtering runs even during load. Reassigning re-enters this handler with the filtered
         // text, so "ab-c" becomes "abc" and the save then happens in that second call.
-        var filtered = FilterRemoteSuffixLetters(value);
+        var filtered = FilterToEnglishLetters(value);
         if (filtered != value)
         {
             RemoteCardSuffix = filtered;

@@ -502,7 +502,10 @@ namespace GameLauncher
             
 
             m_Event.WaitOne();
-            Application.Exit();
+            // Inside the FormClosing raised by Application.Exit itself, calling it again recurses
+            // without end on Mono (stack overflow).
+            if (CloseReason.ApplicationExitCall != e.CloseReason)
+                Application.Exit();
         }
 
         private void TestProgressBar()

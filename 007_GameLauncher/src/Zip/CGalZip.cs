@@ -5,7 +5,8 @@ using System.IO;
 using GameLauncher.Source;
 using Ionic.Zip;
 using Microsoft.Win32;
-using SevenZip;
+using SharpSevenZip;
+using SharpSevenZip.EventArguments;
 using IWshRuntimeLibrary;
 
 namespace GameLauncher.Zip
@@ -22,7 +23,7 @@ namespace GameLauncher.Zip
         private ZipFile m_Zip;
         private BackgroundWorker m_BWDown;
         private int m_iCurrentpercent;
-        private SevenZipExtractor m_extr;
+        private SharpSevenZipExtractor m_extr;
         private ENUM_ZIP_TYPE m_ZipType;
         private string m_strFileFullPath;
         private string m_strFileName;
@@ -82,9 +83,9 @@ namespace GameLauncher.Zip
 
         private void Un7zip()
         {
-            SevenZipBase.SetLibraryPath("7z.dll");
+            SharpSevenZipBase.SetLibraryPath("7z.dll");
 
-            m_extr = new SevenZipExtractor(m_UserData.DownPath);
+            m_extr = new SharpSevenZipExtractor(m_UserData.DownPath);
             m_extr.Extracting += extr_Extracting;
             m_extr.FileExtractionStarted += extr_FileExtractionStarted;
             m_extr.FileExists += extr_FileExists;
@@ -155,7 +156,7 @@ namespace GameLauncher.Zip
             CreateShotCut(Environment.SpecialFolder.StartMenu);
 
             m_UserData.ProChange(109, new ProgressChangedEventArgs((int)ENUM_CALLBACK.UNZIP_END, sender));   
-            (sender as SevenZipExtractor).Dispose();
+            (sender as SharpSevenZipExtractor).Dispose();
 
             var dirInfo = new FileInfo(m_UserData.DownPath) { IsReadOnly = false };
             dirInfo.Delete();

@@ -58,8 +58,8 @@ public partial class App : Application, ILauncherRestartHost
         LauncherCatalog catalog, declared;
         try
         {
-            // Loaded twice: the catalog's presentation changes the displayed copy; the admin
-            // editor needs the host's own values.
+            // Chargé deux fois : la présentation du catalogue modifie la copie affichée ; l'éditeur
+            // d'administration a besoin des valeurs propres à l'hôte.
             var path = Path.Combine(AppContext.BaseDirectory, "launcher.json");
             catalog = LauncherCatalog.Load(path);
             declared = LauncherCatalog.Load(path);
@@ -77,7 +77,7 @@ public partial class App : Application, ILauncherRestartHost
         {
             _instance.Dispose();
             _instance = null;
-            // An uninstallation may run beside the open launcher; anything else is handed to it.
+            // Une désinstallation peut tourner à côté du launcher ouvert ; tout le reste lui est transmis.
             if (!uninstall)
             {
                 Forward(PipeName, args);
@@ -123,7 +123,7 @@ public partial class App : Application, ILauncherRestartHost
             catalog.KeyringUrl is null ? null : new Uri(catalog.KeyringUrl), rootKeys,
             catalog.ContentSigning, catalog.KeyringMinSequence);
 
-        // The cached catalog shapes this start; the fresh one is fetched for the next.
+        // Le catalogue en cache façonne ce démarrage ; le catalogue frais est récupéré pour le suivant.
         if (catalog.CatalogUrl is not null)
         {
             var catalogService = new CatalogService(http, catalog.DataDirectory, new Uri(catalog.CatalogUrl), trust);
@@ -148,7 +148,7 @@ public partial class App : Application, ILauncherRestartHost
         var dialogs = new WpfDialogService(() => _main);
         _window = new MainWindowService(main, catalog.LauncherName, () => _launcher?.Quit());
         var window = _window;
-        // The update window may take the main window as owner only once it has been shown.
+        // La fenêtre de mise à jour ne peut prendre la fenêtre principale pour propriétaire qu'une fois celle-ci affichée.
         var updates = new LauncherUpdateService(catalog, http, exe, version, this, () => main.IsLoaded ? main : null);
         var launcher = new LauncherViewModel(catalog, window, dialogs, preferences, versionText, updates);
         _launcher = launcher;
@@ -194,14 +194,19 @@ public partial class App : Application, ILauncherRestartHost
 
         if (updated)
         {
-            updates.IsExpectedVersion(_args[3]);
+            if (!updates.IsExpectedVersion(_args[3]))
+            {
+                // Sans confirmation, l'ancienne instance voit ce processus s'arrêter et remet sa version en place.
+                Shutdown(1);
+                return;
+            }
             if (int.TryParse(_args[1], out var previous))
                 _ = updates.ConfirmStartedAsync(previous, _args[2]);
         }
         else if (owns && await updates.RunStartupCheckAsync())
         {
-            // The new version has started and ExitForRestart has been called. An uninstallation
-            // running beside the open launcher never replaces the executable.
+            // La nouvelle version a démarré et ExitForRestart a été appelé. Une désinstallation
+            // lancée à côté du launcher ouvert ne remplace jamais l'exécutable.
             return;
         }
 

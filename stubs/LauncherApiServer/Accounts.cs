@@ -286,10 +286,9 @@ public sealed partial class Server
             var request = call.Read<GroupRequest>();
             if (request.Revision != group.Revision)
                 throw new ApiFail(409, "revision_conflict", "Ce groupe a été modifié entre-temps : rechargez la page.");
-            var before = group.Permissions.ToList();
-            ApplyGroup(call, group, request, before);
-            if (group.Id == call.Admin.Role && !group.Permissions.ToHashSet().SetEquals(before))
+            if (group.Id == call.Admin.Role && !(request.Permissions ?? []).ToHashSet().SetEquals(group.Permissions))
                 throw new ApiFail(409, "conflict", "Vous ne pouvez pas changer les permissions de votre propre groupe.");
+            ApplyGroup(call, group, request, group.Permissions);
             group.Revision++;
             (group.UpdatedAt, group.UpdatedBy) = (DateTimeOffset.UtcNow, call.Admin.DisplayName);
             call.Audit("admins.group_update", group.Name, string.Join(", ", group.Permissions));
@@ -384,18 +383,19 @@ public sealed partial class Server
             throw new ApiFail(409, "conflict", "Il doit rester au moins un propriétaire actif.");
     }
 
+    /// <summary>Vérifie toute la demande avant de modifier le groupe : un refus le laisse intact.</summary>
     void ApplyGroup(Call call, StoredGroup group, GroupRequest request, List<string> before)
     {
-        group.Name = AdminGroups.CleanName(request.Name) ?? throw new ApiFail(400, "invalid_request", "Nom du groupe : 40 caractères au plus, sur une ligne.");
-        if (State.Groups.Any(g => g != group && string.Equals(g.Name, group.Name, StringComparison.OrdinalIgnoreCase)))
+        var name = AdminGroups.CleanName(request.Name) ?? throw new ApiFail(400, "invalid_request", "Nom du groupe : 40 caractères au plus, sur une ligne.");
+        if (State.Groups.Any(g => g != group && string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase)))
             throw new ApiFail(409, "conflict", "Un groupe porte déjà ce nom.");
-        group.Description = AdminGroups.CleanDescription(request.Description, 200, out var valid);
+        var description = AdminGroups.CleanDescription(request.Description, 200, out var valid);
         if (!valid) throw new ApiFail(400, "invalid_request", "Description : 200 caractères au plus, sur une ligne.");
         var permissions = (request.Permissions ?? []).Distinct().ToList();
         if (permissions.Except(AllPermissions).Any()) throw new ApiFail(400, "invalid_request", "Permission inconnue.");
         if (permissions.Except(before).Except(PermissionsOf(call.Admin)).Any())
             throw new ApiFail(403, "forbidden", "Vous ne pouvez donner que des permissions que vous détenez.");
-        group.Permissions = permissions;
+        (group.Name, group.Description, group.Permissions) = (name, description, permissions);
     }
 
     GroupsState GroupsState()

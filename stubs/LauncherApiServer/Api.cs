@@ -63,7 +63,7 @@ public sealed partial class Server
 
     /// <summary>Route publique (sans session).</summary>
     public void Public(WebApplication app, string method, string pattern, Func<Call, object?> handler, long maxBody = 64 * 1024) =>
-        app.MapMethods(ApiPrefix + pattern, [method], (HttpContext http) => Run(http, maxBody, call => handler(call)));
+        app.MapMethods(ApiPrefix + pattern, [method], (HttpContext http) => Run(http, maxBody, handler));
 
     /// <summary>Route d'administration : jeton, signature si <paramref name="signed"/>, puis permission
     /// (une liste « a|b » : l'une d'elles suffit).</summary>

@@ -97,7 +97,6 @@ public sealed partial class Server
             if (errors.Count > 0) throw new ApiFail(400, "invalid_request", errors[0]);
             CheckContentSignature(call, "catalog", "catalog", ContentSigning.CatalogDigest(catalog), catalog.Signature);
             State.Catalog = catalog with { Revision = current + 1, UpdatedAt = DateTimeOffset.UtcNow };
-            State.CatalogBy = call.Admin.DisplayName;
             Files.WriteAtomic(Www("catalog/catalog.json"), JsonSerializer.SerializeToUtf8Bytes(State.Catalog, FileJson));
             call.Audit("catalog.publish", "catalog", $"révision {State.Catalog.Revision}");
             return CatalogState();

@@ -9,7 +9,7 @@ namespace LauncherApiServer;
 
 public sealed partial class Server
 {
-    readonly Dictionary<string, (string Nonce, int Difficulty, DateTimeOffset ExpiresAt)> _feedbackChallenges = new();
+    readonly Dictionary<string, (string Nonce, DateTimeOffset ExpiresAt)> _feedbackChallenges = new();
     readonly Dictionary<string, (string FeedbackId, DateTimeOffset ExpiresAt)> _uploadTokens = new();
 
     string AttachmentPath(StoredFeedback f, FeedbackAttachmentInfo a) =>
@@ -36,15 +36,15 @@ public sealed partial class Server
             var now = DateTimeOffset.UtcNow;
             foreach (var old in _feedbackChallenges.Where(c => c.Value.ExpiresAt < now).ToList()) _feedbackChallenges.Remove(old.Key);
             var id = Files.Hex(16);
-            _feedbackChallenges[id] = (Base64Url.Encode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)), Options.Difficulty, now.AddMinutes(10));
-            return new FeedbackChallenge { ChallengeId = id, Nonce = _feedbackChallenges[id].Nonce, Difficulty = Options.Difficulty, ExpiresAt = now.AddMinutes(10) };
+            _feedbackChallenges[id] = (Base64Url.Encode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)), now.AddMinutes(10));
+            return new FeedbackChallenge { ChallengeId = id, Nonce = _feedbackChallenges[id].Nonce, Difficulty = FeedbackProof.MinDifficulty, ExpiresAt = now.AddMinutes(10) };
         });
 
         Public(app, "POST", "v1/feedback", call =>
         {
             var submission = call.Read<FeedbackSubmission>();
             if (!_feedbackChallenges.Remove(submission.ChallengeId, out var challenge) || challenge.ExpiresAt < DateTimeOffset.UtcNow ||
-                !Base64Url.TryDecode(challenge.Nonce, out var nonce) || !FeedbackProof.Verify(nonce, challenge.Difficulty, submission.Solution))
+                !Base64Url.TryDecode(challenge.Nonce, out var nonce) || !FeedbackProof.Verify(nonce, FeedbackProof.MinDifficulty, submission.Solution))
                 throw new ApiFail(400, "proof_invalid", "Vérification anti-abus échouée : renvoyez la demande.");
             var gameId = CheckGame(submission.GameId);
             var forms = State.Forms ?? FeedbackFormRules.Defaults();

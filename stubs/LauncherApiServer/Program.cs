@@ -6,8 +6,7 @@
 // et les fichiers publics de data/www/ (avec HTTP Range).
 //
 //   dotnet run --project stubs/LauncherApiServer -- [serve] [--urls http://127.0.0.1:5080] [--data data]
-//        [--games MonJeu,Autre] [--origin URL] [--public-url URL] [--images-url URL]
-//        [--require-signatures] [--root-key keys/update-signing.pub] [--difficulty 8]
+//        [--games MonJeu,Autre] [--origin URL] [--require-signatures] [--root-key keys/update-signing.pub]
 //   ... -- add-owner <nom> <fichier.pub>                    propriétaire actif, clé active
 //   ... -- sign-keyring <demande.json> <signé.json>         signe une demande de trousseau (clé racine)
 //   ... -- sign-update <fichier> --version V --product P    publie launcher/<fichier> et update.json signé
@@ -18,7 +17,6 @@ using GameLauncher.Contracts.Security;
 using GameLauncher.Contracts.Signing;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.FileProviders;
 
 namespace LauncherApiServer;
@@ -27,12 +25,11 @@ public sealed class ServerOptions
 {
     public string Urls = "http://127.0.0.1:5080";
     public string DataDir = "data";
-    public string? Origin, PublicUrl, ImagesUrl, Version, Product;
+    public string? Origin, Version, Product;
     public List<string> Games = new();
     public bool RequireSignatures;
     public string RootKey = Path.Combine(AppContext.BaseDirectory, "keys", "update-signing.pub");
     public string RootPrivateKey = Path.Combine(AppContext.BaseDirectory, "keys", "update-signing.key");
-    public int Difficulty = GameLauncher.Contracts.Feedback.FeedbackProof.MinDifficulty;
 
     public static ServerOptions Parse(string[] args, out List<string> positional)
     {
@@ -46,13 +43,10 @@ public sealed class ServerOptions
                 case "--urls": o.Urls = Next(); break;
                 case "--data": o.DataDir = Next(); break;
                 case "--origin": o.Origin = Next(); break;
-                case "--public-url": o.PublicUrl = Next(); break;
-                case "--images-url": o.ImagesUrl = Next(); break;
                 case "--games": o.Games = Next().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(); break;
                 case "--require-signatures": o.RequireSignatures = true; break;
                 case "--root-key": o.RootKey = Next(); break;
                 case "--root-private-key": o.RootPrivateKey = Next(); break;
-                case "--difficulty": o.Difficulty = int.Parse(Next()); break;
                 case "--version": o.Version = Next(); break;
                 case "--product": o.Product = Next(); break;
                 default: positional.Add(args[i]); break;
@@ -93,10 +87,9 @@ public sealed partial class Server
     {
         var uri = new Uri(address);
         Origin = SignedMessages.NormalizeOrigin(uri);
-        PublicBase = (Options.PublicUrl ?? Origin).TrimEnd('/') + "/";
-        // Le client n'accepte qu'une image en https sur l'hôte du catalogue public (le port n'est pas comparé).
-        ImagesBase = Options.ImagesUrl is { } images ? images.TrimEnd('/') + "/"
-            : new UriBuilder(PublicBase) { Scheme = Uri.UriSchemeHttps }.Uri.AbsoluteUri + "catalog/images/";
+        PublicBase = Origin + "/";
+        // La console n'accepte qu'une image en https sur l'hôte du catalogue public (le port n'est pas comparé).
+        ImagesBase = new UriBuilder(PublicBase) { Scheme = Uri.UriSchemeHttps }.Uri.AbsoluteUri + "catalog/images/";
     }
 
     /// <summary>Clé publique racine (PEM) ; à défaut, la moitié publique de la clé privée voisine.</summary>
@@ -118,13 +111,9 @@ public sealed partial class Server
         var server = new Server(options);
         builder.Services.AddSingleton(server);
         var app = builder.Build();
-        var types = new FileExtensionContentTypeProvider();
-        types.Mappings[".bin"] = "application/octet-stream";
-        types.Mappings[".exe"] = "application/octet-stream";
         app.UseStaticFiles(new StaticFileOptions
         {
             FileProvider = new PhysicalFileProvider(server.WwwDir),
-            ContentTypeProvider = types,
             ServeUnknownFileTypes = true,
             DefaultContentType = "application/octet-stream",
         });

@@ -91,7 +91,7 @@ public sealed class State
     public FeedbackFormsDocument? Forms;
     public MaintenanceDocument? Maintenance;
     public KeyringDocument? Keyring;
-    public string? CatalogBy, FormsBy, MaintenanceBy;
+    public string? FormsBy, MaintenanceBy;
 
     static readonly JsonSerializerOptions SnapshotOptions =
         new(GameLauncher.Contracts.ApiJson.Options) { IncludeFields = true, WriteIndented = true };

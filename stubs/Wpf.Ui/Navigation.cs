@@ -1,5 +1,4 @@
 // Stand-in for WPF-UI (not served by the package registry): navigation contracts and service.
-using Wpf.Ui.Abstractions;
 using Wpf.Ui.Controls;
 
 namespace Wpf.Ui
@@ -7,12 +6,8 @@ namespace Wpf.Ui
     /// <summary>A window that hosts a <see cref="INavigationView"/>.</summary>
     public interface INavigationWindow
     {
-        INavigationView GetNavigation();
         bool Navigate(Type pageType);
-        void SetServiceProvider(IServiceProvider serviceProvider);
-        void SetPageService(INavigationViewPageProvider navigationViewPageProvider);
         void ShowWindow();
-        void CloseWindow();
     }
 
     public interface INavigationService

@@ -8,9 +8,6 @@ public interface ILauncherModule
     /// <summary>Identifiant unique (comparé sans tenir compte de la casse).</summary>
     string Id { get; }
 
-    /// <summary>Nom affiché du module.</summary>
-    string DisplayName { get; }
-
     /// <summary>Déclare les pages du module ; appelé une seule fois par <see cref="ModuleCatalog"/>.</summary>
     void Register(IModuleRegistry registry);
 }

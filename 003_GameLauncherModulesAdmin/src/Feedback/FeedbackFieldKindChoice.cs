@@ -1,4 +1,3 @@
-using GameLauncher.Contracts;
 using GameLauncher.Contracts.Feedback;
 using GameLauncher.Mvvm;
 

@@ -241,4 +241,3 @@ public sealed record FeedbackFormEditorActions(
     Action<FeedbackFormEditor, int> Move,
     Action<FeedbackFormEditor> Remove,
     Action<FeedbackFormEditor> ImportIcon);
-

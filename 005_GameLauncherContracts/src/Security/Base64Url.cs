@@ -17,7 +17,8 @@ public static class Base64Url
             return false;
         var unpadded = text.TrimEnd('=');
         // Le remplissage, s'il est présent, doit être exactement celui attendu.
-        if (unpadded.Length % 4 == 1 || (text.Length != unpadded.Length && text.Length % 4 != 0))
+        if (unpadded.Length % 4 == 1
+            || (text.Length != unpadded.Length && (text.Length % 4 != 0 || text.Length - unpadded.Length > 2)))
             return false;
         var standard = unpadded.Replace('-', '+').Replace('_', '/');
         standard += new string('=', (4 - standard.Length % 4) % 4);

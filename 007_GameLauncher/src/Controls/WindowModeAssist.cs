@@ -17,7 +17,7 @@ public static class WindowModeAssist
 
         if (window.WindowState == WindowState.Maximized)
         {
-            // The restored window keeps the cursor at the same relative x so it does not jump away.
+            // La fenêtre restaurée garde le curseur au même x relatif : elle ne saute pas ailleurs.
             var cursor = window.PointToScreen(Mouse.GetPosition(window));
             var ratio = window.ActualWidth > 0 ? Mouse.GetPosition(window).X / window.ActualWidth : 0.5;
             var dpi = VisualTreeHelper.GetDpi(window);
@@ -32,7 +32,7 @@ public static class WindowModeAssist
         }
         catch (InvalidOperationException)
         {
-            // The button was released in the meantime: nothing to drag.
+            // Le bouton a été relâché entre-temps : rien à déplacer.
         }
     }
 

@@ -56,7 +56,7 @@ public static class ThemeManager
             if (!File.Exists(full)) return null;
             var image = new BitmapImage();
             image.BeginInit();
-            // OnLoad reads the whole file now, so the cache file is not kept open.
+            // OnLoad lit tout le fichier tout de suite : le fichier du cache ne reste pas ouvert.
             image.CacheOption = BitmapCacheOption.OnLoad;
             image.UriSource = new Uri(full, UriKind.Absolute);
             image.EndInit();

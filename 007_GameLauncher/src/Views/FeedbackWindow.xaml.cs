@@ -16,7 +16,7 @@ public partial class FeedbackWindow : Window
         _viewModel = viewModel;
         DataContext = viewModel;
         viewModel.CloseRequested += Close;
-        // Closing cancels a send still running.
+        // Fermer annule un envoi encore en cours.
         Closed += (_, _) =>
         {
             viewModel.CloseRequested -= Close;
@@ -28,7 +28,7 @@ public partial class FeedbackWindow : Window
 
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Ctrl+V with an image on the clipboard attaches it; text still pastes into the field.
+        // Ctrl+V avec une image dans le presse-papiers la joint ; un texte se colle toujours dans le champ.
         if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && _viewModel.IsFilling
             && Clipboard.ContainsImage() && _viewModel.PasteCommand.CanExecute(null))
         {

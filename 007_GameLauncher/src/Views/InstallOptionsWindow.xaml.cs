@@ -42,7 +42,7 @@ public partial class InstallOptionsWindow : Window
         var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Dossier d'installation" };
         if (Path.IsPathFullyQualified(ChosenDirectory))
         {
-            // The nearest existing parent opens, since the default folder usually does not exist yet.
+            // Le parent existant le plus proche s'ouvre : le dossier par défaut n'existe souvent pas encore.
             string? existing = ChosenDirectory;
             while (existing is not null && !System.IO.Directory.Exists(existing))
                 existing = Path.GetDirectoryName(existing);
@@ -66,7 +66,7 @@ public partial class InstallOptionsWindow : Window
             return;
         }
         long available = PathHelper.GetAvailableFreeSpace(directory);
-        // A negative value means unknown: the installation goes ahead, as for a repair.
+        // Une valeur négative signifie inconnue : l'installation continue, comme pour une réparation.
         if (available >= 0 && available < _requiredBytes)
         {
             ShowError($"Espace disque insuffisant : {Format.Bytes(_requiredBytes)} sont nécessaires, mais seulement " +

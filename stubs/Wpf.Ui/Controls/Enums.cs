@@ -13,7 +13,6 @@ public enum ControlAppearance
 /// <summary>Backdrop of a window; the stand-in draws a plain themed background for every value.</summary>
 public enum WindowBackdropType
 {
-    None,
     Mica
 }
 

@@ -54,10 +54,6 @@ namespace Wpf.Ui.Markup
     [MarkupExtensionReturnType(typeof(SymbolIcon))]
     public class SymbolIconExtension : MarkupExtension
     {
-        public SymbolIconExtension()
-        {
-        }
-
         public SymbolIconExtension(SymbolRegular symbol)
         {
             Symbol = symbol;

@@ -17,12 +17,11 @@ public interface INavigationView
     IList MenuItems { get; }
     IList FooterMenuItems { get; }
     bool Navigate(Type pageType);
-    void SetPageProviderService(INavigationViewPageProvider navigationViewPageProvider);
 }
 
 public interface INavigationViewItem
 {
-    Type? TargetPageType { get; set; }
+    Type? TargetPageType { get; }
     void Activate(INavigationView navigationView);
     void Deactivate(INavigationView navigationView);
 }

@@ -46,7 +46,7 @@ namespace Wpf.Ui.Controls
                 {
                     ControlAppearance.Danger => Color.FromRgb(0xC4, 0x2B, 0x1C),
                     ControlAppearance.Success => Color.FromRgb(0x0F, 0x7B, 0x0F),
-                            _ => Color.FromRgb(0x00, 0x5F, 0xB8)
+                    _ => Color.FromRgb(0x00, 0x5F, 0xB8)
                 }),
                 Child = row
             };

@@ -22,7 +22,7 @@ public partial class AdminWindow : Window
         InitializeComponent();
         _shell = shell;
         DataContext = shell;
-        // AdminWindowService does not dispose the shell: closing the window ends the session.
+        // AdminWindowService ne libère pas le shell : fermer la fenêtre termine la session.
         Closed += (_, _) => _ = shell.DisposeAsync();
     }
 
@@ -56,7 +56,7 @@ public partial class AdminWindow : Window
             return;
         var (first, second) = (secret.Password, confirmation.Password);
         await vm.SubmitAsync(first, second);
-        // Kept while the form is still shown after a refusal, so the user can correct the other fields.
+        // Gardé tant que le formulaire reste affiché après un refus : l'utilisateur corrige les autres champs.
         if (vm.IsDone)
         {
             secret.Clear();

@@ -149,7 +149,7 @@ namespace GersangLauncher.Tests
             type.GetField("b_Exit", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
             ((ManualResetEvent)type.GetField("m_Event", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)).Set();
             // An Exit that lands in a closing message box's own loop ends only that loop: ask again.
-            for (int i = 0; i < 20 && !ended.IsSet; i++)
+            for (int i = 0; i < 60 && !ended.IsSet; i++)
             {
                 try { Form.BeginInvoke((Action)Application.Exit); }
                 catch (InvalidOperationException) { }

@@ -8,6 +8,8 @@ using Xunit;
 namespace GersangLauncher.Tests
 {
     // Each test runs the launcher (Country "Gersang") against its own FTP stand-in and install folder.
+    // The install run goes last: under Mono its launcher may take long to end, and all runs share one UI thread.
+    [TestCaseOrderer("GersangLauncher.Tests.InstallLast", "GersangLauncher.Tests")]
     public class GersangLauncherTests : IDisposable
     {
         private const string Installed = "설치 완료"; // GlobalText 4, Korean
@@ -55,7 +57,7 @@ namespace GersangLauncher.Tests
         public void Down_FetchesNewestArchive_UnzipsIntoChosenFolder_AndReportsInstalled()
         {
             ftp.Put("Gersang_100.zip", ("run.exe", "v100"));
-            ftp.Put("Gersang_101.zip", ("run.exe", "v101"), ("data/map.txt", "map"));
+            ftp.Put("Gersang_101.zip", ("run.exe", "v101"), ("data/map.txt", "map"), ("../outside.txt", "escaped"));
 
             using (var run = new LauncherRun())
             {
@@ -64,26 +66,14 @@ namespace GersangLauncher.Tests
 
                 Assert.Equal("v101", File.ReadAllText(Path.Combine(install, "run.exe")));
                 Assert.Equal("map", File.ReadAllText(Path.Combine(install, "data", "map.txt")));
+                // An entry that would land outside the install folder is refused, not flattened.
+                Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
+                Assert.False(File.Exists(Path.Combine(install, "outside.txt")));
                 Assert.True(File.Exists(Path.Combine(root, "down", "Gersang_101.zip")));
                 Assert.Equal(install, Registry.CurrentUser.OpenSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean").GetValue("InstallPath"));
                 Assert.True(File.Exists(shortcuts[0]), shortcuts[0]);
                 run.CloseDialogs();
                 Assert.True(run.Enabled("button4_exit"));
-            }
-        }
-
-        [Fact]
-        public void Unzip_RefusesEntryThatWouldLandOutsideInstallFolder()
-        {
-            ftp.Put("Gersang_102.zip", ("../outside.txt", "escaped"), ("run.exe", "v102"));
-
-            using (var run = new LauncherRun())
-            {
-                InstallTo(run, install);
-
-                Assert.Equal("v102", File.ReadAllText(Path.Combine(install, "run.exe")));
-                Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
-                Assert.False(File.Exists(Path.Combine(install, "outside.txt")), "refused, not flattened");
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -10,6 +11,8 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using GameLauncher;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace GersangLauncher.Tests
 {
@@ -156,5 +159,12 @@ namespace GersangLauncher.Tests
                 ended.Wait(500);
             }
         }
+    }
+
+    // Runs the install test after the others (see GersangLauncherTests).
+    public class InstallLast : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
+            testCases.OrderBy(t => t.TestMethod.Method.Name.StartsWith("Down_Fetches")).ThenBy(t => t.TestMethod.Method.Name);
     }
 }

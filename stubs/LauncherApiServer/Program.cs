@@ -88,8 +88,7 @@ public sealed partial class Server
         var uri = new Uri(address);
         Origin = SignedMessages.NormalizeOrigin(uri);
         PublicBase = Origin + "/";
-        // La console n'accepte qu'une image en https sur l'hôte du catalogue public (le port n'est pas comparé).
-        ImagesBase = new UriBuilder(PublicBase) { Scheme = Uri.UriSchemeHttps }.Uri.AbsoluteUri + "catalog/images/";
+        ImagesBase = PublicBase + "catalog/images/";
     }
 
     /// <summary>Clé publique racine (PEM) ; à défaut, la moitié publique de la clé privée voisine.</summary>

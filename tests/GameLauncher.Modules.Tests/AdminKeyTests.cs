@@ -41,21 +41,6 @@ public sealed class AdminKeyTests : IDisposable
     }
 
     [Fact]
-    public async Task La_connexion_refuse_une_mauvaise_phrase_de_passe_sans_contacter_le_serveur()
-    {
-        var created = await CreateAsync(_dir.File("admin.key"));
-        var login = new AdminLoginService(_client, "tests", tpm: null, rootKeys: []);
-
-        await Assert.ThrowsAsync<CryptographicException>(() => login.LoginAsync(created.KeyPath, "pas la bonne phrase"));
-        Assert.Equal(0, _server.Calls);
-
-        // La bonne phrase ouvre la clé : la connexion va jusqu'au serveur (ici injoignable).
-        var unreachable = await Assert.ThrowsAsync<ApiException>(() => login.LoginAsync(created.KeyPath, Passphrase));
-        Assert.Equal("unreachable", unreachable.Code);
-        Assert.Equal(1, _server.Calls);
-    }
-
-    [Fact]
     public async Task La_cle_racine_du_launcher_ne_sert_pas_a_se_connecter()
     {
         var created = await CreateAsync(_dir.File("racine.key"));

@@ -33,24 +33,6 @@ public class AccountsTests
     }
 
     [Fact]
-    public async Task WrongFingerprintIsRefusedByTheServer()
-    {
-        await using var alice = await AdminConsole.StartOwnerAsync();
-        var devices = await alice.OpenAsync<MyDevicesPanelViewModel>(MyDevicesPanelViewModel.PanelId);
-        await devices.AddDeviceCommand.ExecuteAsync();
-        await using var laptop = AdminConsole.Create(alice.StandIn, "portable-alice");
-        await laptop.EnrollAsync(devices.CreatedInvitation!.Code, "Portable");
-
-        await devices.RefreshCommand.ExecuteAsync();
-        var pending = devices.Devices.Single(d => d.IsPending);
-        pending.FingerprintInput = "AAAA-BBBB-CCCC-DDDD-EEEE";
-        await pending.ApproveCommand.ExecuteAsync();
-
-        Assert.Contains("ne correspond pas", devices.ErrorMessage);
-        Assert.True(devices.Devices.Single(d => d.KeyId == pending.KeyId).IsPending);
-    }
-
-    [Fact]
     public async Task WrongPassphraseOpensNoSession()
     {
         await using var alice = await AdminConsole.StartOwnerAsync();

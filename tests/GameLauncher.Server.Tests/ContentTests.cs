@@ -4,6 +4,8 @@ using GameLauncher.Contracts.Catalog;
 using GameLauncher.Contracts.Feedback;
 using GameLauncher.Contracts.Maintenance;
 using GameLauncher.Contracts.Signing;
+using GameLauncher.Core.Catalog;
+using GameLauncher.Core.Services;
 using GameLauncher.Modules.Admin.Audit;
 using GameLauncher.Modules.Admin.Catalog;
 using GameLauncher.Modules.Admin.Changelog;
@@ -38,11 +40,11 @@ public class ContentTests
         await games.PublishCommand.ExecuteAsync();
 
         Assert.Null(games.ErrorMessage);
-        var catalog = await ServedAsync<CatalogDocument>(alice, "catalog/catalog.json");
+        var player = new CatalogService(new HttpDownloader(), Path.Combine(alice.Dir, "player"), alice.StandIn.Public("catalog/catalog.json"));
+        var catalog = (await player.FetchAsync())!;
         Assert.Equal(1, catalog.Revision);
         Assert.Equal("Mon Jeu de test", catalog.Games[TestData.GameId].GameName);
-        var name = new Uri(catalog.Games[TestData.GameId].Icon!).Segments[^1];
-        Assert.Equal(icon, await Http.GetByteArrayAsync(alice.StandIn.Public("catalog/images/" + name)));
+        Assert.Equal(icon, File.ReadAllBytes((await player.GetImageAsync(catalog.Games[TestData.GameId].Icon))!));
     }
 
     [Fact]

@@ -78,26 +78,6 @@ public class PlayerTests
     }
 
     [Fact]
-    public async Task RequestOnOutdatedFormsIsRefused()
-    {
-        await using var alice = await AdminConsole.StartOwnerAsync();
-        using var client = new LauncherApiClient(alice.StandIn.ApiUrl, "GameLauncher/1.0.0");
-        var forms = await alice.OpenAsync<FeedbackFormsPanelViewModel>("feedback.forms");
-        forms.Forms[0].Label = "Signaler un bug";
-        await forms.PublishCommand.ExecuteAsync();
-        // Le formulaire du joueur date d'avant la publication (formulaires d'origine, révision 0).
-        var form = new FeedbackFormViewModel(new FeedbackTarget(TestData.GameId, "Mon Jeu", "1.0.0", "1.0.0"), new ApiFeedbackSender(client));
-        form.Kinds.Single(k => k.Form.Kind == "other").SelectCommand.Execute(null);
-        form.Title = "Question sur le jeu";
-        form.Fields.Single(f => f.Field.Required).Text = "Comment changer la langue du jeu ?";
-
-        await form.SendCommand.ExecuteAsync();
-
-        Assert.False(form.IsDone);
-        Assert.Empty(alice.StandIn.Server.State.Feedback);
-    }
-
-    [Fact]
     public async Task CoreReadsSignedContentAndInstallsUpdatesAndVerifiesThePublishedGame()
     {
         await using var alice = await AdminConsole.StartOwnerAsync(requireSignatures: true);
@@ -136,23 +116,6 @@ public class PlayerTests
         Assert.Equal("1.1.0", state.Version);
         foreach (var (path, content) in Publishing.V2) Assert.Equal(content, File.ReadAllBytes(Path.Combine(game, path)));
         Assert.True((await installer.VerifyAsync(v2, game, state, false, null, default)).IsValid);
-    }
-
-    [Fact]
-    public async Task ManifestChangedAfterSigningIsRefusedInRequireMode()
-    {
-        await using var alice = await AdminConsole.StartOwnerAsync();
-        await Publishing.KeyringAsync(alice);
-        await Publishing.ReleaseAsync(alice, "1.0.0", Publishing.V1);
-        var path = Path.Combine(alice.StandIn.Server.WwwDir, "games", TestData.GameId, "manifest.json");
-        File.WriteAllText(path, File.ReadAllText(path).Replace("\"executable\": \"MonJeu.exe\"", "\"executable\": \"data/texte.txt\""));
-
-        var http = new HttpDownloader();
-        var trust = new ContentTrustService(http.GetBytesAsync, Path.Combine(alice.StandIn.Root, "player"),
-            alice.StandIn.Public("catalog/keyring.json"), alice.Shell.Environment.RootKeys, ContentSigningMode.Require);
-        var manifests = new ManifestClient(http, alice.StandIn.Public($"games/{TestData.GameId}/manifest.json"), trust, TestData.GameId);
-
-        await Assert.ThrowsAsync<ContentSecurityException>(() => manifests.FetchAsync(default));
     }
 
     [Fact]

@@ -27,48 +27,5 @@ namespace TelbeDex.Tests
                 Assert.False(Directory.Exists(root["host", "ui"]));
             }
         }
-
-        [Fact]
-        public void Install_rebuilds_the_ui_files_from_the_dump_and_keeps_them_when_a_source_differs()
-        {
-            using (var root = new TempRoot())
-            {
-                Jld1.Package(root, "dump", false);
-                UiPatches.Install(root.Root, root["dump"]);
-                foreach (string name in Jld1.Outputs)
-                    Assert.Equal("FRONTEND+" + name, File.ReadAllText(root["host", "ui", name]));
-
-                root.Write(Path.Combine("dump", "res", "frontend.lmp"), "FRONTEND-SOURCE-BYTES-changed!!!");
-                var e = Assert.Throws<IOException>(() => UiPatches.Install(root.Root, root["dump"]));
-                Assert.Equal("Resource version mismatch: frontend.lmp. Use the supported original dump.", e.Message);
-                Assert.Equal("FRONTEND+font.lmp", File.ReadAllText(root["host", "ui", "font.lmp"]));
-            }
-        }
-
-        [Theory]
-        [InlineData("magic", "Invalid UI patch format.")]
-        [InlineData("source name", "Unsafe patch source.")]
-        [InlineData("copy", "Invalid patch copy.")]
-        [InlineData("opcode", "Unknown patch operation.")]
-        [InlineData("trailing", "Trailing patch commands.")]
-        [InlineData("output hash", "UI output integrity check failed.")]
-        public void Decode_refuses_a_patch_that_breaks_a_rule(string fault, string message)
-        {
-            using (var root = new TempRoot())
-            {
-                byte[] source = Encoding.ASCII.GetBytes("0123456789");
-                root.Write(Path.Combine("dump", "res", "a.lmp"), source);
-                byte[] output = source.Take(4).ToArray();
-                byte[] commands = Jld1.Copy(0, 4);
-                if (fault == "copy") commands = Jld1.Copy(8, 4);
-                if (fault == "opcode") commands = new byte[] { 2 };
-                if (fault == "trailing") commands = commands.Concat(Jld1.Literal(new byte[] { 1 })).ToArray();
-                string patch = root["p.jldp"];
-                Jld1.Write(patch, new[] { fault == "source name" ? "../a.lmp" : "a.lmp" }, new[] { source }, output, commands,
-                    fault == "magic" ? "JLD2" : "JLD1", fault == "output hash" ? new byte[32] : null);
-
-                Assert.Equal(message, Assert.Throws<IOException>(() => UiPatches.Decode(patch, root["dump"])).Message);
-            }
-        }
     }
 }

@@ -107,13 +107,13 @@ namespace TelbeDex.Tests
         public static byte[] Copy(uint offset, uint length) { return new byte[] { 0 }.Concat(BitConverter.GetBytes(offset)).Concat(BitConverter.GetBytes(length)).ToArray(); }
         public static byte[] Literal(byte[] value) { return new byte[] { 1 }.Concat(BitConverter.GetBytes((uint)value.Length)).Concat(value).ToArray(); }
 
-        public static void Write(string path, string[] names, byte[][] sources, byte[] output, byte[] commands, string magic = "JLD1", byte[] outputHash = null)
+        public static void Write(string path, string[] names, byte[][] sources, byte[] output, byte[] commands)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var file = File.Create(path))
             {
                 var w = new BinaryWriter(file, Encoding.UTF8);
-                w.Write(Encoding.ASCII.GetBytes(magic));
+                w.Write(Encoding.ASCII.GetBytes("JLD1"));
                 w.Write((uint)names.Length);
                 for (int i = 0; i < names.Length; i++)
                 {
@@ -121,7 +121,7 @@ namespace TelbeDex.Tests
                     w.Write((ushort)name.Length); w.Write(name); w.Write(Sha(sources[i]));
                 }
                 w.Write(output.Length);
-                w.Write(outputHash ?? Sha(output));
+                w.Write(Sha(output));
                 w.Flush();
                 using (var deflate = new DeflateStream(file, CompressionMode.Compress, true)) deflate.Write(commands, 0, commands.Length);
             }

@@ -287,10 +287,10 @@ public sealed class GamesPanelViewModel : AdminPanelViewModel
             // returned address, tying that address to this exact image.
             var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant();
             var ownHost = Uri.TryCreate(state.PublicUrl, UriKind.Absolute, out var publicUrl) ? publicUrl.Host : null;
-            // En https seulement, sur l'hôte d'API et avec le nom du contenu : l'adresse renvoyée par le
-            // serveur ne peut pas détourner les joueurs vers une image qui n'est pas celle de ce catalogue.
+            // En https (http:// seulement sur la machine), sur l'hôte d'API et avec le nom du contenu : l'adresse renvoyée
+            // par le serveur ne peut pas détourner les joueurs vers une image qui n'est pas celle de ce catalogue.
             if (!Uri.TryCreate(uploaded.Url, UriKind.Absolute, out var uploadedUrl)
-                || uploadedUrl.Scheme != Uri.UriSchemeHttps
+                || (uploadedUrl.Scheme != Uri.UriSchemeHttps && (uploadedUrl.Scheme != Uri.UriSchemeHttp || !uploadedUrl.IsLoopback))
                 || !string.Equals(uploadedUrl.Host, ownHost, StringComparison.OrdinalIgnoreCase)
                 || CatalogImages.ExpectedSha256(uploadedUrl) != sha)
                 throw new InvalidOperationException("Le serveur a renvoyé une adresse d'image inattendue : elle n'a pas été utilisée.");

@@ -1,14 +1,16 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using GameLauncher.Services;
 
 namespace Cabinet.Tests;
 
-/// <summary>The settings the cabinet launcher keeps in plain files of the game root (the INI and registry parts need Windows).</summary>
+/// <summary>The settings the cabinet launcher keeps in files of the game root (the registry parts need Windows).</summary>
 [Collection("GameRoot")]
 public class ConfigServiceTests
 {
     // The path as ConfigService writes it (a nested file on Windows, one file name elsewhere).
     private const string HookJson = "AMDaemon\\config_hook.json";
+    private const string SegatoolsIni = "AMDaemon\\segatools.ini";
 
     [Fact]
     public void CoinToCredit_is_clamped_and_saved_into_config_hook_json_keeping_its_other_values()
@@ -53,6 +55,23 @@ public class ConfigServiceTests
         var json = JsonNode.Parse(File.ReadAllText(HookJson))!;
         Assert.Equal(99, json["credit"]!["max_credit"]!.GetValue<int>());
         Assert.Equal(1, json["credit"]!["config"]!["coin_to_credit"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public async Task Init_ChinaHost_is_written_into_segatools_ini_as_the_aimedb_host()
+    {
+        using var root = new TempGameRoot();
+        Directory.CreateDirectory("AMDaemon");
+        File.WriteAllText(SegatoolsIni, "[dns]\r\ndefault=dns.test\r\n\r\n[keychip]\r\nregion=1\r\n");
+        await using var server = await DacStandIn.StartAsync();
+
+        // What ApplicationHostService does once the main window is shown.
+        var json = await server.Get<DACApiService>().FetchInitAsync();
+        using (var doc = JsonDocument.Parse(json!))
+            server.Get<ConfigService>().ApplyStartupRegistryOverridesToIni(
+                doc.RootElement.GetProperty("app").TryGetProperty("ChinaHost", out var host) ? host.GetString() : null);
+
+        Assert.Contains($"[dns]\r\ndefault=dns.test\r\naimedb={DacStandIn.ChinaHost}\r\n", File.ReadAllText(SegatoolsIni));
     }
 
     [Fact]

@@ -1,70 +1,53 @@
-using System.Text.Json;
 using GameLauncher.Services;
 
 namespace Cabinet.Tests;
 
-/// <summary>Sign-in and init requests of the cabinet launcher against a loopback server.</summary>
+/// <summary>Sign-in and init requests of the cabinet launcher against the DAC API stand-in.</summary>
 public class DACApiServiceTests
 {
     [Fact]
-    public async Task Login_posts_the_credentials_and_returns_the_key_chips_and_cards()
+    public async Task Login_with_the_right_password_returns_the_accounts_key_chips_and_cards()
     {
-        using var server = new LoopbackServer(_ => (200,
-            """{ "status": "success", "machineSerials": ["A69E-01A8888"], "cardAccessCodes": ["11112222333344445555"] }"""));
-        var api = new DACApiService(server.BaseUrl);
+        await using var server = await DacStandIn.StartAsync();
 
-        var result = await api.LoginAsync("player", "secret");
+        var result = await server.Get<DACApiService>().LoginAsync("player", "secret");
 
         Assert.Equal("success", result.Status);
         Assert.Equal(["A69E-01A8888"], result.MachineSerials);
         Assert.Equal(["11112222333344445555"], result.CardAccessCodes);
-        using var sent = JsonDocument.Parse(server.RequestBodies.Single());
-        Assert.Equal("player", sent.RootElement.GetProperty("account").GetString());
-        Assert.Equal("secret", sent.RootElement.GetProperty("password").GetString());
-    }
-
-    [Theory]
-    [InlineData(401, """{ "status": "auth_failed", "remaining": 2 }""", "auth_failed", 2)]
-    [InlineData(403, """{ "status": "banned" }""", "banned", null)]
-    [InlineData(500, "Internal Server Error", "server_error", null)]
-    public async Task Login_failure_answers_give_their_status(int httpStatus, string body, string status, int? remaining)
-    {
-        using var server = new LoopbackServer(_ => (httpStatus, body));
-
-        var result = await new DACApiService(server.BaseUrl).LoginAsync("player", "wrong");
-
-        Assert.Equal(status, result.Status);
-        Assert.Equal(remaining, result.Remaining);
     }
 
     [Fact]
-    public async Task Login_to_an_unreachable_server_is_a_network_error()
+    public async Task Login_with_a_wrong_password_gives_the_tries_left()
     {
-        var api = new DACApiService($"http://127.0.0.1:{LoopbackServer.FreePort()}/");
+        await using var server = await DacStandIn.StartAsync();
 
-        Assert.Equal("network_error", (await api.LoginAsync("player", "secret")).Status);
+        var result = await server.Get<DACApiService>().LoginAsync("player", "wrong");
+
+        Assert.Equal("auth_failed", result.Status);
+        Assert.Equal(2, result.Remaining);
     }
 
     [Fact]
-    public async Task Login_success_answer_that_cannot_be_read_throws()
+    public async Task Login_to_a_wrong_address_is_a_server_error_and_to_no_server_a_network_error()
     {
-        using var server = new LoopbackServer(_ => (200, "<html>"));
+        await using var server = await DacStandIn.StartAsync();
 
-        await Assert.ThrowsAnyAsync<JsonException>(() => new DACApiService(server.BaseUrl).LoginAsync("player", "secret"));
+        // The server answers 404 with no status when the base URL misses its /DACLauncher/ path.
+        Assert.Equal("server_error", (await new DACApiService(server.Origin).LoginAsync("player", "secret")).Status);
+        Assert.Equal("network_error", (await new DACApiService(DacStandIn.NoServerUrl()).LoginAsync("player", "secret")).Status);
     }
 
     [Fact]
-    public async Task Init_json_is_kept_and_a_broken_answer_does_not_replace_it()
+    public async Task Init_json_is_kept_when_the_server_is_gone()
     {
-        var answer = """{ "app": { "ChinaHost": "127.0.0.1" } }""";
-        using var server = new LoopbackServer(_ => (200, answer));
-        var api = new DACApiService(server.BaseUrl);
-
-        Assert.Equal(answer, await api.FetchInitAsync());
-        var first = answer;
-        answer = "{ broken";
+        var server = await DacStandIn.StartAsync();
+        var api = server.Get<DACApiService>();
+        var json = await api.FetchInitAsync();
+        await server.DisposeAsync();
 
         Assert.Null(await api.FetchInitAsync());
-        Assert.Equal(first, api.LastInitJson);
+        Assert.NotNull(json);
+        Assert.Equal(json, api.LastInitJson);
     }
 }

@@ -1,6 +1,11 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
+using DacApiServer;
+using GameLauncher.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Cabinet.Tests;
 
@@ -30,28 +35,69 @@ public sealed class TempGameRoot : IDisposable
     }
 }
 
-/// <summary>A small HTTP server on 127.0.0.1 answering each request with the handler.</summary>
-public sealed class LoopbackServer : IDisposable
+/// <summary>
+/// The DAC API stand-in (stubs/DacApiServer) on a free 127.0.0.1 port with a data folder of its own,
+/// and the cabinet's services registered as App.cs registers them, DacApi:BaseUrl pointing at it.
+/// </summary>
+public sealed class DacStandIn : IAsyncDisposable
 {
-    private readonly HttpListener _listener = new();
-    private readonly Func<HttpListenerRequest, (int Status, string Body)> _handler;
+    public const string ChinaHost = "aime.test";
+    public const string Icf1 = "icf data";
+    public static readonly byte[] PackageFile = Enumerable.Range(0, 200_000).Select(i => (byte)(i * 7)).ToArray();
 
-    public LoopbackServer(Func<HttpListenerRequest, (int Status, string Body)> handler)
+    private readonly WebApplication _server;
+    private readonly string _data;
+    private readonly ServiceProvider _services;
+
+    private DacStandIn(WebApplication server, string data)
     {
-        _handler = handler;
-        Port = FreePort();
-        _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-        _listener.Start();
-        _ = Task.Run(LoopAsync);
+        _server = server;
+        _data = data;
+        Origin = server.Urls.First();
+        _services = Services(Origin + Server.BasePath);
     }
 
-    public int Port { get; }
+    public string Origin { get; }
 
-    public string BaseUrl => $"http://127.0.0.1:{Port}/";
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
-    public List<string> RequestBodies { get; } = new();
+    /// <summary>Accounts player/secret and banned/secret, 3 tries, game version 1.05, one launcher package.</summary>
+    public static async Task<DacStandIn> StartAsync(string launcherVersion = "999.0")
+    {
+        var data = Directory.CreateTempSubdirectory("dacapi-").FullName;
+        File.WriteAllText(Path.Combine(data, "server.json"), $$"""{ "chinaHost": "{{ChinaHost}}", "tries": 3 }""");
+        File.WriteAllText(Path.Combine(data, "accounts.json"), """
+            [ { "account": "player", "password": "secret", "state": "active", "machineSerials": ["A69E-01A8888"], "cardAccessCodes": ["11112222333344445555"] },
+              { "account": "banned", "password": "secret", "state": "banned", "machineSerials": [], "cardAccessCodes": [] } ]
+            """);
+        Directory.CreateDirectory(Path.Combine(data, "versions", "1.05"));
+        File.WriteAllText(Path.Combine(data, "versions", "1.05", "ICF1"), Icf1);
+        Directory.CreateDirectory(Path.Combine(data, "launcher"));
+        using (var zip = ZipFile.Open(Path.Combine(data, "launcher", launcherVersion + ".zip"), ZipArchiveMode.Create))
+        using (var entry = zip.CreateEntry("bin/GameLauncher.Cabinet.dll", CompressionLevel.NoCompression).Open())
+            entry.Write(PackageFile);
 
-    public static int FreePort()
+        var server = Server.Build(new ServerOptions { Urls = "http://127.0.0.1:0", DataDir = data });
+        await server.StartAsync();
+        return new DacStandIn(server, data);
+    }
+
+    /// <summary>The registrations of App.cs that need no WPF.</summary>
+    public static ServiceProvider Services(string baseUrl)
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["DacApi:BaseUrl"] = baseUrl })
+            .Build();
+        var services = new ServiceCollection();
+        services.AddSingleton<ConfigService>();
+        services.AddSingleton(_ => new DACApiService(configuration["DacApi:BaseUrl"] ?? DACApiService.DefaultBaseUrl));
+        services.AddSingleton<UpdateService>();
+        return services.BuildServiceProvider();
+    }
+
+    public static string NoServerUrl() => $"http://127.0.0.1:{FreePort()}/";
+
+    private static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -60,33 +106,11 @@ public sealed class LoopbackServer : IDisposable
         return port;
     }
 
-    private async Task LoopAsync()
+    public async ValueTask DisposeAsync()
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
-                return;
-            }
-
-            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                lock (RequestBodies)
-                    RequestBodies.Add(reader.ReadToEnd());
-
-            var (status, body) = _handler(context.Request);
-            var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
+        await _services.DisposeAsync();
+        await _server.StopAsync();
+        await _server.DisposeAsync();
+        Directory.Delete(_data, recursive: true);
     }
-
-    public void Dispose() => _listener.Close();
 }

@@ -1,73 +1,82 @@
-using System.Security.Cryptography;
 using GameLauncher.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Cabinet.Tests;
 
-/// <summary>Launcher update check and download, and the game version label, against a loopback server.</summary>
+/// <summary>Launcher update and the game version label against the DAC API stand-in.</summary>
 [Collection("GameRoot")]
 public class UpdateServiceTests
 {
-    [Theory]
-    [InlineData("999.0", true)]
-    [InlineData("0.0.1", false)]
-    public async Task Update_check_compares_the_server_version_with_the_running_one(string serverVersion, bool hasUpdate)
-    {
-        using var root = new TempGameRoot();
-        using var server = new LoopbackServer(_ => (200,
-            $$"""{ "app": { "LauncherVersion": "{{serverVersion}}", "LauncherUrl": "http://127.0.0.1/update.bin" } }"""));
-        var updates = new UpdateService(new DACApiService(server.BaseUrl), root.Path);
-
-        var info = await updates.CheckForUpdateAsync(forceCheck: true);
-
-        Assert.NotNull(info);
-        Assert.Equal(hasUpdate, info.HasUpdate);
-        Assert.Equal(serverVersion, info.ServerVersion);
-        Assert.Equal(updates.GetCurrentVersion(), info.CurrentVersion);
-    }
-
     [Fact]
-    public async Task Update_check_without_a_server_gives_no_answer()
+    public async Task Server_update_is_found_downloaded_and_extracted()
     {
-        using var root = new TempGameRoot();
-        var updates = new UpdateService(new DACApiService($"http://127.0.0.1:{LoopbackServer.FreePort()}/"), root.Path);
-
-        Assert.Null(await updates.CheckForUpdateAsync(forceCheck: true));
-    }
-
-    [Fact]
-    public async Task Download_saves_the_package_and_reports_progress_up_to_100()
-    {
-        using var root = new TempGameRoot();
-        var payload = new string('x', 200_000);
-        using var server = new LoopbackServer(r => r.Url!.AbsolutePath == "/update.bin" ? (200, payload) : (404, ""));
-        var updates = new UpdateService(new DACApiService(server.BaseUrl), root.Path);
+        await using var server = await DacStandIn.StartAsync(launcherVersion: "999.0");
+        var updates = server.Get<UpdateService>();
         var reports = new List<double>();
+        // App.cs gives UpdateService the launcher's folder: here the tests' own.
+        var staging = Path.Combine(AppContext.BaseDirectory, UpdateService.StagingDirectoryName);
+        try
+        {
+            var info = await updates.CheckForUpdateAsync();
+            Assert.NotNull(info);
+            Assert.True(info.HasUpdate);
+            Assert.Equal("999.0", info.ServerVersion);
 
-        var ok = await updates.DownloadUpdateAsync(server.BaseUrl + "update.bin", new SyncProgress(reports.Add), CancellationToken.None);
-        var missing = await updates.DownloadUpdateAsync(server.BaseUrl + "missing.bin", new SyncProgress(_ => { }), CancellationToken.None);
+            Assert.True(await updates.DownloadUpdateAsync(info.UpdateUrl, new SyncProgress(reports.Add), CancellationToken.None));
+            Assert.Equal(100, reports.Last());
 
-        Assert.True(ok);
-        Assert.False(missing);
-        Assert.Equal(100, reports.Last());
-        Assert.Equal(payload.Length, new FileInfo(Path.Combine(root.Path, UpdateService.DownloadFileName)).Length);
+            // update.cmd is only written on Windows: here the update stops once the package is extracted.
+            await updates.ApplyUpdateAsync(new SyncProgress(_ => { }), CancellationToken.None, null);
+            Assert.Equal(DacStandIn.PackageFile, File.ReadAllBytes(Path.Combine(staging, "bin", "GameLauncher.Cabinet.dll")));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(AppContext.BaseDirectory, UpdateService.DownloadFileName));
+            if (Directory.Exists(staging))
+                Directory.Delete(staging, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Update_check_finds_nothing_for_an_older_server_version_or_without_a_server()
+    {
+        await using var server = await DacStandIn.StartAsync(launcherVersion: "0.0.1");
+
+        var older = await server.Get<UpdateService>().CheckForUpdateAsync();
+        var none = await DacStandIn.Services(DacStandIn.NoServerUrl()).GetRequiredService<UpdateService>().CheckForUpdateAsync();
+
+        Assert.NotNull(older);
+        Assert.False(older.HasUpdate);
+        Assert.Null(none);
+    }
+
+    [Fact]
+    public async Task Download_of_a_package_the_server_does_not_have_fails()
+    {
+        await using var server = await DacStandIn.StartAsync();
+
+        var ok = await server.Get<UpdateService>().DownloadUpdateAsync(
+            server.Origin + "/DACLauncher/launcher/missing.zip", new SyncProgress(_ => { }), CancellationToken.None);
+
+        Assert.False(ok);
+        Assert.False(File.Exists(Path.Combine(AppContext.BaseDirectory, UpdateService.DownloadFileName)));
     }
 
     [Theory]
-    [InlineData(true, "1.05")]
-    [InlineData(false, null)]
-    public async Task Game_version_is_looked_up_by_the_md5_of_amfs_ICF1(bool known, string? version)
+    [InlineData(DacStandIn.Icf1, "1.05")]
+    [InlineData("another build", null)]
+    public async Task Game_version_label_comes_from_the_versions_the_server_announces(string icf1, string? version)
     {
         using var root = new TempGameRoot();
         Directory.CreateDirectory(Path.Combine("AMDaemon", "amfs"));
-        File.WriteAllText(Path.Combine("AMDaemon", "amfs", "ICF1"), "icf data");
-        var md5 = known ? Convert.ToHexString(MD5.HashData("icf data"u8.ToArray())).ToLowerInvariant() : "0000";
-        using var server = new LoopbackServer(_ => (200, $$"""{ "game": { "versions": { "{{md5}}": "1.05" } } }"""));
-        var updates = new UpdateService(new DACApiService(server.BaseUrl), root.Path);
+        File.WriteAllText(Path.Combine("AMDaemon", "amfs", "ICF1"), icf1);
+        await using var server = await DacStandIn.StartAsync();
+        var updates = server.Get<UpdateService>();
 
         var result = await updates.GetGameFileVersionAsync();
 
         Assert.False(result.IsOffline);
-        Assert.Equal(!known, result.IsUnknown);
+        Assert.Equal(version == null, result.IsUnknown);
         Assert.Equal(version, result.Version);
         Assert.Same(result, updates.LastGameFileVersionResult);
     }
@@ -76,7 +85,7 @@ public class UpdateServiceTests
     public async Task Game_version_without_a_server_is_offline()
     {
         using var root = new TempGameRoot();
-        var updates = new UpdateService(new DACApiService($"http://127.0.0.1:{LoopbackServer.FreePort()}/"), root.Path);
+        var updates = DacStandIn.Services(DacStandIn.NoServerUrl()).GetRequiredService<UpdateService>();
 
         Assert.True((await updates.GetGameFileVersionAsync()).IsOffline);
     }

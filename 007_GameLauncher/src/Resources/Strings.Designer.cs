@@ -61,12 +61,6 @@ namespace GameLauncher.Resources {
             }
         }
         
-        public static string HomeAccountLogin {
-            get {
-                return ResourceManager.GetString("HomeAccountLogin", resourceCulture);
-            }
-        }
-        
         public static string HomeAccount {
             get {
                 return ResourceManager.GetString("HomeAccount", resourceCulture);
@@ -580,84 +574,6 @@ namespace GameLauncher.Resources {
         public static string UpdateManualSelectPatchMessage {
             get {
                 return ResourceManager.GetString("UpdateManualSelectPatchMessage", resourceCulture);
-            }
-        }
-
-        public static string ValidationAimeError {
-            get {
-                return ResourceManager.GetString("ValidationAimeError", resourceCulture);
-            }
-        }
-
-        public static string ValidationAimeFormat {
-            get {
-                return ResourceManager.GetString("ValidationAimeFormat", resourceCulture);
-            }
-        }
-
-        public static string ValidationAimeLength {
-            get {
-                return ResourceManager.GetString("ValidationAimeLength", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdError {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdError", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdLength {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdLength", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdPosition12To15 {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdPosition12To15", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdPosition2To3 {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdPosition2To3", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdPosition4 {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdPosition4", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdPosition5 {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdPosition5", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdPosition6To7 {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdPosition6To7", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdPosition8 {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdPosition8", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdPosition9To11 {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdPosition9To11", resourceCulture);
-            }
-        }
-
-        public static string ValidationKeyChipIdStartWithA {
-            get {
-                return ResourceManager.GetString("ValidationKeyChipIdStartWithA", resourceCulture);
             }
         }
 
@@ -1582,12 +1498,6 @@ namespace GameLauncher.Resources {
         public static string WheelTesterNoDeviceSelected {
             get {
                 return ResourceManager.GetString("WheelTesterNoDeviceSelected", resourceCulture);
-            }
-        }
-
-        public static string WheelTesterReady {
-            get {
-                return ResourceManager.GetString("WheelTesterReady", resourceCulture);
             }
         }
 

@@ -244,6 +244,7 @@ public class UpdateService
         var script = Path.Combine(_appDirectory, UpdateScriptName);
         var text = new StringBuilder()
             .AppendLine("@echo off")
+            .AppendLine("chcp 65001 >nul")
             .AppendLine(":wait")
             .AppendLine($"tasklist /FI \"PID eq {pid}\" 2>nul | find \"{pid}\" >nul")
             .AppendLine("if not errorlevel 1 (")

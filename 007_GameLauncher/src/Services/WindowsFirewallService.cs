@@ -31,12 +31,14 @@ public class WindowsFirewallService
         });
     }
 
-    /// <summary>对三个配置文件设置同一状态；失败（如没有管理员权限）返回 false。</summary>
+    /// <summary>对三个配置文件设置同一状态；已是该状态（按 GetFirewallStatusAsync 的判断）时不写入，直接成功；失败（如没有管理员权限）返回 false。</summary>
     public bool SetFirewallStatus(bool enabled)
     {
         try
         {
             var policy = CreatePolicy();
+            if (Profiles.Any(profile => policy.GetType().InvokeMember("FirewallEnabled", BindingFlags.GetProperty, null, policy, new object[] { profile }) is true) == enabled)
+                return true;
             foreach (var profile in Profiles)
                 policy.GetType().InvokeMember("FirewallEnabled", BindingFlags.SetProperty, null, policy, new object[] { profile, enabled });
             return true;

@@ -44,6 +44,7 @@ public class NavigationViewItem : System.Windows.Controls.Button, INavigationVie
         Padding = new Thickness(10, 8, 10, 8);
         Margin = new Thickness(4, 2, 4, 2);
         Background = Brushes.Transparent;
+        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
         BorderThickness = new Thickness(0);
     }
 
@@ -160,6 +161,8 @@ public class NavigationView : DockPanel, INavigationView
             NotifyAware(_currentPage, to: false);
             _currentPage = page;
             _frame.Navigate(page);
+            // A Frame stops inherited values: the page takes the theme text brush itself.
+            (page as Page)?.SetResourceReference(Page.ForegroundProperty, "TextFillColorPrimaryBrush");
             NotifyAware(page, to: true);
         }
 

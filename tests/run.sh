@@ -12,7 +12,7 @@ for proj in $(grep -o 'tests/[^"]*\.csproj' GameLauncher.slnx); do
     name=$(basename "$proj" .csproj)
     dll=$(ls "$(dirname "$proj")"/bin/Debug/net48/$name.{dll,exe} 2>/dev/null | head -n 1)
     runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
-    xvfb-run -a mono "$runner" "$dll" 2>&1 | tee -a "$log" || status=1
+    xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" mono "$runner" "$dll" 2>&1 | tee -a "$log" || status=1
   else
     dotnet test "$proj" --no-build -nologo 2>&1 | tee -a "$log" || status=1
   fi

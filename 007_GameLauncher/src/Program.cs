@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace GameLauncher
 {
-    class cGameData
+    public class cGameData
     {
         public string m_name = "NONAME";
         public string m_img  = "NONE";
@@ -38,7 +38,7 @@ namespace GameLauncher
         }
     }
 
-    class cLauncherDataVirtual
+    public class cLauncherDataVirtual
     {
         protected string m_appPath;
 
@@ -84,7 +84,7 @@ namespace GameLauncher
         }
     }
 
-    class cLauncherData : cLauncherDataVirtual
+    public class cLauncherData : cLauncherDataVirtual
     {
         public string m_nextExe;
 

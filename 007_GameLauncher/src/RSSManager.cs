@@ -6,7 +6,7 @@ using System.Xml.Linq;
 
 namespace GameLauncher
 {
-    internal sealed class RSSManager
+    public sealed class RSSManager
     {
         /// <summary>
         /// One client is shared by all instances. Its default 100-second timeout still applies, so

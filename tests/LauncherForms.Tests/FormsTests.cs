@@ -4,9 +4,41 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using GameLauncher;
+using LauncherTestHost;
 using Xunit;
 
+// The tests change the working directory and PATH, and share one UI thread.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LauncherForms.Tests;
+
+static class Ui
+{
+    // Closes each message box as it opens and keeps its text (Mono's MessageBoxForm holds it in msgbox_text).
+    public static System.Windows.Forms.Timer CloseMessageBoxes(List<string> shown)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                shown.Add((string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(box) ?? box.Text);
+                box.Close();
+            }
+        };
+        timer.Start();
+        return timer;
+    }
+
+    // An executable shell script: Mono starts it for Process.Start, shell execute or not.
+    public static string Script(string path, string body)
+    {
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        using (var chmod = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chmod", $"+x \"{path}\"") { UseShellExecute = false }))
+            chmod.WaitForExit();
+        return path;
+    }
+}
 
 // ConfigForm reads Scripts\ and writes Updates\ beside the running exe (Application.StartupPath, under the test runner
 // the xunit.console folder): the test puts its .reg files there and removes both folders again. regedit.exe is a
@@ -45,12 +77,12 @@ public class ConfigFormTests : IDisposable
 
     private string[] Imported(int count)
     {
-        Ui.Until(() => File.Exists(imported) && File.ReadAllLines(imported).Length >= count);
+        UiThread.Until(() => File.Exists(imported) && File.ReadAllLines(imported).Length >= count);
         return File.ReadAllLines(imported).OrderBy(l => l, StringComparer.Ordinal).ToArray();
     }
 
     private static T Find<T>(Form form, string text = null) where T : Control =>
-        Ui.All(form).OfType<T>().First(c => text == null || c.Text == text);
+        UiThread.All(form).OfType<T>().First(c => text == null || c.Text == text);
 
     private static List<string> Save(ConfigForm form)
     {
@@ -66,12 +98,12 @@ public class ConfigFormTests : IDisposable
     {
         Reg("_window_mode.reg", "Sound&MusicOFF.reg", "LangEnglish.reg", "1280x1024.reg");
 
-        List<string> shown = Ui.Run(() =>
+        List<string> shown = UiThread.Run(() =>
         {
             using (var form = new ConfigForm())
             {
                 form.Show();
-                var combos = Ui.All(form).OfType<ComboBox>().ToList();
+                var combos = UiThread.All(form).OfType<ComboBox>().ToList();
                 combos[0].SelectedItem = "1280x1024";
                 combos[1].SelectedItem = "English";
                 Find<RadioButton>(form, "OFF").Checked = true;
@@ -86,11 +118,11 @@ public class ConfigFormTests : IDisposable
         Assert.Equal(new[] { "1280x1024.reg", "LangEnglish.reg", "Sound&MusicOFF.reg", "_window_mode.reg" }.Select(n => "/s " + Path.Combine(Scripts, n)),
             Imported(4));
 
-        string[] reread = Ui.Run(() =>
+        string[] reread = UiThread.Run(() =>
         {
             using (var form = new ConfigForm())
-                return Ui.All(form).OfType<ComboBox>().Select(c => c.Text)
-                    .Concat(Ui.All(form).OfType<RadioButton>().Where(r => r.Checked).Select(r => r.Text)).ToArray();
+                return UiThread.All(form).OfType<ComboBox>().Select(c => c.Text)
+                    .Concat(UiThread.All(form).OfType<RadioButton>().Where(r => r.Checked).Select(r => r.Text)).ToArray();
         });
         Assert.Equal(new[] { "1280x1024", "English", "OFF", "Janela" }, reread);
     }
@@ -100,7 +132,7 @@ public class ConfigFormTests : IDisposable
     {
         Reg("_fullscreen_mode.reg", "Sound&MusicON.reg", "1920x1080.reg");
 
-        var (shown, open) = Ui.Run(() =>
+        var (shown, open) = UiThread.Run(() =>
         {
             using (var form = new ConfigForm())
             {
@@ -130,7 +162,7 @@ public class AntiHackBoxTests
         try
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            bool closed = Ui.Run(() =>
+            bool closed = UiThread.Run(() =>
             {
                 var box = new AntiHackBox(game);
                 box.StartCheck();
@@ -140,7 +172,7 @@ public class AntiHackBoxTests
 
             Assert.True(closed);
             Assert.InRange(clock.ElapsedMilliseconds, 4500, 30000);
-            Ui.Until(() => File.Exists(started));
+            UiThread.Until(() => File.Exists(started));
         }
         finally
         {

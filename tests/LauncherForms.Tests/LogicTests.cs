@@ -4,26 +4,27 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using GameLauncher;
+using LauncherTestHost;
 using Xunit;
 
 namespace LauncherForms.Tests;
 
 public class RssManagerTests : IDisposable
 {
-    private readonly FeedServer server = new FeedServer();
+    private readonly FileServer server = new FileServer();
 
     public RssManagerTests() => Environment.SetEnvironmentVariable("http_proxy", null);
 
     public void Dispose() => server.Dispose();
 
     private List<NewsItem> Get(string path, int max = 8) =>
-        new RSSManager(server.Url(path), max).GetNewsAsync().GetAwaiter().GetResult();
+        new RSSManager(server.Url + path.Substring(1), max).GetNewsAsync().GetAwaiter().GetResult();
 
     [Fact]
     public void Rss_ItemsUpToMaxItems_TitledOnly_WithCleanedText_DateAndImage()
     {
         string longText = string.Concat(Enumerable.Repeat("word ", 60));
-        server.Files["/rss"] = $@"<?xml version=""1.0""?><rss version=""2.0""><channel><title>News</title>
+        server.Files["/rss"] = Encoding.UTF8.GetBytes($@"<?xml version=""1.0""?><rss version=""2.0""><channel><title>News</title>
             <item><title>Patch 1.2</title><link>http://news.example/patch</link>
               <description>&lt;p&gt;New &lt;b&gt;map&lt;/b&gt;   &amp;amp; fixes&lt;/p&gt;&lt;img src=""http://img.example/a.png""&gt;</description>
               <pubDate>Mon, 01 Jan 2024 10:00:00 GMT</pubDate></item>
@@ -31,7 +32,7 @@ public class RssManagerTests : IDisposable
               <enclosure url=""http://img.example/e.jpg"" type=""image/jpeg"" length=""1""/></item>
             <item><title> </title><description>untitled</description></item>
             <item><title>Beyond MaxItems</title></item>
-            </channel></rss>";
+            </channel></rss>");
 
         List<NewsItem> news = Get("/rss", 3);
 
@@ -48,12 +49,12 @@ public class RssManagerTests : IDisposable
     [Fact]
     public void Atom_EntriesWithHrefLink_Summary_PublishedDate_AndMediaThumbnail()
     {
-        server.Files["/atom"] = @"<?xml version=""1.0"" encoding=""utf-8""?>
+        server.Files["/atom"] = Encoding.UTF8.GetBytes(@"<?xml version=""1.0"" encoding=""utf-8""?>
             <feed xmlns=""http://www.w3.org/2005/Atom"" xmlns:media=""http://search.yahoo.com/mrss/""><title>News</title>
             <entry><title>Season 3</title><link rel=""alternate"" href=""http://news.example/s3""/>
               <summary>Ranked &lt;i&gt;opens&lt;/i&gt; today</summary><published>2024-02-03T04:05:06Z</published>
               <media:thumbnail url=""http://img.example/s3.png""/></entry>
-            </feed>";
+            </feed>");
 
         NewsItem item = Assert.Single(Get("/atom"));
 
@@ -70,7 +71,7 @@ public class RssManagerTests : IDisposable
     public void FailedDownloadOrBrokenFeed_GivesNoNews(string path, string body)
     {
         if (body != null)
-            server.Files[path] = body;
+            server.Files[path] = Encoding.UTF8.GetBytes(body);
 
         Assert.Empty(Get(path));
     }

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
+using LauncherTestHost;
 using Xunit;
+using LauncherRun = LauncherTestHost.LauncherRun<GameLauncher.MainForm>;
 
 namespace MainFormLauncher.Tests;
 
@@ -21,10 +23,13 @@ public class MainFormLauncherTests : IDisposable
     private static readonly string LauncherDir = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string GameDir = Path.Combine(LauncherDir, "game");
     private static readonly string ArgsFile = Path.Combine(GameDir, "args.txt");
-    private readonly UpdateServer server = new UpdateServer();
+    private readonly FileServer server = new FileServer();
 
+    // The launcher asks http://updates.example/updates/...: http_proxy, read by Mono's HttpClient when the form makes it,
+    // points at the test's file server. Each test runs the launcher's own start (Program.Main).
     public MainFormLauncherTests()
     {
+        Environment.SetEnvironmentVariable("http_proxy", server.Url);
         if (Directory.Exists(GameDir))
             Directory.Delete(GameDir, true);
         Directory.CreateDirectory(Path.Combine(GameDir, "data"));
@@ -37,6 +42,18 @@ public class MainFormLauncherTests : IDisposable
 
     public void Dispose() => server.Dispose();
 
+    private static byte[] Zip(params (string Name, byte[] Data)[] entries)
+    {
+        using (var ms = new MemoryStream())
+        {
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+                foreach (var (name, data) in entries)
+                    using (Stream s = zip.CreateEntry(name).Open())
+                        s.Write(data, 0, data.Length);
+            return ms.ToArray();
+        }
+    }
+
     [Fact]
     public void Play_RepairsChangedArchive_LeavesIntactOne_AndStartsGameWithArguments()
     {
@@ -48,19 +65,19 @@ public class MainFormLauncherTests : IDisposable
             { ""zip"": ""core.zip"", ""files"": [ { ""path"": ""game/data/news.txt"", ""crc"": ""414FA339"" },
                                                   { ""path"": ""game/bin/game.exe"", ""crc"": ""00000000"" } ] },
             { ""zip"": ""extra.zip"", ""files"": [ { ""path"": ""game/data/intact.txt"", ""crc"": ""cbf43926"" } ] } ] }");
-        server.Files["/updates/crc/core.zip"] = UpdateServer.Zip(
+        server.Files["/updates/crc/core.zip"] = Zip(
             ("game/data/news.txt", Encoding.ASCII.GetBytes("The quick brown fox jumps over the lazy dog")),
             ("game/bin/game.exe", File.ReadAllBytes(typeof(GameStandIn).Assembly.Location)));
-        server.Files["/updates/crc/extra.zip"] = UpdateServer.Zip(("game/data/intact.txt", Encoding.ASCII.GetBytes("replaced")));
+        server.Files["/updates/crc/extra.zip"] = Zip(("game/data/intact.txt", Encoding.ASCII.GetBytes("replaced")));
 
         using (var run = new LauncherRun())
         {
-            run.Wait(() => run.Status == "Ready.");
+            run.Wait(() => run.Text("lblStatus") == "Ready.");
             run.Click("btnPlay");
             Assert.True(run.Exited(), "the launcher closes once the game is started");
         }
 
-        LauncherRun.Until(() => File.Exists(ArgsFile));
+        UiThread.Until(() => File.Exists(ArgsFile));
         Assert.Equal("-fromlauncher|-window", File.ReadAllText(ArgsFile));
         Assert.Equal("The quick brown fox jumps over the lazy dog", File.ReadAllText(Path.Combine(GameDir, "data", "news.txt")));
         Assert.Equal("123456789", File.ReadAllText(Path.Combine(GameDir, "data", "intact.txt")));
@@ -89,7 +106,7 @@ public class MainFormLauncherTests : IDisposable
         {
             using (var run = new LauncherRun())
             {
-                run.Wait(() => run.Status == "Ready.");
+                run.Wait(() => run.Text("lblStatus") == "Ready.");
                 foreach (string button in new[] { "Website", "Discord", "Facebook" })
                 {
                     int before = File.Exists(opened) ? File.ReadAllLines(opened).Length : 0;
@@ -105,17 +122,16 @@ public class MainFormLauncherTests : IDisposable
     [Fact]
     public void UnreachableServer_ShowsTheErrorAndStartsNothing()
     {
-        Environment.SetEnvironmentVariable("http_proxy", UpdateServer.Unreachable());
+        Environment.SetEnvironmentVariable("http_proxy", FileServer.Unreachable());
         using (var run = new LauncherRun())
         {
-            run.Wait(() => run.Status != "Starting..." && run.Status != "Loading launcher...");
-            Assert.NotEqual("Ready.", run.Status);
+            run.Wait(() => run.Text("lblStatus") != "Starting..." && run.Text("lblStatus") != "Loading launcher...");
+            Assert.NotEqual("Ready.", run.Text("lblStatus"));
 
             run.Click("btnPlay");
-            run.Wait(() => Application.OpenForms.Count > 1);
-            Form box = run.Ui(() => Application.OpenForms.Cast<Form>().First(f => f != run.Form));
-            run.Ui(() => { box.Close(); return 0; });
-            run.Wait(() => run.Ui(() => run.Find("btnPlay").Enabled));
+            run.Wait(() => run.Dialogs.Length == 1);
+            run.CloseDialogs();
+            run.Wait(() => run.Enabled("btnPlay"));
             Assert.False(run.Exited(0));
         }
         Assert.False(File.Exists(ArgsFile));

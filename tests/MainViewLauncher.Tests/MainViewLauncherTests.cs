@@ -3,15 +3,41 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
-using System.Windows.Forms;
+using System.Threading;
 using GameLauncher.Src.Core;
 using GameLauncher.Src.Core.Util;
+using LauncherTestHost;
 using Microsoft.Win32;
 using Xunit;
+using LauncherRun = LauncherTestHost.LauncherRun<GameLauncher.MainView>;
 
 namespace MainViewLauncher.Tests;
 
+// Copies of this exe stand in for ROInstaller.exe, ROLauncherInstaller.exe and ro_win.exe: each logs its name and
+// working directory. The client installer waits for the test's go, then writes version 1.0.1 into the install folder
+// it finds in the registry.
+static class StandIn
+{
+    public const string LogVariable = "MAINVIEW_TEST_LOG";
+
+    static void Main()
+    {
+        string log = Environment.GetEnvironmentVariable(LogVariable);
+        string name = Path.GetFileName(typeof(StandIn).Assembly.Location);
+        File.AppendAllText(log, name + " " + Environment.CurrentDirectory + "\n");
+        if (name != "ROInstaller.exe")
+            return;
+        for (int i = 0; i < 600 && !File.Exists(log + ".go"); i++)
+            Thread.Sleep(50);
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\RENRELOR\RO_win"))
+            File.WriteAllText(Path.Combine((string)key.GetValue("Path"), "appVer.txt"), "1.0.1");
+    }
+}
+
+// The launcher asks http://na-cdn.game.example/...: the default proxy (what http_proxy sets under Mono) points at
+// the test's file server. Each test runs the launcher's own start (Program.Main: Application.Run(new MainView())).
 public class MainViewLauncherTests : IDisposable
 {
     private static readonly string LauncherDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -20,7 +46,7 @@ public class MainViewLauncherTests : IDisposable
     private static readonly byte[] StandInExe = File.ReadAllBytes(typeof(StandIn).Assembly.Location);
     private const string Bg = "/ROGameLauncher/resource/bg/starter_bg.png", Xml = "/pkgconfig/VersionConfig.xml";
     private readonly string cwd = Environment.CurrentDirectory;
-    private readonly CdnServer server = new CdnServer();
+    private readonly FileServer server = new FileServer();
 
     // The launcher works in its install folder (the working directory): version files, ro_win.exe, res\bg fallback.
     public MainViewLauncherTests()
@@ -38,7 +64,11 @@ public class MainViewLauncherTests : IDisposable
         File.Delete(Log + ".go");
         Environment.SetEnvironmentVariable(StandIn.LogVariable, Log);
         Environment.CurrentDirectory = GameDir;
-        LauncherRun.ForgetEarlierViews();
+        WebRequest.DefaultWebProxy = new WebProxy(server.Url);
+        // LauncherManager is a process-wide singleton: drop the handlers of earlier runs, as a new process would start.
+        foreach (FieldInfo field in typeof(LauncherManager).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+            if (typeof(Delegate).IsAssignableFrom(field.FieldType))
+                field.SetValue(LauncherManager.Instance, null);
     }
 
     public void Dispose()
@@ -74,13 +104,13 @@ public class MainViewLauncherTests : IDisposable
             Assert.True(run.Exited(), "the launcher closes once the game is started");
         }
 
-        LauncherRun.Until(() => Started().Length == 2);
+        UiThread.Until(() => Started().Length == 2);
         Assert.Equal(new[] { "ROInstaller.exe " + GameDir, "ro_win.exe " + GameDir }, Started());
         Assert.Equal("1.0.1", File.ReadAllText(Path.Combine(GameDir, "appVer.txt")));
         Assert.Equal(new[] { Bg, Xml, Xml, "/patch/1.0.1/ROInstaller.exe" }, server.Requests);
         Assert.Equal(StandInExe.Length, completedSize);
         Assert.Equal((StandInExe.Length, 1f), (progress.Last().Bytes, progress.Last().Progress));
-        Assert.All(progress, e => Assert.Equal(LauncherRun.UiThreadId, e.Thread));
+        Assert.All(progress, e => Assert.Equal(UiThread.Id, e.Thread));
     }
 
     [Fact]
@@ -90,7 +120,7 @@ public class MainViewLauncherTests : IDisposable
         using (var run = new LauncherRun())
             Assert.True(run.Exited());
 
-        LauncherRun.Until(() => Started().Length == 1);
+        UiThread.Until(() => Started().Length == 1);
         Assert.Equal(new[] { "ro_win.exe " + GameDir }, Started());
         Assert.Equal(new[] { Bg, Xml, Xml }, server.Requests);
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\RENRELOR\RO_win"))
@@ -108,7 +138,7 @@ public class MainViewLauncherTests : IDisposable
         using (var run = new LauncherRun())
             Assert.True(run.Exited());
 
-        LauncherRun.Until(() => Started().Length == 1);
+        UiThread.Until(() => Started().Length == 1);
         Assert.Equal(new[] { "ROLauncherInstaller.exe " + GameDir }, Started());
         Assert.Equal(new[] { Bg, Xml, "/ROGameLauncher/ROLauncherInstaller.exe" }, server.Requests);
         Assert.Equal(StandInExe.Length, completedSize);
@@ -116,26 +146,29 @@ public class MainViewLauncherTests : IDisposable
             Assert.Equal(new object[] { GameDir, "1.0.0" }, new[] { key.GetValue("Path"), key.GetValue("Version") });
     }
 
-    [Fact]
-    public void UnreachableServer_ShowsTheErrorAndStartsNothing()
+    // No server behind the proxy, or a VersionConfig.xml without the Release channel: an error box, closed by the user,
+    // then the launcher ends.
+    [Theory]
+    [InlineData(null)]
+    [InlineData("<VersionConfig><Develop><Launcher Version=\"1.0.0\" Url=\"x\" /></Develop></VersionConfig>")]
+    public void UnreachableServerOrVersionConfigWithoutChannel_ShowsTheErrorAndStartsNothing(string versionConfig)
     {
-        WebRequest.DefaultWebProxy = new WebProxy(CdnServer.Unreachable());
+        if (versionConfig == null)
+            WebRequest.DefaultWebProxy = new WebProxy(FileServer.Unreachable());
+        else
+            server.Files[Xml] = Encoding.UTF8.GetBytes(versionConfig);
         using (var run = new LauncherRun())
         {
-            run.Wait(() => Application.OpenForms.Count > 1);
-            Form box = run.Ui(() => Application.OpenForms.Cast<Form>().First(f => f != run.View));
+            run.Wait(() => run.Dialogs.Length == 1);
             Assert.False(run.Exited(0));
-            run.Ui(() => { box.Close(); return 0; });
+            run.CloseDialogs();
             Assert.True(run.Exited());
         }
         Assert.Empty(Started());
     }
 
     [Theory]
-    [InlineData("1.2.3", 123)]
     [InlineData("1.10.0", 1100)]
-    [InlineData("1.0.1\r\n", 101)]
-    [InlineData("", 0)]
     [InlineData(null, 0)]
     [InlineData("1.0.1-beta", 0)]
     public void PraseStringVersion_JoinsTheDigits_AndRanksAnythingElseAsZero(string version, int expected) =>

@@ -116,9 +116,9 @@ namespace GameLauncher.Src.Core
                 Process.Start(client);
                 Application.Exit();
             }
-            catch (WebException)
+            catch (Exception e)
             {
-                MessageBox.Show(Language.Instance.GetString("StrNetworkError"));
+                MessageBox.Show(e is WebException ? Language.Instance.GetString("StrNetworkError") : e.Message);
                 Application.Exit();
             }
         }

@@ -28,7 +28,7 @@ namespace GameLauncher.Source
 
             Array.Sort(arrNotAlphabet);
             Array.Reverse(arrNotAlphabet);
-            int nLast = arrNotAlphabet[0];
+            int nLast = arrNotAlphabet.Length > 0 ? arrNotAlphabet[0] : 0;
 
             for(int i = 0; i < arrDir.Length; i++)
             {

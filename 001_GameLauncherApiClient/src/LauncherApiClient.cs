@@ -269,7 +269,7 @@ public sealed class LauncherApiClient : IDisposable
 				{
 				throw new ApiException(0, "timeout", "Le serveur d'administration ne répond pas.", e);
 				}
-			catch (HttpRequestException e)   // coupure en plein corps (reset, CDN) : panne NETTE, pas exception brute
+			catch (Exception e) when (e is HttpRequestException or IOException)   // coupure en plein corps (reset, CDN) : panne NETTE, pas exception brute
 				{
 				throw new ApiException(0, "unreachable", $"Connexion au serveur d'administration interrompue ({e.Message}).", e);
 				}

@@ -52,12 +52,16 @@ public sealed class AdminKeyTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task Un_refus_du_serveur_supprime_la_cle_un_serveur_muet_la_garde(bool serverRefuses)
+    [InlineData("refus")]
+    [InlineData("muet")]
+    [InlineData("corps coupé")]
+    public async Task Un_refus_du_serveur_supprime_la_cle_un_serveur_muet_la_garde(string server)
     {
+        var serverRefuses = server == "refus";
         if (serverRefuses)
             _server.Respond = _ => StubHandler.Json(HttpStatusCode.Forbidden, """{"code":"invitation_invalid","message":"Invitation expirée."}""");
+        if (server == "corps coupé")
+            _server.Respond = _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new CutBody()) };
         var path = _dir.File("invite.key");
 
         if (serverRefuses)

@@ -35,3 +35,10 @@ internal sealed class StubHandler : HttpMessageHandler
     public static HttpResponseMessage Json(HttpStatusCode status, string json) =>
         new(status) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
 }
+
+/// <summary>Corps de réponse coupé après les en-têtes : la lecture lève IOException, comme une connexion réinitialisée.</summary>
+internal sealed class CutBody : MemoryStream
+{
+    public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) =>
+        throw new IOException("connexion réinitialisée");
+}

@@ -580,6 +580,12 @@ public sealed class GameInstaller
                     Log.Info($"Fichier obsolète supprimé : {path}");
                     removed = true;
                 }
+                else if (File.Exists(local))
+                {
+                    Log.Warn($"Fichier obsolète bloqué, conservé pour une prochaine tentative : {path}");
+                    state.Files.TryAdd(path, new FileRecord());
+                    continue;
+                }
             }
             catch (InvalidDataException) { }
             state.Files.Remove(path);

@@ -67,6 +67,7 @@ public static class FeedbackIcons
             return "Icône .ico endommagée (répertoire des images).";
 
         var sizes = new List<string>();
+        string? refusal = null;
         for (var i = 0; i < images; i++)
         {
             var entry = ico.Slice(6 + i * 16, 16);
@@ -74,7 +75,7 @@ public static class FeedbackIcons
             var width = entry[0] == 0 ? 256 : entry[0];
             var height = entry[1] == 0 ? 256 : entry[1];
             sizes.Add($"{width} × {height}");
-            // Only the first 64 × 64 entry is used; the others are listed only for the refusal
+            // The first usable 64 × 64 entry is used; the others are listed only for the refusal
             // message.
             if (width != Size || height != Size) continue;
 
@@ -86,8 +87,11 @@ public static class FeedbackIcons
             var image = ico.Slice((int)offset, (int)length);
             // An entry starting with the PNG signature is embedded PNG; anything else is treated
             // as a bitmap without file header.
-            return image.StartsWith(PngSignature) ? FromPng(image, out png) : FromBitmap(image, out png);
+            var result = image.StartsWith(PngSignature) ? FromPng(image, out png) : FromBitmap(image, out png);
+            if (result is null) return null;
+            refusal ??= result;
         }
+        if (refusal is not null) return refusal;
         return $"Le fichier .ico doit contenir une image de {Size} × {Size} pixels "
             + $"(images trouvées : {string.Join(", ", sizes.Distinct())}).";
     }

@@ -76,7 +76,7 @@ public static partial class FeedbackLinks
         @"(?:25[0-5]|2[0-4]\d|1?\d?\d)" + Dot +
         @"(?:25[0-5]|2[0-4]\d|1?\d?\d)" + Dot +
         @"(?:25[0-5]|2[0-4]\d|1?\d?\d)\b(?::\d{1,5})?(?:/\S*)?",
-        RegexOptions.CultureInvariant)]
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex IpAddress();
 
     /// <summary>

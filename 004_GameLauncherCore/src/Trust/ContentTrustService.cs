@@ -269,8 +269,8 @@ public sealed partial class ContentTrustService
                     // A missing entry leaves seen at default(DateTimeOffset), so the first
                     // signature is always accepted and recorded.
                     if (state.LastSigned.TryGetValue(key, out var seen) && signature!.SignedAt < seen)
-                        problem = $"signé le {signature.SignedAt:yyyy-MM-dd HH:mm} UTC, plus ancien que le contenu déjà vu " +
-                                  $"(signé le {seen:yyyy-MM-dd HH:mm} UTC) : retour en arrière refusé";
+                        problem = $"signé le {signature.SignedAt.ToUniversalTime():yyyy-MM-dd HH:mm} UTC, plus ancien que le contenu déjà vu " +
+                                  $"(signé le {seen.ToUniversalTime():yyyy-MM-dd HH:mm} UTC) : retour en arrière refusé";
                     else
                     {
                         // Example: if now is 10:00 on day D, a signature dated D+3 is stored as

@@ -166,9 +166,9 @@ public static class ContentSigning
             return ContentCheck.Fail("SIGNATURE INVALIDE (contenu modifié après signature, " +
                 "ou signature d'un autre contenu)");
         }
-        // The time shown is the signed one, in whole seconds, formatted from the offset as given.
+        // The time shown is the signed one, in whole seconds, converted to UTC.
         return new ContentCheck(true,
-            $"signé par {key.Name} le {signature.SignedAt:yyyy-MM-dd HH:mm} UTC", key);
+            $"signé par {key.Name} le {signature.SignedAt.ToUniversalTime():yyyy-MM-dd HH:mm} UTC", key);
     }
 
     /// <summary>

@@ -608,6 +608,7 @@ namespace GameLauncher
             catch (Exception ex)
             {
                 Logger.LogError("Erro ao salvar configurações no arquivo INI", ex);
+                throw;
             }
         }
 

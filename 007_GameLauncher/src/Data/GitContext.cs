@@ -100,6 +100,7 @@ namespace GameLauncher.Data
             catch (Exception ex)
             {
                 MessageBox.Show($"Fehler beim Herunterladen von {rawUrl}: {ex.Message}");
+                throw;
             }
         }
 

@@ -30,8 +30,9 @@ namespace GameLauncher.FTP
                 FtpWebRequest request = WebRequest.Create(m_UserData.ftpPath) as FtpWebRequest;
                 request.Method = WebRequestMethods.Ftp.ListDirectory;
                 request.Credentials = new NetworkCredential(m_UserData.ID, m_UserData.PW);
-                StreamReader readers = new StreamReader((request.GetResponse() as FtpWebResponse).GetResponseStream(), System.Text.Encoding.Default);
-                string _strLatestVersion = FindTheLatestVersion(readers.ReadToEnd());
+                string _strLatestVersion;
+                using (StreamReader readers = new StreamReader((request.GetResponse() as FtpWebResponse).GetResponseStream(), System.Text.Encoding.Default))
+                    _strLatestVersion = FindTheLatestVersion(readers.ReadToEnd());
                 if (!IsPlainFileName(_strLatestVersion))
                     throw new InvalidDataException("Unexpected file name in directory listing: " + _strLatestVersion);
 
@@ -52,8 +53,9 @@ namespace GameLauncher.FTP
                 FtpWebRequest request3 = WebRequest.Create(m_UserData.ftpPath) as FtpWebRequest;
                 request3.Method = WebRequestMethods.Ftp.DownloadFile;
                 request3.Credentials = new NetworkCredential(m_UserData.ID, m_UserData.PW);
-                Stream reader2 = (request3.GetResponse() as FtpWebResponse).GetResponseStream();
-                FileStream fileStream = new FileStream(m_UserData.DownPath, FileMode.Create);
+                using (Stream reader2 = (request3.GetResponse() as FtpWebResponse).GetResponseStream())
+                using (FileStream fileStream = new FileStream(m_UserData.DownPath, FileMode.Create))
+                {
 
 
                 int _bufferSize = 1024;
@@ -71,6 +73,7 @@ namespace GameLauncher.FTP
                 }
                 reader2.Close();
                 fileStream.Close();
+                }
                 backWork.ReportProgress((int)Convert.ChangeType(ENUM_CALLBACK.DOWN_END, ENUM_CALLBACK.DOWN_END.GetTypeCode()));
             };
             backWork.ProgressChanged += (s, e) =>

@@ -164,6 +164,8 @@ namespace GameLauncher
                                         // raises skips the prompt and goes to WaitOne.
                                         b_Exit = true;
 
+                                        m_Event.Reset();
+
                                         // Exit runs on its own thread because the UI thread is
                                         // about to block in m_Event.WaitOne inside FormClosing. If
                                         // it were awaited on the UI thread, the code after

@@ -309,6 +309,8 @@ namespace GameLauncher
 
             btn.FlatAppearance.BorderSize = 0;
 
+            Size regionSize = Size.Empty;
+
             btn.Paint += (s, e) =>
             {
                 e.Graphics.SmoothingMode =
@@ -319,7 +321,13 @@ namespace GameLauncher
                         btn.ClientRectangle,
                         18);
 
-                btn.Region = new Region(path);
+                if (regionSize != btn.ClientSize)
+                {
+                    Region oldRegion = btn.Region;
+                    btn.Region = new Region(path);
+                    oldRegion?.Dispose();
+                    regionSize = btn.ClientSize;
+                }
 
                 using (SolidBrush brush =
                     new SolidBrush(
@@ -329,6 +337,8 @@ namespace GameLauncher
                         brush,
                         path);
                 }
+
+                path.Dispose();
 
                 TextRenderer.DrawText(
                     e.Graphics,
@@ -367,6 +377,7 @@ namespace GameLauncher
         {
             btnPlay.FlatStyle = FlatStyle.Flat;
             btnPlay.FlatAppearance.BorderSize = 0;
+            Size regionSize = Size.Empty;
             btnPlay.BackColor = Color.Green;
             btnPlay.ForeColor = Color.White;
 
@@ -377,13 +388,21 @@ namespace GameLauncher
                 GraphicsPath path =
                     GetRoundedPath(btnPlay.ClientRectangle, 25);
 
-                btnPlay.Region = new Region(path);
+                if (regionSize != btnPlay.ClientSize)
+                {
+                    Region oldRegion = btnPlay.Region;
+                    btnPlay.Region = new Region(path);
+                    oldRegion?.Dispose();
+                    regionSize = btnPlay.ClientSize;
+                }
 
                 using (SolidBrush brush =
                     new SolidBrush(btnPlay.BackColor))
                 {
                     e.Graphics.FillPath(brush, path);
                 }
+
+                path.Dispose();
 
                 TextRenderer.DrawText(
                     e.Graphics,

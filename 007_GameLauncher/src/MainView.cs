@@ -217,6 +217,7 @@ namespace GameLauncher
             // Ticks every 100 ms. AutoReset keeps it repeating until it is closed.
             installTimer = new System.Timers.Timer(100);
             installTimer.AutoReset = true;
+            installTimer.SynchronizingObject = this;
             installTimer.Elapsed += InstallProgressChanged;
             installTimer.Start();
         }
@@ -260,7 +261,12 @@ namespace GameLauncher
             // gives width 0; ClipImage then returns null and the fill disappears.
             int width = (int) (progress * backgroundProgressBar.Width);
             int height = foreProgressBar.Height;
+            Image oldImage = foreProgressBar.Image;
             foreProgressBar.Image = UIUtil.ClipImage(oriImage, 0, 0, width, height);
+            if (oldImage != null && oldImage != oriImage && oldImage != foreProgressBar.Image)
+            {
+                oldImage.Dispose();
+            }
         }
 
         private void branchDropdownList_SelectedIndexChanged(object sender, EventArgs e)

@@ -21,9 +21,8 @@ namespace GameLauncher
         
         public void parse(XmlNode node)
         {
-            // Throws if the node lacks any of name, img, link or tag, and the exception is not
-            // caught in loadXML. A whitespace text node inside games-info has no attributes and
-            // fails here too.
+            // Throws if the node lacks any of name, img, link or tag; loadXML passes only elements
+            // that hold all four.
             m_name = node.Attributes.GetNamedItem("name").InnerText;
             m_img  = node.Attributes.GetNamedItem("img" ).InnerText;
             m_link = node.Attributes.GetNamedItem("link").InnerText;
@@ -210,11 +209,11 @@ namespace GameLauncher
             StreamReader f = null;
 
             string xmlData = "";
-            string fileName = "game-shell-data\\data.xml";
+            string fileName = Path.Combine(m_appPath, "game-shell-data\\data.xml");
 
             try
             {
-                // The path is relative to the current working directory, not to m_appPath.
+                // The path is taken from the folder given to init.
                 f = new StreamReader(fileName);
             }
             catch
@@ -279,6 +278,9 @@ namespace GameLauncher
                     {
                         cGameData game = new cGameData();
                         XmlNode data2 = node.ChildNodes[j];
+
+                        if (data2.NodeType != XmlNodeType.Element || data2.Attributes["name"] == null || data2.Attributes["img"] == null || data2.Attributes["link"] == null || data2.Attributes["tag"] == null)
+                            continue;
 
                         game.parse(data2);
 

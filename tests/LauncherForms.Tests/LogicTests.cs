@@ -77,21 +77,18 @@ public class RssManagerTests : IDisposable
     }
 }
 
-// cLauncherData reads game-shell-data\data.xml from the working directory (MONO_IOMAP=all maps the backslash).
+// cLauncherData reads game-shell-data\data.xml from the folder given to init (MONO_IOMAP=all maps the backslash).
 public class LauncherDataTests : IDisposable
 {
-    private readonly string cwd = Environment.CurrentDirectory;
     private readonly string dir = Path.Combine(Path.GetTempPath(), "launcherforms-shell-" + Guid.NewGuid().ToString("N"));
 
     public LauncherDataTests()
     {
         Directory.CreateDirectory(Path.Combine(dir, "game-shell-data"));
-        Environment.CurrentDirectory = dir;
     }
 
     public void Dispose()
     {
-        Environment.CurrentDirectory = cwd;
         Directory.Delete(dir, true);
     }
 
@@ -103,6 +100,7 @@ public class LauncherDataTests : IDisposable
               <!-- shell -->
               <game-name>Mu Online</game-name><game-genre>mmorpg</game-genre><next-exe>main.exe</next-exe><utm-tag>mu</utm-tag>
               <games-info>
+                <!-- games -->
                 <game name=""G0"" img=""g0.jpg"" link=""http://games.example/g0"" tag=""t0""/>
                 <game name=""G1"" img=""g1.jpg"" link=""http://games.example/g1"" tag=""t1""/>
                 <game name=""G2"" img=""g2.jpg"" link=""http://games.example/g2"" tag=""t2""/>

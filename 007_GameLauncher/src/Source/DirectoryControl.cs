@@ -11,7 +11,7 @@ namespace GameLauncher.Source
             var dirInfo = new DirectoryInfo(Directory.GetParent(_Path).FullName);
             DirectorySecurity dirSecurity = dirInfo.GetAccessControl();
 
-            dirSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+            dirSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
             dirInfo.SetAccessControl(dirSecurity);
         }
 

@@ -19,8 +19,9 @@ namespace TelbeDex
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            using (var brush = new LinearGradientBrush(ClientRectangle, Color.FromArgb(18, 52, 84), Color.FromArgb(6, 17, 31), 25F))
-                e.Graphics.FillRectangle(brush, ClientRectangle);
+            if (ClientRectangle.Width > 0 && ClientRectangle.Height > 0)
+                using (var brush = new LinearGradientBrush(ClientRectangle, Color.FromArgb(18, 52, 84), Color.FromArgb(6, 17, 31), 25F))
+                    e.Graphics.FillRectangle(brush, ClientRectangle);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (var linePen = new Pen(Color.FromArgb(32, 117, 174), 1F))
                 for (int x = -500; x < Width + 400; x += 65) e.Graphics.DrawLine(linePen, x, Height, x + 500, 0);

@@ -281,13 +281,28 @@ namespace TelbeDex
         /// </summary>
         public void ShowPage(string name)
         {
+            List<Font> fonts = new List<Font>();
+            CollectFonts(content, fonts);
+            Control[] old = new Control[content.Controls.Count];
+            content.Controls.CopyTo(old, 0);
             content.Controls.Clear();
+            MethodInvoker release = delegate { foreach (Control c in old) c.Dispose(); foreach (Font f in fonts) f.Dispose(); };
+            if (IsHandleCreated) BeginInvoke(release); else release();
             foreach (KeyValuePair<string, Button> kv in nav) kv.Value.BackColor = kv.Key == name ? Color.FromArgb(31, 61, 88) : card;
             if (name == "Game") GamePage();
             else if (name == "Saves") SavePage();
             else if (name == "Mods") ModsPage();
             else if (name == "Updates") UpdatesPage();
             else SettingsPage();
+        }
+
+        void CollectFonts(Control parent, List<Font> fonts)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (!ReferenceEquals(c.Font, parent.Font)) fonts.Add(c.Font);
+                CollectFonts(c, fonts);
+            }
         }
 
         void GamePage()
@@ -343,6 +358,7 @@ namespace TelbeDex
             // Never pass developer testing hooks from the public launcher.
             string[] testVariables = new string[] { "PRIVETIA_PAD_COMMAND_FILE", "PRIVETIA_TEST_INPUT", "PRIVETIA_MAX_LEVEL", "PRIVETIA_TRACE_AUDIO", "PRIVETIA_TRACE_CONTROLS", "XBE_VERBOSE", "XBE_PERF" };
             foreach (string name in testVariables) info.EnvironmentVariables.Remove(name);
+            if (game != null) game.Dispose();
             game = Process.Start(info);
             // Disables PLAY immediately instead of waiting for the next timer tick.
             RefreshStatus();

@@ -13,11 +13,12 @@ namespace GameLauncher.Src.UI
             if (width == 0 || height == 0) return null;
             
             Bitmap destBmp = new Bitmap(width, height);
-            Graphics graphic = Graphics.FromImage(destBmp);
-
-            Rectangle destRect = new Rectangle(0, 0, width, height);
-            Rectangle srcRect = new Rectangle(x, y, width, height);
-            graphic.DrawImage(img, destRect, srcRect, GraphicsUnit.Pixel);
+            using (Graphics graphic = Graphics.FromImage(destBmp))
+            {
+                Rectangle destRect = new Rectangle(0, 0, width, height);
+                Rectangle srcRect = new Rectangle(x, y, width, height);
+                graphic.DrawImage(img, destRect, srcRect, GraphicsUnit.Pixel);
+            }
             return destBmp;
         }
     }

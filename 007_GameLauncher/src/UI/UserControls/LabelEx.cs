@@ -34,12 +34,12 @@ namespace GameLauncher.Src.UI.UserControls
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.FillRectangle(new SolidBrush(BackColor), this.ClientRectangle);
+            using (var back = new SolidBrush(BackColor))
+                g.FillRectangle(back, this.ClientRectangle);
             using (GraphicsPath gp = new GraphicsPath())
+            using (Pen p = new Pen(BorderColor, BorderWidth))
+            using (var format = new StringFormat())
             {
-                Pen p = new Pen(BorderColor, BorderWidth);
-
-                var format = new StringFormat();
                 // TextAlign holds one ContentAlignment flag. Masking it with the any* groups maps
                 // its column to Alignment and its row to LineAlignment, so MiddleRight gives Far
                 // and Center.
@@ -59,14 +59,14 @@ namespace GameLauncher.Src.UI.UserControls
 
                 gp.AddString(
                     this.Text,
-                    this.Font.FontFamily, (int)this.Font.Style, this.Font.Size,
+                    this.Font.FontFamily, (int)this.Font.Style, this.Font.SizeInPoints * g.DpiY / 72f,
                     this.ClientRectangle,
                     format);
 
                 g.SmoothingMode = SmoothingMode.HighQuality;
                 g.DrawPath(p, gp);
-                g.FillPath(
-                    new SolidBrush(this.ForeColor), gp);
+                using (var fore = new SolidBrush(this.ForeColor))
+                    g.FillPath(fore, gp);
             }
         }
 

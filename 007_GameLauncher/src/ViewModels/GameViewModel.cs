@@ -230,7 +230,7 @@ public sealed class GameViewModel : ObservableObject, IDisposable
     public bool ShowBrokenActions => State == LauncherState.Broken;
 
     /// <summary>Vrai si l'installation a un emplacement connu et n'est pas cassée.</summary>
-    public bool ShowInstallInfo => InstallPath != null && State != LauncherState.NotInstalled;
+    public bool ShowInstallInfo => InstallPath != null && State != LauncherState.Broken;
 
     /// <summary>Texte du gros bouton principal selon l'état.</summary>
     public string PrimaryText => State switch

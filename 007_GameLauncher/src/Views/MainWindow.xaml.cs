@@ -236,14 +236,13 @@ public partial class MainWindow : Window, IThemeTransition
         using (var context = drawing.RenderOpen())
         {
             // RenderTargetBitmap works from the visual's top-left origin.
-            var offset = VisualTreeHelper.GetOffset(element);
             context.DrawRectangle(new VisualBrush(element)
             {
                 Stretch = Stretch.None,
                 AlignmentX = AlignmentX.Left,
                 AlignmentY = AlignmentY.Top,
                 ViewboxUnits = BrushMappingMode.Absolute,
-                Viewbox = new Rect(offset.X, offset.Y, width, height)
+                Viewbox = new Rect(0, 0, width, height)
             }, null, new Rect(0, 0, width, height));
         }
         target.Render(drawing);

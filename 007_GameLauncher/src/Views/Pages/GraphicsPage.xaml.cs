@@ -135,11 +135,11 @@ namespace GameLauncher.Views.Pages
         /// </summary>
         private void OnLanguageChanged(object? sender, EventArgs e)
         {
-            var selectedIndex = GetFullscreenModeIndex(SelectedFullscreenMode);
+            var selectedIndex = FullscreenModeOptions.IndexOf(SelectedFullscreenMode);
             InitializeFullscreenModes();
-            if (selectedIndex.HasValue)
+            if (selectedIndex >= 0)
             {
-                SelectedFullscreenMode = FullscreenModeOptions[selectedIndex.Value];
+                SelectedFullscreenMode = FullscreenModeOptions[selectedIndex];
             }
         }
 

@@ -587,7 +587,7 @@ namespace GameLauncher.Views.Pages
         private void AccountPasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
             // Enter reuses the click handler, so the same validation, lockout and disabling apply.
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && (LoginButton.IsEnabled || _isLoginBanned))
                 LoginButton_Click(sender, e);
         }
 

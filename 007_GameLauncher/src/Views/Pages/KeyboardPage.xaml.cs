@@ -258,8 +258,10 @@ namespace GameLauncher.Views.Pages
         public Task OnNavigatedToAsync()
         {
             // Reloading on every navigation replaces any displayed text left over from an earlier
-            // visit with the current config values.
+            // visit with the current config values; a capture still pending shows its prompt again.
             LoadSettings();
+            if (_isCapturingKey && !string.IsNullOrEmpty(_capturingKeyName))
+                SetKeyText(_capturingKeyName, _localizationService.GetString("KeyboardPressKey"));
             return Task.CompletedTask;
         }
 

@@ -33,13 +33,19 @@ namespace GameLauncher.Views.Pages
         private bool _isInitialized = false;
 
         /// <summary>
-        /// Plain list entry with no change notification of its own; Code is the culture name that
+        /// List entry that notifies when its display name changes; Code is the culture name that
         /// is saved and passed to the localization service.
         /// </summary>
-        public class LanguageItem
+        public class LanguageItem : ObservableObject
         {
+            private string _displayName = string.Empty;
+
             public string Code { get; set; } = string.Empty;
-            public string DisplayName { get; set; } = string.Empty;
+            public string DisplayName
+            {
+                get => _displayName;
+                set => SetProperty(ref _displayName, value);
+            }
         }
 
         [ObservableProperty]

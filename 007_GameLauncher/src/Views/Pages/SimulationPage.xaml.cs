@@ -40,8 +40,8 @@ public partial class SimulationPage : Page, INavigationAware
     private readonly LanNetworkService _lanNetworkService;
     private readonly WindowsFirewallService _firewallService;
     /// <summary>
-    /// Raised around the assignment in LoadFirewallStatusAsync so that showing the current firewall
-    /// state does not call SetFirewallStatus.
+    /// Raised around the assignment in LoadFirewallStatusAsync and around reverting a failed toggle,
+    /// so that showing the current firewall state does not call SetFirewallStatus.
     /// </summary>
     private bool _suppressFirewallToggleFromLoad;
     /// <summary>
@@ -224,6 +224,7 @@ public partial class SimulationPage : Page, INavigationAware
     /// it is set.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsInteractionEnabled))]
     private bool _isLoadingAdapters;
 
     [ObservableProperty]
@@ -1172,11 +1173,24 @@ public partial class SimulationPage : Page, INavigationAware
         {
             var success = _firewallService.SetFirewallStatus(value);
             if (!success)
-                FirewallEnabled = !value;
+                RevertFirewallToggle(!value);
         }
         catch
         {
-            FirewallEnabled = !value;
+            RevertFirewallToggle(!value);
+        }
+    }
+
+    private void RevertFirewallToggle(bool previous)
+    {
+        _suppressFirewallToggleFromLoad = true;
+        try
+        {
+            FirewallEnabled = previous;
+        }
+        finally
+        {
+            _suppressFirewallToggleFromLoad = false;
         }
     }
 

@@ -902,8 +902,9 @@ public partial class SteeringWheelPage : Page, INavigationAware
                 await Task.Delay(100);
                 // Three samples taken 50 ms apart are averaged. For example, X readings of 30000,
                 // 30010 and 29990 sum to 90000, giving a baseline of 30000. A sample whose poll
-                // fails adds nothing, but the sum is still divided by three.
+                // fails adds nothing, and the sum is divided only by the samples that were read.
                 int sampleCount = 3;
+                int validSamples = 0;
                 long sumX = 0, sumY = 0, sumZ = 0, sumRX = 0, sumRY = 0, sumRZ = 0, sumU = 0, sumV = 0;
                 for (int i = 0; i < sampleCount; i++)
                 {
@@ -920,6 +921,7 @@ public partial class SteeringWheelPage : Page, INavigationAware
                             sumRZ += s.Value.RZ;
                             sumU += s.Value.Slider0;
                             sumV += s.Value.Slider1;
+                            validSamples++;
                         }
                     }
                     if (i < sampleCount - 1)
@@ -929,16 +931,17 @@ public partial class SteeringWheelPage : Page, INavigationAware
                 }
                 // Only the axis fields matter to PollForAxisAsync. POVs are zeroed and Buttons is
                 // left null.
+                int divisor = Math.Max(validSamples, 1);
                 initialState = new DeviceState
                 {
-                    X = (int)(sumX / sampleCount),
-                    Y = (int)(sumY / sampleCount),
-                    Z = (int)(sumZ / sampleCount),
-                    RX = (int)(sumRX / sampleCount),
-                    RY = (int)(sumRY / sampleCount),
-                    RZ = (int)(sumRZ / sampleCount),
-                    Slider0 = (int)(sumU / sampleCount),
-                    Slider1 = (int)(sumV / sampleCount),
+                    X = (int)(sumX / divisor),
+                    Y = (int)(sumY / divisor),
+                    Z = (int)(sumZ / divisor),
+                    RX = (int)(sumRX / divisor),
+                    RY = (int)(sumRY / divisor),
+                    RZ = (int)(sumRZ / divisor),
+                    Slider0 = (int)(sumU / divisor),
+                    Slider1 = (int)(sumV / divisor),
                     POV0 = 0,
                     POV1 = 0,
                     POV2 = 0,
@@ -1356,8 +1359,8 @@ public partial class SteeringWheelPage : Page, INavigationAware
     }
 
     /// <summary>
-    /// Sets the axis and its reverse flag together, then saves only the axis. The reverse flag
-    /// changes with _isLoading set, so its handler does not save it.
+    /// Sets the axis and its reverse flag together, then saves both. The reverse flag changes
+    /// with _isLoading set, so its handler does not save it a second time.
     /// </summary>
     private void SetAxisValue(string axisName, string value, bool reverse = false)
     {
@@ -1369,10 +1372,12 @@ public partial class SteeringWheelPage : Page, INavigationAware
                 case "accel":
                     SelectedAccelAxis = value;
                     ReverseAccelAxis = reverse;
+                    _configService.SaveDinputAxisReverse("accel", reverse);
                     break;
                 case "brake":
                     SelectedBrakeAxis = value;
                     ReverseBrakeAxis = reverse;
+                    _configService.SaveDinputAxisReverse("brake", reverse);
                     break;
             }
             // Convert display name to config format (e.g., "X+" -> "XH", "X-" -> "XL")

@@ -101,6 +101,7 @@ namespace GameLauncher.Views.Windows
 
             // Subscribe to language changed event
             _localizationService.LanguageChanged += OnLanguageChanged;
+            Closed += (_, _) => _localizationService.LanguageChanged -= OnLanguageChanged;
         }
 
         private void OnLanguageChanged(object? sender, EventArgs e)
@@ -295,8 +296,8 @@ namespace GameLauncher.Views.Windows
                 }
                 else
                 {
-                    // A null result and a thrown exception show the same check-failed message and
-                    // leave the other flags as they were set at the start of this method.
+                    // A null result and a thrown exception show the same check-failed message; the
+                    // finally block re-evaluates Apply for any selected patch file.
                     StatusMessage = _localizationService.GetString("UpdateCheckFailedMessage");
                 }
             }
@@ -309,6 +310,7 @@ namespace GameLauncher.Views.Windows
                 // Runs on every path so the check button is usable again after success, up-to-date
                 // or failure.
                 CanCheckUpdate = true;
+                OnLocalPatchPathChanged(LocalPatchPath);
             }
         }
 

@@ -84,6 +84,15 @@ namespace GameLauncher.Views.Windows
 
             // Start polling timer
             StartPolling();
+
+            // Stop polling, release the device and leave the language event when the window closes
+            Closed += (s, e) =>
+            {
+                _localizationService.LanguageChanged -= OnLanguageChanged;
+                _pollTimer?.Stop();
+                _deviceState?.Dispose();
+                _deviceState = null;
+            };
         }
 
         /// <summary>

@@ -178,6 +178,25 @@ namespace GersangLauncher.Tests
             }
         }
 
+        // An archive that does not open as a zip shows its error and ends the launcher, with no "installed" message.
+        [Fact]
+        public void Down_WithBrokenArchive_ShowsErrorAndExits()
+        {
+            File.WriteAllText(Path.Combine(ftp.Root, "Gersang_101.zip"), "not a zip");
+
+            using (var run = Launch())
+            {
+                run.Wait(() => run.Text("InstallPathBox").Length > 0);
+                run.Ui(() => run.Find("InstallPathBox").Text = install);
+                run.Click("button1_down");
+                run.Wait(() => run.Dialogs.Length == 1);
+                Assert.Equal(new[] { "error" }, run.Dialogs);
+                run.CloseDialogs();
+
+                Assert.True(run.Exited(), "DOWN_ERROR closes the launcher");
+            }
+        }
+
         [Fact]
         public void Start_WithReadmeServerUnreachable_ShowsErrorAndExits()
         {

@@ -58,6 +58,16 @@ namespace GameLauncher.Zip
             m_BWDown.ProgressChanged += (s, e) => m_UserData.ProChange(s, e); ;
             m_BWDown.RunWorkerCompleted += (s, e) =>
                                            {
+                                               if (m_Zip != null)
+                                               {
+                                                   m_Zip.Dispose();
+                                                   m_Zip = null;
+                                               }
+                                               if (e.Error != null)
+                                               {
+                                                   System.Windows.Forms.MessageBox.Show(e.Error.Message, "error");
+                                                   ThrowStr(m_UserData, e.Error.Message, ENUM_CALLBACK.DOWN_ERROR);
+                                               }
                                                GC.Collect();
                                                GC.WaitForPendingFinalizers();
                                            };
@@ -133,22 +143,28 @@ namespace GameLauncher.Zip
             switch (m_UserData.Country)
             {
                 case "Gersang":
-                    Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean").SetValue("InstallPath", m_UserData.IntallPath);
+                    using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean"))
+                        regkey.SetValue("InstallPath", m_UserData.IntallPath);
                     break;
                 case "GerTest":
-                    Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean").SetValue("TestPath", m_UserData.IntallPath);
+                    using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean"))
+                        regkey.SetValue("TestPath", m_UserData.IntallPath);
                     break;
                 case "Hongkong":
-                    Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Hongkong").SetValue("TestPath", m_UserData.IntallPath);
+                    using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Hongkong"))
+                        regkey.SetValue("TestPath", m_UserData.IntallPath);
                     break;
                 case "Taiwan":
-                    RegistryKey regkey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\VelneTor\Gersang");
-                    regkey.SetValue("InstallPath", m_UserData.IntallPath);
-                    regkey.SetValue("Name", "run.exe");
-                    regkey.SetValue("Version", "1.0");
+                    using (RegistryKey regkey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\VelneTor\Gersang"))
+                    {
+                        regkey.SetValue("InstallPath", m_UserData.IntallPath);
+                        regkey.SetValue("Name", "run.exe");
+                        regkey.SetValue("Version", "1.0");
+                    }
                     break;
                 case "Thailand":
-                    Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Obrafen\Gersang\Thailand").SetValue("InstallPath", m_UserData.IntallPath);
+                    using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Obrafen\Gersang\Thailand"))
+                        regkey.SetValue("InstallPath", m_UserData.IntallPath);
                     break;
             }
 
@@ -190,22 +206,28 @@ namespace GameLauncher.Zip
                 switch (m_UserData.Country)
                 {
                     case "Gersang":
-                        Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean").SetValue("InstallPath", m_UserData.IntallPath);
+                        using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean"))
+                            regkey.SetValue("InstallPath", m_UserData.IntallPath);
                         break;
                     case "GerTest":
-                        Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean").SetValue("TestPath", m_UserData.IntallPath);
+                        using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean"))
+                            regkey.SetValue("TestPath", m_UserData.IntallPath);
                         break;
                     case "Hongkong":
-                        Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Hongkong").SetValue("TestPath", m_UserData.IntallPath);
+                        using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Hongkong"))
+                            regkey.SetValue("TestPath", m_UserData.IntallPath);
                         break;
                     case "Thailand":
-                        Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Gersang\Thailand").SetValue("InstallPath", m_UserData.IntallPath);
+                        using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Gersang\Thailand"))
+                            regkey.SetValue("InstallPath", m_UserData.IntallPath);
                         break;
                     case "Global":
-                        Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean").SetValue("InternationalPath", m_UserData.IntallPath);
+                        using (RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\DRALEREL\Gersang\Korean"))
+                            regkey.SetValue("InternationalPath", m_UserData.IntallPath);
                         break;
                     case "Taiwan":
-                        Registry.LocalMachine.CreateSubKey(@"\SOFTWARE\VelneTor\GERSANG").SetValue("InstallPath", m_UserData.IntallPath);
+                        using (RegistryKey regkey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\VelneTor\GERSANG"))
+                            regkey.SetValue("InstallPath", m_UserData.IntallPath);
                         break;
                 }
 

@@ -71,7 +71,7 @@ namespace GameLauncher
             m_DownFSM = new DownFSM(
                                 (object o, ProgressChangedEventArgs e) => 
                                 {
-                                    if (101 == e.ProgressPercentage) // DonwLoadLink 초기화
+                                    if ((int)DownState.ENUM_CALLBACK.INIT_COMPANY == e.ProgressPercentage) // DonwLoadLink 초기화
                                     {
                                         switch (e.UserState as string)
                                         {
@@ -100,7 +100,7 @@ namespace GameLauncher
 
                                         m_DownFSM.Action(DownState.ENUM_INPUT.NONE);
                                     }
-                                    else if (102 == e.ProgressPercentage) // 메타 파일 다운
+                                    else if ((int)DownState.ENUM_CALLBACK.INIT_README == e.ProgressPercentage) // 메타 파일 다운
                                     {
                                         // The count from GetProcessesByName includes this process,
                                         // so only 2 or more means another copy is running.
@@ -108,18 +108,18 @@ namespace GameLauncher
 
                                         label_readme.Text = e.UserState as string;
                                     }
-                                    else if (103 == e.ProgressPercentage) // 기본경로 
+                                    else if ((int)DownState.ENUM_CALLBACK.DLOG == e.ProgressPercentage) // 기본경로 
                                     {
                                         InstallPathBox.Text = e.UserState as string;
                                     }
                                 
-                                    else if (104 == e.ProgressPercentage) // 넘어가요
+                                    else if ((int)DownState.ENUM_CALLBACK.DOWN_START == e.ProgressPercentage) // 넘어가요
                                     {
                                         // Re-enables Stop after a 2000 ms delay.
                                         StopOn();
                                     }
                                     // 진짜 다운로드
-                                    else if (105 == e.ProgressPercentage)
+                                    else if ((int)DownState.ENUM_CALLBACK.DOWN_ING == e.ProgressPercentage)
                                     {
                                         // 이걸 comlete에 넣을 경우 Task에서 넘어오는 이벤트가 없어서 수치조작이 되지 않아.
                                         if (e.UserState != null)
@@ -154,7 +154,7 @@ namespace GameLauncher
                                             }
                                         }
                                     }
-                                    else if (106 == e.ProgressPercentage) // 종료요
+                                    else if ((int)DownState.ENUM_CALLBACK.DOWN_ERROR == e.ProgressPercentage) // 종료요
                                     {
                                         button4_exit.Enabled = false;
                                         button5_stop.Enabled = false;
@@ -180,7 +180,7 @@ namespace GameLauncher
 
                                         Application.Exit();
                                     }
-                                    else if (107 == e.ProgressPercentage) // 다운로드 완료
+                                    else if ((int)DownState.ENUM_CALLBACK.DOWN_END == e.ProgressPercentage) // 다운로드 완료
                                     {
                                         button4_exit.Enabled = false;
                                         button5_stop.Enabled = false;
@@ -191,7 +191,7 @@ namespace GameLauncher
                                         m_DownFSM.Action(DownState.ENUM_INPUT.DOWN_COMPLETE);
 
                                     }
-                                    else if (108 == e.ProgressPercentage) // FSM의 정지 
+                                    else if ((int)DownState.ENUM_CALLBACK.UNZIP_START == e.ProgressPercentage) // FSM의 정지 
                                     {
                                         // The bar goes back to 0 before the FSM is fed NONE again
                                         // after a stop.
@@ -199,7 +199,7 @@ namespace GameLauncher
 
                                         m_DownFSM.Action(DownState.ENUM_INPUT.NONE);
                                     }
-                                    else if (109 == e.ProgressPercentage) // 끝
+                                    else if ((int)DownState.ENUM_CALLBACK.UNZIP_END == e.ProgressPercentage) // 끝
                                     {
                                         string tStr = Singleton<GlobalText>.Instance.GetText(4);
 

@@ -74,7 +74,7 @@ namespace GameLauncher.FTP
                 reader2.Close();
                 fileStream.Close();
                 }
-                backWork.ReportProgress((int)Convert.ChangeType(ENUM_CALLBACK.DOWN_END, ENUM_CALLBACK.DOWN_END.GetTypeCode()));
+                backWork.ReportProgress((int)ENUM_CALLBACK.DOWN_END);
             };
             backWork.ProgressChanged += (s, e) =>
             {

@@ -43,7 +43,7 @@ namespace GameLauncher.Source
         protected void ThrowStr(CUserData _UD, string _str, ENUM_CALLBACK _ENUM)
         {
             BackgroundWorker _BWK = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true};
-            _BWK.DoWork += (_DLs, _DLe) => _BWK.ReportProgress((int)Convert.ChangeType(_ENUM, _ENUM.GetTypeCode()), _str);
+            _BWK.DoWork += (_DLs, _DLe) => _BWK.ReportProgress((int)_ENUM, _str);
             _BWK.ProgressChanged += (_DLs, _DLe) => { _UD.ProChange(_DLs, _DLe); };
             _BWK.RunWorkerCompleted += (s, e) => { _UD.ProEnd(s, e); _BWK.CancelAsync(); } ;
             _BWK.RunWorkerAsync();

@@ -171,7 +171,7 @@ namespace GameLauncher.Zip
             CreateShotCut(Environment.SpecialFolder.DesktopDirectory);
             CreateShotCut(Environment.SpecialFolder.StartMenu);
 
-            m_UserData.ProChange(109, new ProgressChangedEventArgs((int)ENUM_CALLBACK.UNZIP_END, sender));   
+            m_UserData.ProChange((int)ENUM_CALLBACK.UNZIP_END, new ProgressChangedEventArgs((int)ENUM_CALLBACK.UNZIP_END, sender));   
             (sender as SharpSevenZipExtractor).Dispose();
 
             var dirInfo = new FileInfo(m_UserData.DownPath) { IsReadOnly = false };
@@ -234,7 +234,7 @@ namespace GameLauncher.Zip
                 CreateShotCut(Environment.SpecialFolder.DesktopDirectory);
                 CreateShotCut(Environment.SpecialFolder.StartMenu);
 
-                m_BWDown.ReportProgress((int)Convert.ChangeType(ENUM_CALLBACK.UNZIP_END, ENUM_CALLBACK.UNZIP_END.GetTypeCode()));
+                m_BWDown.ReportProgress((int)ENUM_CALLBACK.UNZIP_END);
             }
         }
 

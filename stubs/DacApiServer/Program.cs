@@ -1,5 +1,5 @@
 // STAND-IN — this is NOT the production DAC API server of the cabinet launcher: it is a minimal
-// replacement, written to run and test the cabinet launcher (007_GameLauncher/Cabinet) on 127.0.0.1.
+// replacement, written to run and test the cabinet launcher (GameLauncher/Cabinet) on 127.0.0.1.
 // It serves only the routes the launcher calls (DACApiService, UpdateService), under /DACLauncher/,
 // from its data folder, read again on each request:
 //   server.json          ChinaHost announced by init; wrong passwords allowed before a 5-minute lockout

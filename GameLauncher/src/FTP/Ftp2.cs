@@ -31,8 +31,8 @@ namespace GameLauncher.FTP
                 request.Method = WebRequestMethods.Ftp.ListDirectory;
                 request.Credentials = new NetworkCredential(m_UserData.ID, m_UserData.PW);
                 string _strLatestVersion;
-                using (StreamReader readers = new StreamReader((request.GetResponse() as FtpWebResponse).GetResponseStream(), System.Text.Encoding.Default))
-                    _strLatestVersion = FindTheLatestVersion(readers.ReadToEnd());
+                using (StreamReader listReader = new StreamReader((request.GetResponse() as FtpWebResponse).GetResponseStream(), System.Text.Encoding.Default))
+                    _strLatestVersion = FindTheLatestVersion(listReader.ReadToEnd());
                 if (!IsPlainFileName(_strLatestVersion))
                     throw new InvalidDataException("Unexpected file name in directory listing: " + _strLatestVersion);
 
@@ -43,36 +43,32 @@ namespace GameLauncher.FTP
                 m_UserData.ftpPath += _strLatestVersion;
                 m_UserData.DownPath += _strLatestVersion;
 
-                FtpWebRequest request2 = WebRequest.Create(m_UserData.ftpPath) as FtpWebRequest;
-                request2.Method = WebRequestMethods.Ftp.GetFileSize;
-                request2.Credentials = new NetworkCredential(m_UserData.ID, m_UserData.PW);
-                FtpWebResponse response2 = request2.GetResponse() as FtpWebResponse;
-                long size = response2.ContentLength;
-                response2.Close();
+                FtpWebRequest sizeRequest = WebRequest.Create(m_UserData.ftpPath) as FtpWebRequest;
+                sizeRequest.Method = WebRequestMethods.Ftp.GetFileSize;
+                sizeRequest.Credentials = new NetworkCredential(m_UserData.ID, m_UserData.PW);
+                FtpWebResponse sizeResponse = sizeRequest.GetResponse() as FtpWebResponse;
+                long size = sizeResponse.ContentLength;
+                sizeResponse.Close();
 
-                FtpWebRequest request3 = WebRequest.Create(m_UserData.ftpPath) as FtpWebRequest;
-                request3.Method = WebRequestMethods.Ftp.DownloadFile;
-                request3.Credentials = new NetworkCredential(m_UserData.ID, m_UserData.PW);
-                using (Stream reader2 = (request3.GetResponse() as FtpWebResponse).GetResponseStream())
+                FtpWebRequest downloadRequest = WebRequest.Create(m_UserData.ftpPath) as FtpWebRequest;
+                downloadRequest.Method = WebRequestMethods.Ftp.DownloadFile;
+                downloadRequest.Credentials = new NetworkCredential(m_UserData.ID, m_UserData.PW);
+                using (Stream downloadStream = (downloadRequest.GetResponse() as FtpWebResponse).GetResponseStream())
                 using (FileStream fileStream = new FileStream(m_UserData.DownPath, FileMode.Create))
                 {
-
-
-                int _bufferSize = 1024;
-                byte[] _bufferArray = new byte[_bufferSize];
-                int readLength = reader2.Read(_bufferArray, 0, _bufferSize);
-                long totalReadBytes = 0L;
-                while (readLength > 0)
-                {
-                    totalReadBytes += readLength;
-                    int _byte = (int)(totalReadBytes * 100 / size);
-                    if (_byte > 0)
-                        backWork.ReportProgress(_byte);
-                    fileStream.Write(_bufferArray, 0, readLength);
-                    readLength = reader2.Read(_bufferArray, 0, _bufferSize);
-                }
-                reader2.Close();
-                fileStream.Close();
+                    int _bufferSize = 1024;
+                    byte[] _bufferArray = new byte[_bufferSize];
+                    int readLength = downloadStream.Read(_bufferArray, 0, _bufferSize);
+                    long totalReadBytes = 0L;
+                    while (readLength > 0)
+                    {
+                        totalReadBytes += readLength;
+                        int percent = (int)(totalReadBytes * 100 / size);
+                        if (percent > 0)
+                            backWork.ReportProgress(percent);
+                        fileStream.Write(_bufferArray, 0, readLength);
+                        readLength = downloadStream.Read(_bufferArray, 0, _bufferSize);
+                    }
                 }
                 backWork.ReportProgress((int)ENUM_CALLBACK.DOWN_END);
             };

@@ -171,12 +171,12 @@ namespace GameLauncher
                                         // it were awaited on the UI thread, the code after
                                         // Task.Delay would wait for that blocked thread, and
                                         // m_Event would never be set.
-                                        Thread thr1 = new Thread(delegate ()
+                                        Thread exitThread = new Thread(delegate ()
                                             {
                                                 Exit();
                                             });
 
-                                        thr1.Start();
+                                        exitThread.Start();
 
                                         Application.Exit();
                                     }
@@ -443,12 +443,12 @@ namespace GameLauncher
 
                 // The UI thread blocks in m_Event.WaitOne below, so the delay and the Set must
                 // finish on another thread.
-                Thread thr1 = new Thread(delegate ()
+                Thread exitThread = new Thread(delegate ()
                 {
                     Exit();
                 });
 
-                thr1.Start();
+                exitThread.Start();
             }
             else
             {
@@ -481,12 +481,12 @@ namespace GameLauncher
 
                     m_DownFSM.Action(DownState.ENUM_INPUT.STOP);
 
-                    Thread thr1 = new Thread(delegate ()
+                    Thread exitThread = new Thread(delegate ()
                     {
                         Exit();
                     });
 
-                    thr1.Start();                    
+                    exitThread.Start();                    
                 }
                 else
                 {

@@ -277,12 +277,12 @@ namespace GameLauncher
                     for (int j = 0; j < node.ChildNodes.Count; ++j)
                     {
                         cGameData game = new cGameData();
-                        XmlNode data2 = node.ChildNodes[j];
+                        XmlNode gameNode = node.ChildNodes[j];
 
-                        if (data2.NodeType != XmlNodeType.Element || data2.Attributes["name"] == null || data2.Attributes["img"] == null || data2.Attributes["link"] == null || data2.Attributes["tag"] == null)
+                        if (gameNode.NodeType != XmlNodeType.Element || gameNode.Attributes["name"] == null || gameNode.Attributes["img"] == null || gameNode.Attributes["link"] == null || gameNode.Attributes["tag"] == null)
                             continue;
 
-                        game.parse(data2);
+                        game.parse(gameNode);
 
                         this.m_games.Add(game);
                     }

@@ -161,8 +161,8 @@ public sealed class FeedbackFieldViewModel : ObservableObject
         {
             // Values outside 0..Stars.Count are clamped: on a 5-star field, 9 becomes 5 and -2
             // becomes 0.
-            var value2 = Math.Clamp(value, 0, Stars.Count);
-            if (!SetProperty(ref _rating, value2)) return;
+            var clamped = Math.Clamp(value, 0, Stars.Count);
+            if (!SetProperty(ref _rating, clamped)) return;
             // Stars up to and including the rating light up, so a rating of 3 lights stars 1, 2
             // and 3.
             foreach (var star in Stars) star.IsOn = star.Value <= _rating;

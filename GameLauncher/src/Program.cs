@@ -123,19 +123,19 @@ namespace GameLauncher
             {
                 // Splits the minute into equal slots, one per game. With 7 games each slot is 60/7
                 // ≈ 8.57 s, so second 20 gives (int)(20/8.57) = 2.
-                float fdt = 60f / m_games.Count;
+                float secondsPerGame = 60f / m_games.Count;
                 DateTime time = DateTime.Now;
                 float sec = time.Second;
 
-                int selectedGameIndex = (int)(sec / fdt);
-                // Float rounding in sec / fdt could give an index equal to Count, so the index is
+                int selectedGameIndex = (int)(sec / secondsPerGame);
+                // Float rounding in sec / secondsPerGame could give an index equal to Count, so the index is
                 // clamped to the last game.
                 if(selectedGameIndex >= m_games.Count)
                 {
                     selectedGameIndex = m_games.Count - 1;
                 }
 
-                Console.WriteLine(sec + " " + fdt + " " + selectedGameIndex);
+                Console.WriteLine(sec + " " + secondsPerGame + " " + selectedGameIndex);
 
                 // update game list: only three games
                 {

@@ -29,7 +29,7 @@ namespace GameLauncher.Config
             m_UserData.DownPath = 0 == set.DownPath.Length ? Path.GetTempPath() : set.DownPath;
             m_UserData.IntallPath = set.InstallPath;
 
-            ThrowStr(m_UserData, m_UserData.Country, ENUM_CALLBACK.INIT_COMPANY);
+            ReportText(m_UserData, m_UserData.Country, ENUM_CALLBACK.INIT_COMPANY);
 
             return new MetaDown(m_UserData);
         }

@@ -41,7 +41,7 @@ namespace GameLauncher.Config
                 if (null != e.Error)
                 {
                     MessageBox.Show(e.Error.Message, "error");
-                    ThrowStr(m_UserData, e.Error.Message, ENUM_CALLBACK.DOWN_ERROR);
+                    ReportText(m_UserData, e.Error.Message, ENUM_CALLBACK.DOWN_ERROR);
                 }
                 m_UserData.ProEnd(s, e);
             };

@@ -26,7 +26,7 @@ namespace GameLauncher.Config
                     using (FolderBrowserDialog dialog = new FolderBrowserDialog { SelectedPath = m_UserData.IntallPath })
                     {
                         if (DialogResult.OK == dialog.ShowDialog())
-                            ThrowStr(m_UserData, dialog.SelectedPath, ENUM_CALLBACK.DLOG);
+                            ReportText(m_UserData, dialog.SelectedPath, ENUM_CALLBACK.DLOG);
                     }
                     return this;
 
@@ -38,7 +38,7 @@ namespace GameLauncher.Config
                     return this;
 
                 case ENUM_INPUT.NONE:
-                    ThrowStr(m_UserData, null, ENUM_CALLBACK.DOWN_START);
+                    ReportText(m_UserData, null, ENUM_CALLBACK.DOWN_START);
                     return new Ftp2(m_UserData).Active(_Input);
             }
 

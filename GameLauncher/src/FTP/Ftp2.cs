@@ -99,8 +99,8 @@ namespace GameLauncher.FTP
         }
         public List<string> GetFileList(string _ftpPath, string _user, string _pwd)
         {
-            DirectoryInfo test = new DirectoryInfo(_ftpPath);
-            FileInfo[] test2 = test.GetFiles();
+            DirectoryInfo folder = new DirectoryInfo(_ftpPath);
+            FileInfo[] files = folder.GetFiles();
 
             return new List<string>();
         }

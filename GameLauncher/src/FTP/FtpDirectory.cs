@@ -31,13 +31,13 @@ namespace GameLauncher.FTP
             DirPath = dirPath;
             foreach (string infoStr in responseStr.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
-                FtpDirectoryInfo xmlInfo = FtpDirectoryInfo.Create(infoStr, dirPath, true);
-                if (xmlInfo != null)
+                FtpDirectoryInfo entry = FtpDirectoryInfo.Create(infoStr, dirPath, true);
+                if (entry != null)
                 {
-                    if (xmlInfo.IsDirectory)
-                        Directories.Add(xmlInfo);
+                    if (entry.IsDirectory)
+                        Directories.Add(entry);
                     else
-                        Files.Add(xmlInfo);
+                        Files.Add(entry);
                 }
             }
         }
@@ -46,15 +46,15 @@ namespace GameLauncher.FTP
             dirPath = dirPath.Replace("\\", "/");
             string[] dirs = dirPath.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries);
             int start = dirPath.StartsWith("ftp://") ? 2 : 0;
-            string[] temp = new string[dirs.Length - start];
+            string[] paths = new string[dirs.Length - start];
             string dir = "";
             int p = 0;
             for (; start < dirs.Length; start++)
             {
                 dir = Path.Combine(dir, dirs[start]);
-                temp[p++] = dir.Replace("\\", "/");
+                paths[p++] = dir.Replace("\\", "/");
             }
-            return temp;
+            return paths;
         }
 
         /// <summary>
@@ -64,10 +64,10 @@ namespace GameLauncher.FTP
         /// <returns>상위 디렉토리를 리턴한다.</returns>
         public static string GetParentDirectory(string dirPath)
         {
-            string[] temp = GetDirectories(dirPath);
-            if (temp.Length <= 1) return "";
+            string[] paths = GetDirectories(dirPath);
+            if (paths.Length <= 1) return "";
 
-            return temp[temp.Length - 2];
+            return paths[paths.Length - 2];
         }
     }
 

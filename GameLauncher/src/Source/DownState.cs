@@ -10,43 +10,43 @@ namespace GameLauncher.Source
     {
         protected string FindTheLatestVersion(string _Stream)
         {
-            string[] arrDir = _Stream.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] entries = _Stream.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
-            string[] arrFileDirct = new string[arrDir.Length];
-            for (int i = 0; i < arrDir.Length; i++)
+            string[] names = new string[entries.Length];
+            for (int i = 0; i < entries.Length; i++)
             {
-                arrFileDirct[i] = Path.GetFileNameWithoutExtension(arrDir[i]);
+                names[i] = Path.GetFileNameWithoutExtension(entries[i]);
             }
 
-            int[] arrNotAlphabet = new int[arrDir.Length];
-            for (int i = 0; i < arrDir.Length; i++)
+            int[] versionNumbers = new int[entries.Length];
+            for (int i = 0; i < entries.Length; i++)
             {
-                string strTmp = Regex.Replace(arrFileDirct[i], @"\D", "");
-                if (0 != strTmp.Length)
-                    arrNotAlphabet[i] = int.Parse(strTmp);
+                string digits = Regex.Replace(names[i], @"\D", "");
+                if (0 != digits.Length)
+                    versionNumbers[i] = int.Parse(digits);
             }
 
-            Array.Sort(arrNotAlphabet);
-            Array.Reverse(arrNotAlphabet);
-            int nLast = arrNotAlphabet.Length > 0 ? arrNotAlphabet[0] : 0;
+            Array.Sort(versionNumbers);
+            Array.Reverse(versionNumbers);
+            int latest = versionNumbers.Length > 0 ? versionNumbers[0] : 0;
 
-            for(int i = 0; i < arrDir.Length; i++)
+            for(int i = 0; i < entries.Length; i++)
             {
-                if(arrDir[i].Contains(nLast.ToString()))
-                    return Path.GetFileName(arrDir[i]);
+                if(entries[i].Contains(latest.ToString()))
+                    return Path.GetFileName(entries[i]);
             }
 
             MessageBox.Show("file does not exist", "error");
 
             return null;
         }
-        protected void ThrowStr(CUserData _UD, string _str, ENUM_CALLBACK _ENUM)
+        protected void ReportText(CUserData _UD, string _str, ENUM_CALLBACK _ENUM)
         {
-            BackgroundWorker _BWK = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true};
-            _BWK.DoWork += (_DLs, _DLe) => _BWK.ReportProgress((int)_ENUM, _str);
-            _BWK.ProgressChanged += (_DLs, _DLe) => { _UD.ProChange(_DLs, _DLe); };
-            _BWK.RunWorkerCompleted += (s, e) => { _UD.ProEnd(s, e); _BWK.CancelAsync(); } ;
-            _BWK.RunWorkerAsync();
+            BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true};
+            worker.DoWork += (s, e) => worker.ReportProgress((int)_ENUM, _str);
+            worker.ProgressChanged += (s, e) => { _UD.ProChange(s, e); };
+            worker.RunWorkerCompleted += (s, e) => { _UD.ProEnd(s, e); worker.CancelAsync(); } ;
+            worker.RunWorkerAsync();
         }
 
         public enum ENUM_CALLBACK

@@ -173,13 +173,13 @@ namespace TelbeDex
         void SaveDumpPath()
         {
             if (string.IsNullOrWhiteSpace(prefs.Dump)) return;
-            string d = Path.Combine(root, "host", "run", "dump-path.txt");
-            Directory.CreateDirectory(Path.GetDirectoryName(d));
-            File.WriteAllText(d + ".tmp", prefs.Dump, new UTF8Encoding(false));
+            string dumpFile = Path.Combine(root, "host", "run", "dump-path.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(dumpFile));
+            File.WriteAllText(dumpFile + ".tmp", prefs.Dump, new UTF8Encoding(false));
             // Writing to .tmp first means the target never holds a partial path. File.Replace
             // needs an existing destination, so the first write moves the temp file into place
             // instead.
-            if (File.Exists(d)) File.Replace(d + ".tmp", d, null); else File.Move(d + ".tmp", d);
+            if (File.Exists(dumpFile)) File.Replace(dumpFile + ".tmp", dumpFile, null); else File.Move(dumpFile + ".tmp", dumpFile);
         }
 
         /// <summary>

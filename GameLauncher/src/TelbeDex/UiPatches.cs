@@ -51,42 +51,42 @@ namespace TelbeDex {
                 bool rejected = false;
                 try { Storage.Restore(bad, save, backups); } catch (IOException) { rejected = true; }
                 if (!rejected) throw new Exception("Unsafe ZIP accepted");
-                string ini = Path.Combine(temp, "settings.toml");
+                string settingsFile = Path.Combine(temp, "settings.toml");
                 string rootSettings = "display_mode = \"windowed\"\nfps_cap = 60\nvsync = true\nbutton_layout = 4\nlanguage = 5\n";
                 string other = "[other]\nwidth = 99\nheight = 77\n";
                 // Root width and height carry an inline comment, followed by other root keys and
                 // an [other] table whose width and height must never be edited.
-                File.WriteAllText(ini, "width = 1280 # keep comment\nheight = 720\n" + rootSettings + other);
+                File.WriteAllText(settingsFile, "width = 1280 # keep comment\nheight = 720\n" + rootSettings + other);
                 // Indexes 0 to 3 are each saved and read back, and every time the unrelated text,
                 // including the comment, must still appear verbatim.
                 for (int index = 0; index < 4; index++) {
-                    Storage.SaveResolution(ini, index, backups, null);
-                    if (Storage.ReadResolution(ini) != index) throw new Exception("Resolution roundtrip failed");
-                    string text = File.ReadAllText(ini);
+                    Storage.SaveResolution(settingsFile, index, backups, null);
+                    if (Storage.ReadResolution(settingsFile) != index) throw new Exception("Resolution roundtrip failed");
+                    string text = File.ReadAllText(settingsFile);
                     if (!text.Contains(rootSettings) || !text.Contains(other) || !text.Contains("# keep comment")) throw new Exception("Unrelated settings changed");
                 }
                 // With no root width or height, the table check below only passes if the keys are
                 // inserted before [other] instead of landing inside it.
-                File.WriteAllText(ini, rootSettings + other);
-                Storage.SaveResolution(ini, 2, backups, null);
-                if (Storage.ReadResolution(ini) != 2 || !File.ReadAllText(ini).Contains(other)) throw new Exception("Missing root resolution failed");
+                File.WriteAllText(settingsFile, rootSettings + other);
+                Storage.SaveResolution(settingsFile, 2, backups, null);
+                if (Storage.ReadResolution(settingsFile) != 2 || !File.ReadAllText(settingsFile).Contains(other)) throw new Exception("Missing root resolution failed");
                 // ReadDisplayMode returns an index into DisplayModes, so the saved name is
                 // recovered by indexing back into that array.
                 foreach (var modeName in Storage.DisplayModes) {
-                    Storage.SaveResolution(ini, 3, backups, modeName);
-                    if (Storage.DisplayModes[Storage.ReadDisplayMode(ini)] != modeName || !File.ReadAllText(ini).Contains(other)) throw new Exception("Screen mode roundtrip failed");
+                    Storage.SaveResolution(settingsFile, 3, backups, modeName);
+                    if (Storage.DisplayModes[Storage.ReadDisplayMode(settingsFile)] != modeName || !File.ReadAllText(settingsFile).Contains(other)) throw new Exception("Screen mode roundtrip failed");
                 }
                 // The file has no display_mode key at all; the test expects "borderless" to come
                 // back as index 1.
-                File.WriteAllText(ini, "fps_cap = 60\n" + other);
-                Storage.SaveResolution(ini, 1, backups, "borderless");
-                if (Storage.ReadDisplayMode(ini) != 1 || !File.ReadAllText(ini).Contains(other)) throw new Exception("Missing root screen mode failed");
+                File.WriteAllText(settingsFile, "fps_cap = 60\n" + other);
+                Storage.SaveResolution(settingsFile, 1, backups, "borderless");
+                if (Storage.ReadDisplayMode(settingsFile) != 1 || !File.ReadAllText(settingsFile).Contains(other)) throw new Exception("Missing root screen mode failed");
                 // This snapshot proves that a rejected mode leaves the file byte-for-byte
                 // unchanged.
-                string beforeInvalid = File.ReadAllText(ini);
+                string beforeInvalid = File.ReadAllText(settingsFile);
                 bool modeRejected = false;
-                try { Storage.SaveResolution(ini, 1, backups, "invalid"); } catch (IOException) { modeRejected = true; }
-                if (!modeRejected || File.ReadAllText(ini) != beforeInvalid) throw new Exception("Invalid screen mode accepted");
+                try { Storage.SaveResolution(settingsFile, 1, backups, "invalid"); } catch (IOException) { modeRejected = true; }
+                if (!modeRejected || File.ReadAllText(settingsFile) != beforeInvalid) throw new Exception("Invalid screen mode accepted");
                 UiPatches.VerifyForTest(root, temp);
                 Storage.ValidateDump(Path.Combine(root, "host", "assets"));
                 File.WriteAllText(Path.Combine(root, "analysis", "launcher", "self-test.txt"), "PASS: save roundtrip; automatic backup before restore; ZIP traversal rejection; supported dump validation; all four resolutions; all three screen modes; invalid mode rejection; unrelated TOML preservation; root insertion before tables.\n");

@@ -66,7 +66,7 @@ namespace GameLauncher.Zip
                                                if (e.Error != null)
                                                {
                                                    System.Windows.Forms.MessageBox.Show(e.Error.Message, "error");
-                                                   ThrowStr(m_UserData, e.Error.Message, ENUM_CALLBACK.DOWN_ERROR);
+                                                   ReportText(m_UserData, e.Error.Message, ENUM_CALLBACK.DOWN_ERROR);
                                                }
                                                GC.Collect();
                                                GC.WaitForPendingFinalizers();
@@ -174,8 +174,8 @@ namespace GameLauncher.Zip
             m_UserData.ProChange((int)ENUM_CALLBACK.UNZIP_END, new ProgressChangedEventArgs((int)ENUM_CALLBACK.UNZIP_END, sender));   
             (sender as SharpSevenZipExtractor).Dispose();
 
-            var dirInfo = new FileInfo(m_UserData.DownPath) { IsReadOnly = false };
-            dirInfo.Delete();
+            var archiveFile = new FileInfo(m_UserData.DownPath) { IsReadOnly = false };
+            archiveFile.Delete();
         }
 
         private void UnZip()
@@ -184,7 +184,7 @@ namespace GameLauncher.Zip
             int percent = 0,
                  current = 0;
 
-            DirFileSearch(m_UserData.IntallPath, "tmp");
+            DeleteFilesWithExtension(m_UserData.IntallPath, "tmp");
             m_BWDown.ReportProgress(0);
 
             foreach (var zipEntry in m_Zip.Entries)
@@ -238,10 +238,10 @@ namespace GameLauncher.Zip
             }
         }
 
-        private void DirFileSearch(string _Path, string _File)
+        private void DeleteFilesWithExtension(string _Path, string _Extension)
         {
             var dirs = Directory.GetDirectories(_Path);
-            var files = Directory.GetFiles(_Path, @"*." + _File);
+            var files = Directory.GetFiles(_Path, @"*." + _Extension);
 
             foreach (string str in files) 
             {
@@ -253,14 +253,14 @@ namespace GameLauncher.Zip
             {
                 foreach (string str in dirs)
                 {
-                    DirFileSearch(str, _File);
+                    DeleteFilesWithExtension(str, _Extension);
                 }
             }
         }
         private void CreateShotCut(Environment.SpecialFolder _folder)
         {
             WshShell shell;
-            var appdata_path = Environment.GetFolderPath(_folder);
+            var folderPath = Environment.GetFolderPath(_folder);
             shell = new WshShell();
 
             string shotcutname;
@@ -289,7 +289,7 @@ namespace GameLauncher.Zip
                     break;
             }
 
-            IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(appdata_path + "/" + shotcutname + ".lnk");
+            IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(folderPath + "/" + shotcutname + ".lnk");
             shortcut.TargetPath = m_UserData.IntallPath + @"\run.exe";
             shortcut.Description = "shotcut";
             shortcut.IconLocation = m_UserData.IntallPath + @"\run.ico";

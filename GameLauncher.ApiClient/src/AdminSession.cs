@@ -622,8 +622,7 @@ public sealed class AdminSession : IAsyncDisposable
                 }
             }, ct, contentType, timeout, maxResponseBytes).ConfigureAwait(false);
         }
-        catch (ApiException ex) when (ex.Status == (int)HttpStatusCode.Unauthorized
-                                      && ex.Code == "unauthorized")
+        catch (ApiException ex) when (ex.IsUnauthorized && ex.Code == "unauthorized")
         {
             // Le jeton a expiré ou a été révoqué : la session n'est plus utilisable.
             _token = null;

@@ -225,9 +225,9 @@ namespace GameLauncher
                     // Mouse capture must be released first, or Windows will not take over the
                     // drag.
                     NativeMethods.ReleaseCapture();
-                    // 0xA1 is WM_NCLBUTTONDOWN and 0x2 is HTCAPTION, so Windows treats the press
-                    // as a click on a title bar and moves the window.
-                    NativeMethods.SendMessage(Handle, 0xA1, 0x2, 0);
+                    // WM_NCLBUTTONDOWN with HT_CAPTION: Windows treats the press as a click on a
+                    // title bar and moves the window.
+                    NativeMethods.SendMessage(Handle, NativeMethods.WM_NCLBUTTONDOWN, NativeMethods.HT_CAPTION, 0);
                 }
             };
 

@@ -124,8 +124,7 @@ namespace GameLauncher
                 // Splits the minute into equal slots, one per game. With 7 games each slot is 60/7
                 // ≈ 8.57 s, so second 20 gives (int)(20/8.57) = 2.
                 float secondsPerGame = 60f / m_games.Count;
-                DateTime time = DateTime.Now;
-                float sec = time.Second;
+                float sec = DateTime.Now.Second;
 
                 int selectedGameIndex = (int)(sec / secondsPerGame);
                 // Float rounding in sec / secondsPerGame could give an index equal to Count, so the index is
@@ -153,8 +152,7 @@ namespace GameLauncher
                             index -= m_games.Count;
                         }
 
-                        cGameData data = m_games[index];
-                        gamesNew.Add(data);
+                        gamesNew.Add(m_games[index]);
                     }
 
                     // Replaces the full list, so getGameName, getGameScreenshot and getGameUrl

@@ -1,8 +1,8 @@
 // STAND-IN — ceci n'est PAS le serveur de production du launcher : c'est un remplaçant minimal,
-// écrit pour faire tourner et tester la console d'administration (003), le formulaire d'aide (006)
-// et les téléchargements du cœur (004) sur 127.0.0.1. Il ne sert que les routes que le client
-// (001 LauncherApiClient / AdminSession) appelle, avec les mêmes messages signés, empreintes,
-// règles et options JSON (projet 005 référencé), un état en mémoire recopié dans data/state.json
+// écrit pour faire tourner et tester la console d'administration (Modules.Admin), le formulaire d'aide
+// (Modules.Feedback) et les téléchargements du cœur (Core) sur 127.0.0.1. Il ne sert que les routes que le
+// client (ApiClient : LauncherApiClient / AdminSession) appelle, avec les mêmes messages signés, empreintes,
+// règles et options JSON (projet Contracts référencé), un état en mémoire recopié dans data/state.json
 // et les fichiers publics de data/www/ (avec HTTP Range).
 //
 //   dotnet run --project stubs/LauncherApiServer -- [serve] [--urls http://127.0.0.1:5080] [--data data]

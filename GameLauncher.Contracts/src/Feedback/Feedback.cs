@@ -46,10 +46,10 @@ namespace GameLauncher.Contracts.Feedback {
         /// </summary>
         public int AttachmentCount { get; init; }
 
-        /// Point 8. When non-empty, the report is the player's answer to
+        /// When non-empty, the report is the player's answer to
         /// that grammar/keyboard challenge (admin-issued). `Solution` is
-        /// the attempted input line, sent as entered (ADR 009: content,
-        /// hence sent raw).
+        /// the attempted input line, sent as entered (content, hence
+        /// sent raw).
         public string ChallengeId { get; init; } = "";
 
         /// <summary>
@@ -82,6 +82,6 @@ namespace GameLauncher.Contracts.Feedback {
         public int Index { get; init; }
 
         // Bytes and duration are deliberately absent: the bridge keeps
-        // exactly what it is told (minibridge ADR 009).
+        // exactly what it is told.
     }
 }

@@ -132,7 +132,7 @@ public sealed class AdminSessionGuard : IDisposable
                 // to matter.
                 _lastKeepAlive = _time.GetUtcNow();
             }
-            catch (ApiException ex) when (ex.Status == 401 && ex.Code == "unauthorized")
+            catch (ApiException ex) when (ex.IsUnauthorized && ex.Code == "unauthorized")
             {
                 // Le serveur considère la session comme expirée ou révoquée : il n'y a rien à
                 // relancer, il faut se reconnecter.

@@ -25,8 +25,7 @@ namespace GameLauncher.Data
         {
             try
             {
-                string content = await _httpClient.GetStringAsync(rawUrl);
-                return content;
+                return await _httpClient.GetStringAsync(rawUrl);
             }
             catch (Exception ex)
             {
@@ -42,8 +41,7 @@ namespace GameLauncher.Data
         {
             try
             {
-                var data = await _httpClient.GetByteArrayAsync(rawUrl);
-                return data;
+                return await _httpClient.GetByteArrayAsync(rawUrl);
             }
             catch (Exception ex)
             {

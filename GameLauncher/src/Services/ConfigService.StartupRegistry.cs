@@ -89,8 +89,7 @@ namespace GameLauncher.Services
         /// <summary>读取是否使用 D-pad 作为按钮（仅存注册表）。</summary>
         public bool ReadDinputDpadButton()
         {
-            var value = ReadRegistryBoolValue(KeyDinputDpadButton, false);
-            return value;
+            return ReadRegistryBoolValue(KeyDinputDpadButton, false);
         }
 
         /// <summary>保存 D-pad 按钮设置到对应的注册表键。</summary>

@@ -8,8 +8,7 @@ namespace GameLauncher.Source
 
         public DownFSM(ProgressChange _ProChange, ProgressEnd _ProEnd)
         {
-            DownState tState = new Encryption(new CUserData(_ProChange, _ProEnd, "", "", "", "", "", "", ""));
-            m_State = tState;
+            m_State = new Encryption(new CUserData(_ProChange, _ProEnd, "", "", "", "", "", "", ""));
         }
 
         public void Action(DownState.ENUM_INPUT _Input = DownState.ENUM_INPUT.NONE)
@@ -18,8 +17,7 @@ namespace GameLauncher.Source
                 return;
 
             DownState tPreState = m_State;
-            DownState tState = m_State.Active(_Input);
-            m_State = tState;
+            m_State = m_State.Active(_Input);
 
             tPreState.Exit();
         }

@@ -168,9 +168,9 @@ public class MainViewLauncherTests : IDisposable
     }
 
     [Theory]
-    [InlineData("1.10.0", 1100)]
-    [InlineData(null, 0)]
-    [InlineData("1.0.1-beta", 0)]
-    public void PraseStringVersion_JoinsTheDigits_AndRanksAnythingElseAsZero(string version, int expected) =>
-        Assert.Equal(expected, StringUtil.PraseStringVersion(version));
+    [InlineData("1.10.0", "2.0.0")]
+    [InlineData(null, "0.0.1")]
+    [InlineData("1.0.1-beta", "0.0.1")]
+    public void PraseStringVersion_ComparesPartByPart_AndRanksAnythingElseLowest(string older, string newer) =>
+        Assert.True(StringUtil.PraseStringVersion(newer) > StringUtil.PraseStringVersion(older));
 }

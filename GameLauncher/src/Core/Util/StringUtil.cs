@@ -38,16 +38,16 @@ namespace GameLauncher.Src.Core.Util
         #endregion
 
         /// <summary>
-        /// Dots are stripped and the digits read as one integer, so "1.2.3" gives 123; a null,
-        /// empty or non-numeric string gives 0, which ranks below any published version.
+        /// The parts are compared as numbers, so "1.10.0" ranks above "1.9.0" and below "2.0.0"; a
+        /// null, empty or non-numeric string gives 0.0, which ranks below any published version.
         /// </summary>
-        public static int PraseStringVersion(string version)
+        public static Version PraseStringVersion(string version)
         {
-            int versionOut;
-            if (version != null && int.TryParse(version.Replace(".", ""), out versionOut))
+            Version versionOut;
+            if (version != null && Version.TryParse(version, out versionOut))
                 return versionOut;
             else
-                return 0;
+                return new Version();
         }
     }
 }

@@ -45,8 +45,8 @@ public sealed class FeedbackFormsService : IFeedbackFormsSource
     public static Uri? PublishedUrl(string? keyringUrl, string? catalogUrl)
     {
         var published = keyringUrl ?? catalogUrl;
-        // The relative name resolves against the published address, so that address needs a
-        // trailing slash to keep its last path segment.
+        // The published address is a file (keyring.json or catalog.json): the relative name takes
+        // the place of its last path segment, so the forms are read from beside it.
         return published is not null && Uri.TryCreate(published, UriKind.Absolute, out var publishedUri)
             ? new Uri(publishedUri, "feedback-forms.json") : null;
     }
